@@ -1,0 +1,95 @@
+using System;
+using System.IO;
+using System.Windows.Media.Imaging;
+
+namespace JALVOTRO.AstroPM.Services;
+
+/// <summary>
+/// Raw image data extracted from FITS or XISF file (before stretch).
+/// </summary>
+public class ImageData
+{
+    /// <summary>Normalized pixel values [0,1], row-major (downsampled).</summary>
+    public float[] Pixels { get; set; } = Array.Empty<float>();
+    public int Width { get; set; }
+    public int Height { get; set; }
+    /// <summary>Original image width before downsampling (for physical size calc).</summary>
+    public int OriginalWidth { get; set; }
+    /// <summary>
+    /// Width and Height hold the downsampled size; these keep the source size so physical
+    /// dimensions stay correct after downsampling.
+    /// </summary>
+    public int OriginalHeight { get; set; }
+    /// <summary>Number of channels: 1 = grayscale, 3 = RGB.</summary>
+    public int Channels { get; set; } = 1;
+
+    /// <summary>Header key-value pairs preserved from the source file.</summary>
+    public System.Collections.Generic.Dictionary<string, string> Headers { get; set; } = new();
+}
+
+/// <summary>
+/// Unified image loader for direct pixel access.
+/// Supports FITS (.fit/.fits/.fts) and XISF (.xisf).
+/// </summary>
+public static class ImageLoader
+{
+    /// <summary>
+    /// Extension lists are lowercase with the leading dot, matching the lowercased
+    /// Path.GetExtension result; a file with no extension matches neither list.
+    /// </summary>
+    static readonly string[] FitsExtensions = { ".fit", ".fits", ".fts" };
+    static readonly string[] XisfExtensions = { ".xisf" };
+
+    /// <summary>
+    /// Read image data for processing (no auto-stretch applied).
+    /// Downsamples images larger than maxDimension for faster processing.
+    /// Returns null on failure.
+    /// </summary>
+    public static ImageData? LoadImageData(string filePath, int maxDimension = 250)
+    {
+        // Any reader exception becomes a null result, so callers see unreadable, corrupt and
+        // unsupported files the same way.
+        try
+        {
+            var ext = Path.GetExtension(filePath).ToLowerInvariant();
+            if (Array.Exists(FitsExtensions, e => e == ext))
+                return FitsReader.ReadThumbnail(filePath, maxDimension);
+
+            if (Array.Exists(XisfExtensions, e => e == ext))
+                return XisfReader.ReadThumbnail(filePath, maxDimension);
+
+            // Unknown extensions return null without opening the file.
+            return null;
+        }
+        catch (Exception)
+        {
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// Load a thumbnail with auto-stretch.
+    /// Returns null if the file cannot be read.
+    /// </summary>
+    public static BitmapSource? LoadThumbnail(string filePath, int maxDimension = 250, double stretchFactor = 1.0)
+    {
+        var data = LoadImageData(filePath, maxDimension);
+        // A decoded image with zero pixels is treated like a failed load, so the stretcher never
+        // receives empty data.
+        if (data == null || data.Pixels.Length == 0) return null;
+
+        return AutoStretch.CreateStretchedBitmap(data, stretchFactor);
+    }
+
+    /// <summary>
+    /// Whether the file is a supported image format (FITS or XISF).
+    /// </summary>
+    public static bool IsSupportedFile(string filePath)
+    {
+        // Uses the same case-insensitive extension test as LoadImageData, so both agree on which
+        // files are supported.
+        var ext = Path.GetExtension(filePath).ToLowerInvariant();
+        return Array.Exists(FitsExtensions, e => e == ext)
+            || Array.Exists(XisfExtensions, e => e == ext);
+    }
+}
