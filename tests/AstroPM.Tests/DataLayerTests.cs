@@ -1,0 +1,49 @@
+using JALVOTRO.AstroPM.Data;
+using Microsoft.EntityFrameworkCore;
+using Xunit;
+
+namespace JALVOTRO.AstroPM.Tests;
+
+public class DataLayerTests
+{
+    [Fact]
+    public void MigrateAndSeed_FillsGalleryOnce()
+    {
+        using (var db = new LogbookDbContext())
+        {
+            db.Database.Migrate();
+            Assert.Empty(db.Database.GetPendingMigrations());
+            GallerySeedData.SeedIfNeeded(db);
+            GallerySeedData.SeedPlaneWaveTelescopesIfNeeded(db);
+        }
+
+        int projects, sites, scopes, cameras, filters, sets;
+        using (var db = new LogbookDbContext())
+        {
+            var gallery = db.Projects
+                .Include(p => p.ObservingSite).Include(p => p.Telescope).Include(p => p.Camera)
+                .Include(p => p.Panels).ThenInclude(m => m.ExposureSets).ThenInclude(es => es.Filter)
+                .ToList();
+            Assert.NotEmpty(gallery);
+            Assert.All(gallery, p =>
+            {
+                Assert.NotNull(p.ObservingSite);
+                Assert.NotNull(p.Telescope);
+                Assert.NotNull(p.Camera);
+            });
+            Assert.Contains(gallery, p => p.Panels.SelectMany(m => m.ExposureSets).Any(es => es.Filter != null));
+            Assert.Contains(db.Telescopes, t => t.Brand == "PlaneWave");
+            (projects, sites, scopes, cameras, filters, sets) = (db.Projects.Count(), db.ObservingSites.Count(),
+                db.Telescopes.Count(), db.Cameras.Count(), db.Filters.Count(), db.ExposureSets.Count());
+        }
+
+        using (var db = new LogbookDbContext())
+        {
+            db.Database.Migrate();
+            GallerySeedData.SeedIfNeeded(db);
+            GallerySeedData.SeedPlaneWaveTelescopesIfNeeded(db);
+            Assert.Equal((projects, sites, scopes, cameras, filters, sets), (db.Projects.Count(), db.ObservingSites.Count(),
+                db.Telescopes.Count(), db.Cameras.Count(), db.Filters.Count(), db.ExposureSets.Count()));
+        }
+    }
+}
