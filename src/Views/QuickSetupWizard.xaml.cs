@@ -406,7 +406,7 @@ namespace JALVOTRO.AstroPM.Views
             // the controls directly.
             var progress = new Progress<StarCatalogInstaller.Progress>(p =>
             {
-                CatalogProgress.Value   = p.Percent;
+                CatalogProgress.Value   = p.Percent * 100;
                 TxtCatalogProgress.Text = $"{p.Phase} — {p.Message}";
             });
 

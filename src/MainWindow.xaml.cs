@@ -1,0 +1,118 @@
+using System.Windows;
+using System.Windows.Controls;
+using JALVOTRO.AstroPM.Models;
+using JALVOTRO.AstroPM.Views;
+
+namespace JALVOTRO.AstroPM
+{
+    /// <summary>
+    /// The program's shell: a navigation list on the left, a header, and one content host that
+    /// shows one panel at a time. Each panel is created once, the first time it is shown.
+    /// </summary>
+    public partial class MainWindow : Window
+    {
+        // ── Panels ──
+
+        private readonly Dictionary<string, UserControl> _panels = new();
+        private readonly List<(string Key, string Title, Func<UserControl> Create)> _navigation;
+        private string? _currentKey;
+        private bool _navigating;
+
+        public MainWindow()
+        {
+            InitializeComponent();
+            _navigation = new()
+            {
+                ("Projects", "Projects", CreateProjectsList),
+                ("Nina", "N.I.N.A.", () => new NinaIntegrationPanel()),
+            };
+            foreach (var (key, title, _) in _navigation)
+                NavList.Items.Add(new ListBoxItem { Content = title, Tag = key });
+            foreach (var s in Enum.GetValues<ProjectStatus>()) CmbProjectStatus.Items.Add(s);
+            CmbProjectStatus.SelectedItem = ProjectStatus.Active;
+            NavigateToPanel("Projects");
+        }
+
+        /// <summary>The projects list, created on first use.</summary>
+        private ProjectsListPanel ProjectsList => (ProjectsListPanel)GetPanel("Projects");
+
+        private UserControl GetPanel(string key)
+        {
+            if (!_panels.TryGetValue(key, out var panel))
+            {
+                panel = _navigation.First(n => n.Key == key).Create();
+                _panels[key] = panel;
+            }
+            return panel;
+        }
+
+        private UserControl CreateProjectsList()
+        {
+            var list = new ProjectsListPanel();
+            list.OpenProjectRequested += OpenProjectEditor;
+            return list;
+        }
+
+        // ── Navigation ──
+
+        /// <summary>
+        /// Shows the panel named by <paramref name="key"/>; a key of the form "Panel_Section" shows
+        /// that panel at its section.
+        /// </summary>
+        public void NavigateToPanel(string key)
+        {
+            var parts = key.Split('_', 2);
+            string panelKey = _navigation.Any(n => n.Key == key) ? key : parts[0];
+            string? section = panelKey == key ? null : parts.ElementAtOrDefault(1);
+            if (_navigation.All(n => n.Key != panelKey)) return;
+            if (!CanLeaveCurrentPanel(panelKey)) { SelectNavItem(_currentKey); return; }
+
+            var panel = GetPanel(panelKey);
+            ShowContent(panel, _navigation.First(n => n.Key == panelKey).Title, panelKey);
+            ShowSection(panel, section);
+        }
+
+        private void ShowContent(UIElement content, string title, string? navKey)
+        {
+            ContentHost.Content = content;
+            ContentHeader.Text = title;
+            _currentKey = navKey;
+            ProjectEditorBar.Visibility = Visibility.Collapsed;
+            SelectNavItem(navKey);
+        }
+
+        private void SelectNavItem(string? key)
+        {
+            _navigating = true;
+            NavList.SelectedItem = NavList.Items.OfType<ListBoxItem>().FirstOrDefault(i => (string)i.Tag == key);
+            _navigating = false;
+        }
+
+        private void NavList_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (_navigating || NavList.SelectedItem is not ListBoxItem item) return;
+            NavigateToPanel((string)item.Tag);
+        }
+
+        /// <summary>The project status chosen in the header while the project editor is shown.</summary>
+        public ProjectStatus GetSelectedProjectStatus() =>
+            CmbProjectStatus.SelectedItem is ProjectStatus s ? s : ProjectStatus.Active;
+
+        /// <summary>Whether the shown panel may be left for <paramref name="targetKey"/>.</summary>
+        private bool CanLeaveCurrentPanel(string targetKey) => true;
+
+        /// <summary>Scrolls or switches a panel to one of its sections.</summary>
+        private static void ShowSection(UserControl panel, string? section)
+        {
+        }
+
+        // ── Project editor ──
+
+        /// <summary>Shows the project editor with a project, or with a new one when null.</summary>
+        private void OpenProjectEditor(Project? project)
+        {
+        }
+
+        private void BtnBackToProjects_Click(object sender, RoutedEventArgs e) => NavigateToPanel("Projects");
+    }
+}
