@@ -25,6 +25,7 @@ namespace JALVOTRO.AstroPM
             {
                 ("Projects", "Projects", CreateProjectsList),
                 ("Nina", "N.I.N.A.", () => new NinaIntegrationPanel()),
+                ("Settings", "Settings", () => new SettingsPanel()),
             };
             foreach (var (key, title, _) in _navigation)
                 NavList.Items.Add(new ListBoxItem { Content = title, Tag = key });
@@ -104,6 +105,10 @@ namespace JALVOTRO.AstroPM
         /// <summary>Scrolls or switches a panel to one of its sections.</summary>
         private static void ShowSection(UserControl panel, string? section)
         {
+            switch (panel)
+            {
+                case SettingsPanel settings: settings.ShowSection(section); break;
+            }
         }
 
         // ── Project editor ──
