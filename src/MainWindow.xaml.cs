@@ -24,6 +24,7 @@ namespace JALVOTRO.AstroPM
             _navigation = new()
             {
                 ("Projects", "Projects", CreateProjectsList),
+                ("CloudTargets", "Cloud Targets", () => new CloudProjectsPanel()),
                 ("Nina", "N.I.N.A.", () => new NinaIntegrationPanel()),
                 ("Settings", "Settings", () => new SettingsPanel()),
             };

@@ -3,7 +3,9 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using JALVOTRO.AstroPM.Data;
 using JALVOTRO.AstroPM.Models;
+using JALVOTRO.AstroPM.Services;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Win32;
 
 namespace JALVOTRO.AstroPM.Views
 {
@@ -26,6 +28,18 @@ namespace JALVOTRO.AstroPM.Views
             foreach (var s in Enum.GetValues<ProjectStatus>()) CmbStatusFilter.Items.Add(s);
             CmbStatusFilter.SelectedIndex = 0;
             Loaded += (_, _) => Refresh();
+
+            SyncManager.ProgressChanged += id => Dispatcher.BeginInvoke(() => ShowSyncProgress(id));
+            SyncManager.SyncCompleted += id => Dispatcher.BeginInvoke(() => RefreshCardCounts(id));
+            RemoteScanService.Progress += (done, total) => Dispatcher.BeginInvoke(() =>
+                TxtScanStatus.Text = $"Scanning remote folders {done}/{total}…");
+            RemoteScanService.ScanCompleted += () => Dispatcher.BeginInvoke(() =>
+            {
+                TxtScanStatus.Text = "Remote scan finished.";
+                BtnRescan.IsEnabled = true;
+                Refresh();
+            });
+            SubFrameInspectionService.InspectionsChanged += () => Dispatcher.BeginInvoke(Refresh);
         }
 
         // ── Loading ──
@@ -61,6 +75,88 @@ namespace JALVOTRO.AstroPM.Views
 
         /// <summary>The card of a project, when it is in the list.</summary>
         public ProjectCardViewModel? FindCard(int projectId) => _cards.FirstOrDefault(c => c.ProjectId == projectId);
+
+        // ── Sync ──
+
+        private void ShowSyncProgress(int projectId)
+        {
+            var card = FindCard(projectId);
+            if (card == null) return;
+            var progress = SyncManager.GetProgress(projectId);
+            if (progress == null) { card.SyncProgressVisibility = Visibility.Collapsed; return; }
+            card.SyncProgressVisibility = Visibility.Visible;
+            card.SyncStatusText = progress.Status;
+            card.SyncPercentValue = progress.Percent;
+        }
+
+        private void RefreshCardCounts(int projectId)
+        {
+            var card = FindCard(projectId);
+            if (card == null) return;
+            using var db = new LogbookDbContext();
+            var sets = db.ExposureSets.AsNoTracking()
+                .Include(es => es.Filter).Include(es => es.MosaicPanel)
+                .Where(es => es.MosaicPanel.ProjectId == projectId).ToList();
+            card.UpdateProgress(sets);
+            ShowSyncProgress(projectId);
+        }
+
+        private void BtnSyncCard_Click(object sender, RoutedEventArgs e)
+        {
+            if ((sender as FrameworkElement)?.Tag is not ProjectCardViewModel card) return;
+            SyncManager.StartSync(card.ProjectId);
+            ShowSyncProgress(card.ProjectId);
+        }
+
+        private void BtnRescan_Click(object sender, RoutedEventArgs e)
+        {
+            BtnRescan.IsEnabled = false;
+            TxtScanStatus.Text = "Scanning remote folders…";
+            _ = RemoteScanService.ScanAllProjectsAsync();
+        }
+
+        // ── Sharing ──
+
+        private void BtnShareCard_Click(object sender, RoutedEventArgs e)
+        {
+            if ((sender as FrameworkElement)?.Tag is not ProjectCardViewModel card) return;
+            var dlg = new SaveFileDialog
+            {
+                FileName = (string.IsNullOrWhiteSpace(card.Project.Name) ? card.TargetName : card.Project.Name) + SharedProjectService.ShareFileExtension,
+                Filter = $"AstroPM project (*{SharedProjectService.ShareFileExtension})|*{SharedProjectService.ShareFileExtension}",
+            };
+            if (dlg.ShowDialog() != true) return;
+            try
+            {
+                SharedProjectService.Export(card.ProjectId, dlg.FileName);
+                DarkMessageBox.Show($"Project shared to\n{dlg.FileName}", "Share Project", MessageBoxButton.OK, MessageBoxImage.Information);
+            }
+            catch (Exception ex)
+            {
+                DarkMessageBox.Show($"Could not share the project:\n{ex.Message}", "Share Project", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+        }
+
+        private void BtnImportShared_Click(object sender, RoutedEventArgs e)
+        {
+            var dlg = new OpenFileDialog
+            {
+                Filter = $"AstroPM project (*{SharedProjectService.ShareFileExtension})|*{SharedProjectService.ShareFileExtension}",
+            };
+            if (dlg.ShowDialog() != true) return;
+            try
+            {
+                var preview = SharedProjectService.ReadPreview(dlg.FileName);
+                var choices = SharedProjectImportDialog.Ask(preview, Window.GetWindow(this));
+                if (choices == null) return;
+                SharedProjectService.CommitImport(dlg.FileName, choices);
+                Refresh();
+            }
+            catch (Exception ex)
+            {
+                DarkMessageBox.Show($"Could not import the project:\n{ex.Message}", "Import Project", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+        }
 
         // ── Handlers ──
 
