@@ -24,6 +24,8 @@ namespace JALVOTRO.AstroPM
             _navigation = new()
             {
                 ("Projects", "Projects", CreateProjectsList),
+                ("ImagingSystems", "Imaging Systems", () => new ImagingSystemsPanel()),
+                ("Equipment", "Equipment", () => new EquipmentPanel()),
                 ("CloudTargets", "Cloud Targets", () => new CloudProjectsPanel()),
                 ("Nina", "N.I.N.A.", () => new NinaIntegrationPanel()),
                 ("Settings", "Settings", () => new SettingsPanel()),
@@ -109,6 +111,7 @@ namespace JALVOTRO.AstroPM
             switch (panel)
             {
                 case SettingsPanel settings: settings.ShowSection(section); break;
+                case EquipmentPanel equipment when section != null: equipment.ShowPage(section); break;
             }
         }
 
@@ -118,6 +121,29 @@ namespace JALVOTRO.AstroPM
         private void OpenProjectEditor(Project? project)
         {
         }
+
+        // ── Equipment editors and calculators ──
+
+        private void OpenEquipmentPage(string page, int? id)
+        {
+            NavigateToPanel("Equipment");
+            ((EquipmentPanel)GetPanel("Equipment")).ShowPage(page, id);
+        }
+
+        /// <summary>Shows the observing-sites page with a site selected (none when null).</summary>
+        public void OpenSiteEditor(int? siteId) => OpenEquipmentPage("Sites", siteId);
+
+        /// <summary>Shows the telescopes page with a telescope selected (none when null).</summary>
+        public void OpenTelescopeEditor(int? telescopeId) => OpenEquipmentPage("Telescopes", telescopeId);
+
+        /// <summary>Shows the cameras page with a camera selected (none when null).</summary>
+        public void OpenCameraEditor(int? cameraId) => OpenEquipmentPage("Cameras", cameraId);
+
+        public void OpenSamplingCalculatorFor(int? scopeId, int? cameraId) => EquipmentCalculatorWindow.OpenSampling(scopeId, cameraId);
+
+        public void OpenExposureCalculatorFor(int? scopeId, int? cameraId) => EquipmentCalculatorWindow.OpenExposure(scopeId, cameraId);
+
+        public void OpenFocalLengthCalculatorFor(int? scopeId) => EquipmentCalculatorWindow.OpenFocalLength(scopeId);
 
         private void BtnBackToProjects_Click(object sender, RoutedEventArgs e) => NavigateToPanel("Projects");
     }

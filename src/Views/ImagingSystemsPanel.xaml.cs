@@ -12,6 +12,7 @@ using System.Windows.Shapes;
 using JALVOTRO.AstroPM.Data;
 using JALVOTRO.AstroPM.Models;
 using JALVOTRO.AstroPM.Services;
+using Microsoft.EntityFrameworkCore;
 
 namespace JALVOTRO.AstroPM.Views;
 
@@ -247,6 +248,7 @@ public partial class ImagingSystemsPanel : UserControl
 
         _current.Enabled = newVal;
         SetEnabledBadge(newVal);
+        _ = ImagingSystemSyncService.PushAllAsync();
     }
 
     private void ClearForm()
@@ -320,6 +322,7 @@ public partial class ImagingSystemsPanel : UserControl
 
         _current = null;
         RefreshList();
+        _ = ImagingSystemSyncService.PushAllAsync();
     }
 
     private void BtnSave_Click(object sender, RoutedEventArgs e)
@@ -342,6 +345,7 @@ public partial class ImagingSystemsPanel : UserControl
         _current          = ent;
         BtnSave.IsEnabled = false;
         RefreshList();
+        _ = ImagingSystemSyncService.PushAllAsync();
     }
 
     // ── Spec + diagram updates ──────────────────────────────────────────────

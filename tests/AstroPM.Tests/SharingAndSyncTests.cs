@@ -30,13 +30,9 @@ public class SharingAndSyncTests
         }
         SharedProjectService.Export(projectId, shareFile);
 
-        var home = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-        var fresh = Path.Combine(Path.GetTempPath(), "astropm-fresh-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(fresh);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", fresh);
         try
         {
-            using (TestEnvironment.OpenDb()) { }
+            using var fresh = TestEnvironment.UseFreshDatabase();
             var preview = SharedProjectService.ReadPreview(shareFile);
             Assert.False(preview.TelescopeMatch);
             var choices = new SharedProjectImportChoices
@@ -72,11 +68,7 @@ public class SharingAndSyncTests
                 Assert.Equal(2, db.Projects.Count());
             }
         }
-        finally
-        {
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
-            File.Delete(shareFile);
-        }
+        finally { File.Delete(shareFile); }
     }
 
     [Fact]

@@ -23,6 +23,22 @@ internal static class TestEnvironment
         Environment.SetEnvironmentVariable("HTTPS_PROXY", "http://127.0.0.1:9");
     }
 
+    /// <summary>Points the program at a new, empty data folder until the result is disposed.</summary>
+    internal static IDisposable UseFreshDatabase()
+    {
+        var previous = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        var fresh = Path.Combine(Path.GetTempPath(), "astropm-fresh-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(fresh);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", fresh);
+        using (OpenDb()) { }
+        return new Restore(() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", previous));
+    }
+
+    private sealed class Restore(Action undo) : IDisposable
+    {
+        public void Dispose() => undo();
+    }
+
     /// <summary>Opens the test database, migrated to the current schema.</summary>
     internal static LogbookDbContext OpenDb()
     {
