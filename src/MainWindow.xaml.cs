@@ -24,6 +24,7 @@ namespace JALVOTRO.AstroPM
             _navigation = new()
             {
                 ("Projects", "Projects", CreateProjectsList),
+                ("Framing_SkyView", "Sky View", () => new DSSFramingPanel()),
                 ("ImagingSystems", "Imaging Systems", () => new ImagingSystemsPanel()),
                 ("Equipment", "Equipment", () => new EquipmentPanel()),
                 ("CloudTargets", "Cloud Targets", () => new CloudProjectsPanel()),
@@ -36,6 +37,9 @@ namespace JALVOTRO.AstroPM
             CmbProjectStatus.SelectedItem = ProjectStatus.Active;
             NavigateToPanel("Projects");
         }
+
+        /// <summary>The Sky View, created on first use.</summary>
+        public DSSFramingPanel Panel_Framing_SkyView => (DSSFramingPanel)GetPanel("Framing_SkyView");
 
         /// <summary>The projects list, created on first use.</summary>
         private ProjectsListPanel ProjectsList => (ProjectsListPanel)GetPanel("Projects");
@@ -116,6 +120,13 @@ namespace JALVOTRO.AstroPM
         }
 
         // ── Project editor ──
+
+        /// <summary>Starts a new project from the Sky View's framing.</summary>
+        public async Task StartProjectFromSkyViewAsync(DSSFramingPanel.SkyViewExportData data)
+        {
+            OpenProjectEditor(null);
+            await Task.CompletedTask;
+        }
 
         /// <summary>Shows the project editor with a project, or with a new one when null.</summary>
         private void OpenProjectEditor(Project? project)

@@ -291,7 +291,7 @@ namespace JALVOTRO.AstroPM.Views
             OptStarConstellations.IsChecked = constLines == null || constLines == "True";
             int survIdx = SurveySelector.SelectedIndex;
             // Star rendering and Milky Way controls apply only to the "__default__" survey.
-            bool isHips = survIdx >= 0 && survIdx < Surveys.Length && Surveys[survIdx].Key == "__default__";
+            bool isHips = survIdx >= 0 && survIdx < Surveys.Length && Surveys[survIdx].Id == "__default__";
             StarRenderPanel.Visibility = isHips ? Visibility.Visible : Visibility.Collapsed;
             MilkyWayRow.Visibility = isHips ? Visibility.Visible : Visibility.Collapsed;
             UpdateGaiaCatalogStatus();
@@ -306,7 +306,7 @@ namespace JALVOTRO.AstroPM.Views
             double size = Math.Round(StarSizeSlider.Value, 1);
             double mag = Math.Round(StarCountSlider.Value, 1);
             int survIdx = SurveySelector.SelectedIndex;
-            bool isHips = survIdx >= 0 && survIdx < Surveys.Length && Surveys[survIdx].Key == "__default__";
+            bool isHips = survIdx >= 0 && survIdx < Surveys.Length && Surveys[survIdx].Id == "__default__";
             // The Milky Way is sent as off for any other survey, even when the box is checked.
             bool mw = isHips && OptMilkyWay.IsChecked == true;
             double mwBri = Math.Round(MwBrightnessSlider.Value, 1);

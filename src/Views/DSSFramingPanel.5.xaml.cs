@@ -14,61 +14,61 @@ namespace JALVOTRO.AstroPM.Views
         // ─────────────────────────────────────────────────────────────────
         internal Border TopToolbarBorder = new();
         internal Button ToolbarToggleBtn = new();
-        internal TextBlock ToolbarChevron = new();
+        internal TextBlock ToolbarChevron = new() { Text = "▲" };
         internal Grid ToolbarContent = new();
         internal Grid SearchPositionSection = new();
-        internal TextBox SearchBox = new();
+        internal TextBox SearchBox = new() { Width = 180 };
         internal Popup SearchPopup = new();
         internal ListBox SearchSuggestions = new();
-        internal TextBox RaHBox = new();
-        internal TextBox RaMBox = new();
-        internal TextBox RaSBox = new();
-        internal TextBox DecDBox = new();
-        internal TextBox DecMBox = new();
-        internal TextBox DecSBox = new();
+        internal TextBox RaHBox = new() { Width = 40, Margin = new Thickness(1) };
+        internal TextBox RaMBox = new() { Width = 40, Margin = new Thickness(1) };
+        internal TextBox RaSBox = new() { Width = 40, Margin = new Thickness(1) };
+        internal TextBox DecDBox = new() { Width = 40, Margin = new Thickness(1) };
+        internal TextBox DecMBox = new() { Width = 40, Margin = new Thickness(1) };
+        internal TextBox DecSBox = new() { Width = 40, Margin = new Thickness(1) };
         internal StackPanel ToolbarCenterStack = new();
         internal StackPanel LocationSection = new();
         internal ComboBox ImagingSystemSelector = new();
         internal ComboBox ObservatorySelector = new();
-        internal Button LoadHorizonBtn = new();
-        internal StackPanel HorizonAdjustPanel = new();
-        internal Slider HorizonRotSlider = new();
+        internal Button LoadHorizonBtn = new() { Content = "Load horizon…" };
+        internal StackPanel HorizonAdjustPanel = new() { Visibility = Visibility.Collapsed };
+        internal Slider HorizonRotSlider = new() { Minimum = -180, Maximum = 180 };
         internal TextBlock HorizonRotLabel = new();
-        internal Slider HorizonShiftSlider = new();
+        internal Slider HorizonShiftSlider = new() { Minimum = -20, Maximum = 20 };
         internal TextBlock HorizonShiftLabel = new();
-        internal Slider HorizonBrightSlider = new();
+        internal Slider HorizonBrightSlider = new() { Minimum = -1, Maximum = 1 };
         internal TextBlock HorizonBrightLabel = new();
         internal Border SepLocEquip = new();
         internal StackPanel EquipmentSection = new();
         internal ComboBox TelescopeSelector = new();
         internal ComboBox CameraSelector = new();
-        internal Border FovColorChip = new();
+        internal Border FovColorChip = new() { Width = 18, Height = 18, Margin = new Thickness(4, 2, 4, 2), BorderThickness = new Thickness(1), BorderBrush = Brushes.Gray };
         internal CheckBox SecondSetupCheck = new();
-        internal ComboBox Telescope2Selector = new();
-        internal ComboBox Camera2Selector = new();
-        internal Border Fov2ColorChip = new();
+        internal ComboBox Telescope2Selector = new() { IsEnabled = false, Opacity = 0.4 };
+        internal ComboBox Camera2Selector = new() { IsEnabled = false, Opacity = 0.4 };
+        internal Border Fov2ColorChip = new() { Width = 18, Height = 18, Margin = new Thickness(4, 2, 4, 2), BorderThickness = new Thickness(1), BorderBrush = Brushes.Gray, IsEnabled = false, Opacity = 0.4 };
         internal Border SepEquipFov = new();
         internal StackPanel FieldOfViewSection = new();
         internal TextBlock FovInfoLine1 = new();
         internal TextBlock FovInfoLine2 = new();
         internal TextBlock FovInfoLine3 = new();
-        internal TextBlock Fov2InfoLabel = new();
-        internal Slider RotationSlider = new();
-        internal TextBox RotationInput = new();
+        internal TextBlock Fov2InfoLabel = new() { Visibility = Visibility.Collapsed };
+        internal Slider RotationSlider = new() { Minimum = 0, Maximum = 360 };
+        internal TextBox RotationInput = new() { Width = 60 };
         internal Border SepFovMosaic = new();
         internal StackPanel MosaicSection = new();
-        internal TextBox MosaicHInput = new();
-        internal TextBox MosaicVInput = new();
-        internal TextBox MosaicOverlapInput = new();
+        internal TextBox MosaicHInput = new() { Width = 40, Margin = new Thickness(1) };
+        internal TextBox MosaicVInput = new() { Width = 40, Margin = new Thickness(1) };
+        internal TextBox MosaicOverlapInput = new() { Width = 40, Margin = new Thickness(1) };
         internal StackPanel RightButtonsPanel = new();
-        internal Button BtnStartNewProject = new();
+        internal Button BtnStartNewProject = new() { Content = "Start new project" };
         internal Button BtnFullscreen = new();
-        internal TextBlock FullscreenIcon = new();
+        internal TextBlock FullscreenIcon = new() { Text = "⛶" };
         internal Button BtnLoadFromStellarium = new();
-        internal TextBlock BtnLoadFromStellariumText = new();
+        internal TextBlock BtnLoadFromStellariumText = new() { Text = "Load from Stellarium" };
         internal Button BtnLoadToStellarium = new();
-        internal TextBlock BtnLoadToStellariumText = new();
-        internal Grid ToolbarSmallRow = new();
+        internal TextBlock BtnLoadToStellariumText = new() { Text = "Send to Stellarium" };
+        internal Grid ToolbarSmallRow = new() { Visibility = Visibility.Collapsed };
         internal TabControl ToolbarTabs = new();
         internal TabItem TabSearch = new();
         internal TabItem TabLocation = new();
@@ -80,9 +80,9 @@ namespace JALVOTRO.AstroPM.Views
         // ─────────────────────────────────────────────────────────────────
         //  Sky view and side panel columns
         // ─────────────────────────────────────────────────────────────────
-        internal ColumnDefinition FiltersColumn = new() { Width = GridLength.Auto };
-        internal ColumnDefinition OptionsColumn = new() { Width = GridLength.Auto };
-        internal ColumnDefinition SurveyColumn = new() { Width = GridLength.Auto };
+        internal ColumnDefinition FiltersColumn = new() { Width = new GridLength(0) };
+        internal ColumnDefinition OptionsColumn = new() { Width = new GridLength(220) };
+        internal ColumnDefinition SurveyColumn = new() { Width = new GridLength(0) };
         /// <summary>
         /// Created in field initializers, so every named element exists before InitializeComponent
         /// runs and the build methods can wire and place them in any order.
@@ -93,7 +93,7 @@ namespace JALVOTRO.AstroPM.Views
         internal TextBlock WpfPreloaderStatus = new();
         internal TextBlock WpfPreloaderDetail = new();
         internal StackPanel RightTabStrip = new();
-        internal Button BtnExitFullscreen = new();
+        internal Button BtnExitFullscreen = new() { Visibility = Visibility.Collapsed };
         internal StackPanel TabButtonsPanel = new();
         internal Button TabSurvey = new();
         internal Button TabFilters = new();
@@ -102,39 +102,39 @@ namespace JALVOTRO.AstroPM.Views
         // ─────────────────────────────────────────────────────────────────
         //  Filters panel
         // ─────────────────────────────────────────────────────────────────
-        internal Border FiltersPanel = new();
+        internal Border FiltersPanel = new() { Visibility = Visibility.Collapsed };
         internal StackPanel CatalogsList = new();
         internal CheckBox OptCatShowNames = new();
         internal CheckBox OptCatAngularSize = new();
-        internal Slider SliderAngularSizeMaxFov = new();
+        internal Slider SliderAngularSizeMaxFov = new() { Minimum = 1, Maximum = 60, Value = 10, IsSnapToTickEnabled = true, TickFrequency = 1 };
         internal TextBlock TxtAngularSizeMaxFov = new();
 
         // ─────────────────────────────────────────────────────────────────
         //  Survey panel
         // ─────────────────────────────────────────────────────────────────
-        internal Border SurveyPanel = new();
+        internal Border SurveyPanel = new() { Visibility = Visibility.Collapsed };
         internal ComboBox SurveySelector = new();
-        internal Slider BrightnessSlider = new();
+        internal Slider BrightnessSlider = new() { Minimum = 0, Maximum = 3, Value = 1.0 };
         internal TextBlock BrightnessLabel = new();
-        internal Slider ContrastSlider = new();
+        internal Slider ContrastSlider = new() { Minimum = 0, Maximum = 3, Value = 1.0 };
         internal TextBlock ContrastLabel = new();
-        internal Slider SaturationSlider = new();
+        internal Slider SaturationSlider = new() { Minimum = 0, Maximum = 3, Value = 1.0 };
         internal TextBlock SaturationLabel = new();
         internal StackPanel StarSettingsPanel = new();
         internal StackPanel StarRenderPanel = new();
-        internal Slider StarBrightnessSlider = new();
+        internal Slider StarBrightnessSlider = new() { Minimum = 0.3, Maximum = 8, Value = 1.0 };
         internal TextBlock StarBrightnessLabel = new();
-        internal Slider StarSizeSlider = new();
+        internal Slider StarSizeSlider = new() { Minimum = 1, Maximum = 8, Value = 1.3 };
         internal TextBlock StarSizeLabel = new();
-        internal Slider StarCountSlider = new();
+        internal Slider StarCountSlider = new() { Minimum = 3, Maximum = 17, Value = 8 };
         internal TextBlock StarCountLabel = new();
-        internal Slider StarNameSlider = new();
+        internal Slider StarNameSlider = new() { Minimum = -2, Maximum = 11, Value = -2 };
         internal TextBlock StarNameLabel = new();
-        internal Slider HipNameSlider = new();
+        internal Slider HipNameSlider = new() { Minimum = -2, Maximum = 11, Value = 1.0 };
         internal TextBlock HipNameLabel = new();
         internal StackPanel MilkyWayRow = new();
         internal CheckBox OptMilkyWay = new();
-        internal Slider MwBrightnessSlider = new();
+        internal Slider MwBrightnessSlider = new() { Minimum = 0, Maximum = 3, Value = 0.4 };
         internal TextBlock MwBrightnessLabel = new();
         internal CheckBox OptStarConstellations = new();
         internal TextBlock StarStatsNamed = new();
@@ -144,7 +144,7 @@ namespace JALVOTRO.AstroPM.Views
         internal TextBlock StarStatsTotal = new();
         internal TextBlock GaiaCatalogStatus = new();
         internal Button GaiaDownloadBtn = new();
-        internal ProgressBar GaiaDownloadProgress = new();
+        internal ProgressBar GaiaDownloadProgress = new() { Height = 8, Visibility = Visibility.Collapsed };
         internal TextBlock GaiaDownloadStatus = new();
 
         // ─────────────────────────────────────────────────────────────────
@@ -166,25 +166,25 @@ namespace JALVOTRO.AstroPM.Views
         internal CheckBox OptMeridian = new();
         internal CheckBox OptZenith = new();
         internal CheckBox OptHeatmap = new();
-        internal Slider AltitudeSlider = new();
+        internal Slider AltitudeSlider = new() { Minimum = 0, Maximum = 90, Value = 30 };
         internal TextBlock AltitudeLabel = new();
         internal CheckBox OptSunMarker = new();
         internal CheckBox OptDaylightSky = new();
         internal CheckBox OptMoonMarker = new();
         internal CheckBox OptPlanets = new();
         internal Button TimeControlsToggleBtn = new();
-        internal TextBlock TimeControlsChevron = new();
+        internal TextBlock TimeControlsChevron = new() { Text = "▼" };
         internal StackPanel TimeControlsContent = new();
-        internal TextBox DateYearBox = new();
-        internal TextBox DateMonthBox = new();
-        internal TextBox DateDayBox = new();
+        internal TextBox DateYearBox = new() { Width = 38 };
+        internal TextBox DateMonthBox = new() { Width = 38 };
+        internal TextBox DateDayBox = new() { Width = 38 };
         internal TextBlock TimeLabel = new();
         internal Button TimePlayBtn = new();
         internal Button BtnMoonAltitude = new();
-        internal Path MoonIconPath = new();
+        internal Path MoonIconPath = new() { Data = Geometry.Parse("M6,0 A6,6 0 1 0 6,12 A4.5,6 0 1 1 6,0 Z"), Fill = Brushes.LightGray, Width = 12, Height = 12, Margin = new Thickness(0, 0, 4, 0) };
         internal TextBlock MoonLabelText = new();
-        internal Grid TimelineContainer = new();
-        internal Canvas TimelineCanvas = new();
+        internal Grid TimelineContainer = new() { Height = 60 };
+        internal Canvas TimelineCanvas = new() { Height = 60, ClipToBounds = true, Background = Brushes.Transparent };
 
         // ─────────────────────────────────────────────────────────────────
         //  FoV colour picker
@@ -220,6 +220,8 @@ namespace JALVOTRO.AstroPM.Views
             ColorPickerPopup.Child = ColorSwatchPanel;
             root.Children.Add(ColorPickerPopup);
 
+            SetResourceReference(BackgroundProperty, "ThemePanelBg");
+            SetResourceReference(ForegroundProperty, "ThemeTextPrimary");
             Content = root;
         }
 
@@ -255,6 +257,8 @@ namespace JALVOTRO.AstroPM.Views
             SearchPositionSection.Children.Add(Vertical(
                 Row(SearchBox, SmallButton("Search", BtnSearch_Click)),
                 SearchPopup,
+                Row(TargetHudText, SmallButton("Web", BtnSearchWeb_Click), SmallButton("AstroBin", BtnAstrobin_Click),
+                    SmallButton("SIMBAD", BtnSimbad_Click)),
                 Row(RaHBox, RaMBox, RaSBox),
                 Row(DecDBox, DecMBox, DecSBox)));
 
@@ -292,6 +296,7 @@ namespace JALVOTRO.AstroPM.Views
             RotationSlider.ValueChanged += RotationSlider_Changed;
             RotationInput.KeyDown += RotationInput_KeyDown;
             RotationInput.LostFocus += RotationInput_LostFocus;
+            RotationInput.GotFocus += (_, _) => _rotationInputFocused = true;
             AddChildren(FieldOfViewSection,
                 FovInfoLine1, FovInfoLine2, FovInfoLine3, Fov2InfoLabel,
                 RotationSlider,
@@ -345,10 +350,6 @@ namespace JALVOTRO.AstroPM.Views
             PlaceInGrid(ToolbarContent, SearchPositionSection, 0, 0);
             PlaceInGrid(ToolbarContent, ToolbarCenterStack, 0, 1);
             PlaceInGrid(ToolbarContent, RightButtonsPanel, 0, 2);
-            PlaceInGrid(ToolbarContent, ToolbarSmallRow, 1, 0);
-            // The small-view tab row sits on the second row and spans all three columns, under
-            // search, centre stack and buttons alike.
-            Grid.SetColumnSpan(ToolbarSmallRow, 3);
 
             var toolbarDock = new DockPanel();
             // A DockPanel's last child fills the remaining space, so the toggle button must be
@@ -356,7 +357,9 @@ namespace JALVOTRO.AstroPM.Views
             // content fill the whole toolbar.
             DockPanel.SetDock(ToolbarToggleBtn, Dock.Right);
             toolbarDock.Children.Add(ToolbarToggleBtn);
-            toolbarDock.Children.Add(ToolbarContent);
+            // The small-view tab row stands beside the wide toolbar content, not inside it, so
+            // collapsing one in small mode leaves the other visible.
+            toolbarDock.Children.Add(Vertical(ToolbarContent, ToolbarSmallRow));
             TopToolbarBorder.Child = toolbarDock;
             return TopToolbarBorder;
         }

@@ -22,7 +22,7 @@ public partial class DSSFramingPanel : UserControl
 
     // (value, label) pairs for the survey combobox. "__default__" falls back
     // to the configured default survey.
-    private static readonly (string Value, string Label)[] Surveys =
+    private static readonly (string Id, string Name)[] Surveys =
     {
         ("__default__", "Default Survey"),
         ("P/DSS2/color", "DSS2 Color"),
@@ -34,8 +34,8 @@ public partial class DSSFramingPanel : UserControl
     };
 
     // (control name, settings key, default color) rows for project-status
-    // overlay checkboxes. The control names match the pre-declared UI in
-    // DSSFramingPanel.xaml.
+    // overlay checkboxes. The control names are those of the code-built fields
+    // (DSSFramingPanel.5.xaml.cs), looked up through NamedCheckBox.
     private static readonly (string Control, string Key, string Color)[] ProjectOverlayCheckboxes =
     {
         ("ProjPlanning", "DSS_ProjOverlay_Planning", "#555555"),
@@ -122,7 +122,7 @@ public partial class DSSFramingPanel : UserControl
         foreach (var (ctrl, _, color) in ProjectOverlayCheckboxes)
         {
             // Boxes that are missing from the XAML or unchecked add nothing.
-            if (FindName(ctrl) is not CheckBox cb || cb.IsChecked != true) continue;
+            if (NamedCheckBox(ctrl) is not CheckBox cb || cb.IsChecked != true) continue;
             switch (ctrl)
             {
                 case "ProjPlanning":

@@ -77,17 +77,17 @@ namespace JALVOTRO.AstroPM.Views
             {
                 var savedId = ctx.AppSettings.FirstOrDefault(s => s.Key == "DSS_LastSurveyId")?.Value;
                 // No survey id saved yet, so fall back to the older index key. For example, a
-                // stored index of 2 resolves to Surveys[3].Url. An index whose successor is past
+                // stored index of 2 resolves to Surveys[3].Id. An index whose successor is past
                 // the end of Surveys leaves savedId null.
                 if (savedId == null)
                 {
                     // Legacy index key -> resolve to the URL id of (index + 1).
                     var legacyIdx = LoadSavedId(ctx, "DSS_LastSurveyIndex");
                     if (legacyIdx >= 0)
-                        savedId = legacyIdx + 1 < Surveys.Length ? Surveys[legacyIdx + 1].Url : null;
+                        savedId = legacyIdx + 1 < Surveys.Length ? Surveys[legacyIdx + 1].Id : null;
                 }
                 int savedIdx = savedId != null
-                    ? Array.FindIndex(Surveys, s => s.Url == savedId)
+                    ? Array.FindIndex(Surveys, s => s.Id == savedId)
                     : -1;
                 // A saved id that matches no survey URL gives FindIndex -1, so the first survey is
                 // selected instead.
@@ -151,6 +151,7 @@ namespace JALVOTRO.AstroPM.Views
                 // overlay on.
                 var userChecked = _catalogCheckBoxes.TryGetValue(e.CatalogId, out var cb) && cb.IsChecked == true;
                 await ExecuteJs($"dssApi.setOverlay('{e.CatalogId}', {(userChecked ? "true" : "false")})");
+                if (userChecked) PushEmbeddedCatalogToJs(e.CatalogId);
             }
         }
 
@@ -263,6 +264,9 @@ namespace JALVOTRO.AstroPM.Views
             // saved overlay states are applied after navigation.
             if (_webViewReady)
                 await ExecuteJs($"dssApi.setOverlay('{tag}', {(isChecked ? "true" : "false")})");
+            // An embedded catalogue's objects come from the program, so they are sent when it is
+            // switched on.
+            if (isChecked) PushEmbeddedCatalogToJs(tag);
         }
 
         private async void DSSFramingPanel_Loaded(object sender, RoutedEventArgs e)

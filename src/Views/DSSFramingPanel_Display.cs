@@ -102,12 +102,12 @@ public partial class DSSFramingPanel : UserControl
         if (_loading) return;
         var idx = SurveySelector.SelectedIndex;
         // Star rendering and Milky Way options apply only to the built-in "__default__" survey.
-        bool isDefault = idx >= 0 && idx < Surveys.Length && Surveys[idx].id == "__default__";
+        bool isDefault = idx >= 0 && idx < Surveys.Length && Surveys[idx].Id == "__default__";
 
         if (idx >= 0 && idx < Surveys.Length)
         {
-            SaveSetting("DSS_LastSurveyId", Surveys[idx].id);
-            if (_webViewReady) await ExecuteJs($"dssApi.setSurvey('{Surveys[idx].id}')");
+            SaveSetting("DSS_LastSurveyId", Surveys[idx].Id);
+            if (_webViewReady) await ExecuteJs($"dssApi.setSurvey('{Surveys[idx].Id}')");
         }
 
         // An out-of-range index is treated as not the default, so these rows are hidden and

@@ -22,7 +22,7 @@ namespace JALVOTRO.AstroPM.Views
 
         // ── Sections ──
 
-        /// <summary>Scrolls to a section: "PlateSolving", "AppConnections", "Images", "Sync", "Appearance" or "License".</summary>
+        /// <summary>Scrolls to a section: "PlateSolving", "AppConnections", "Images", "Sync", "Catalogs", "Appearance" or "License".</summary>
         public void ShowSection(string? section)
         {
             if (string.IsNullOrEmpty(section)) { SettingsScroller.ScrollToTop(); return; }
@@ -47,6 +47,13 @@ namespace JALVOTRO.AstroPM.Views
             ChkLoggingEnabled.IsChecked = AppLog.IsEnabled;
             TxtLogPath.Text = AppLog.LogFilePath;
             (ThemeManager.Current == AppTheme.Light ? RbThemeLight : RbThemeDark).IsChecked = true;
+            CatalogsPanel.Children.Clear();
+            foreach (var catalog in SkyViewCatalogs.All.Where(c => c.ShowInSkyView))
+            {
+                var box = new CheckBox { Content = catalog.DisplayName, IsChecked = CatalogSettings.GetEnabled(catalog), Width = 200 };
+                box.Click += (_, _) => CatalogSettings.SetEnabled(catalog, box.IsChecked == true);
+                CatalogsPanel.Children.Add(box);
+            }
             _loading = false;
         }
 
