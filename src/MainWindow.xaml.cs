@@ -57,7 +57,7 @@ namespace JALVOTRO.AstroPM
         private UserControl CreateProjectsList()
         {
             var list = new ProjectsListPanel();
-            list.OpenProjectRequested += OpenProjectEditor;
+            list.OpenProjectRequested += p => OpenProjectEditor(p);
             return list;
         }
 
@@ -106,8 +106,9 @@ namespace JALVOTRO.AstroPM
         public ProjectStatus GetSelectedProjectStatus() =>
             CmbProjectStatus.SelectedItem is ProjectStatus s ? s : ProjectStatus.Active;
 
-        /// <summary>Whether the shown panel may be left for <paramref name="targetKey"/>.</summary>
-        private bool CanLeaveCurrentPanel(string targetKey) => true;
+        /// <summary>Whether the shown panel may be left: the project editor first offers to save its changes.</summary>
+        private bool CanLeaveCurrentPanel(string targetKey) =>
+            ContentHost.Content is not NewProjectPanel editor || editor.PromptSaveIfNeeded();
 
         /// <summary>Scrolls or switches a panel to one of its sections.</summary>
         private static void ShowSection(UserControl panel, string? section)
@@ -121,16 +122,28 @@ namespace JALVOTRO.AstroPM
 
         // ── Project editor ──
 
+        private NewProjectPanel? _editor;
+
+        /// <summary>The project editor, created on first use.</summary>
+        private NewProjectPanel Editor => _editor ??= new NewProjectPanel();
+
         /// <summary>Starts a new project from the Sky View's framing.</summary>
         public async Task StartProjectFromSkyViewAsync(DSSFramingPanel.SkyViewExportData data)
         {
-            OpenProjectEditor(null);
-            await Task.CompletedTask;
+            if (!OpenProjectEditor(null)) return;
+            await Editor.ImportFromSkyViewAsync(data);
         }
 
-        /// <summary>Shows the project editor with a project, or with a new one when null.</summary>
-        private void OpenProjectEditor(Project? project)
+        /// <summary>Shows the project editor with a project, or with a new one when null; false when the user stays where they are.</summary>
+        private bool OpenProjectEditor(Project? project)
         {
+            if (ContentHost.Content != Editor && !CanLeaveCurrentPanel("ProjectEditor")) return false;
+            ShowContent(Editor, "Projects > New project", null);
+            ProjectEditorBar.Visibility = Visibility.Visible;
+            CmbProjectStatus.SelectedItem = project?.Status ?? ProjectStatus.Planning;
+            if (project != null) Editor.LoadProject(project);
+            else Editor.LoadDefaults();
+            return true;
         }
 
         // ── Equipment editors and calculators ──

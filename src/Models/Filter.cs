@@ -11,15 +11,15 @@ public class Filter
     public string Name { get; set; } = string.Empty;
     /// <summary>Brand and name, e.g. "Astronomik Ha 6nm".</summary>
     public string FullName { get; set; } = string.Empty;
-    public string? Brand { get; set; }
-    public string? Type { get; set; }
-    public string? Size { get; set; }
-    public string? Shape { get; set; }
-    public string? MountType { get; set; }
+    public string? Brand { get; set; } = string.Empty;
+    public string? Type { get; set; } = string.Empty;
+    public string? Size { get; set; } = string.Empty;
+    public string? Shape { get; set; } = string.Empty;
+    public string? MountType { get; set; } = string.Empty;
     public double BandwidthNm { get; set; }
     public double CenterWavelengthNm { get; set; }
     public double ThicknessMm { get; set; }
-    public string? ColorHex { get; set; }
+    public string? ColorHex { get; set; } = string.Empty;
     public double DefaultExposureSec { get; set; }
     /// <summary>Whether new projects get an exposure row for this filter.</summary>
     public bool DefaultOnNewProject { get; set; }

@@ -152,7 +152,7 @@ namespace JALVOTRO.AstroPM.Views
                 Minimum = 0,
                 Maximum = 100,
                 MajorStep = 25,
-                MajorGridlineStyle = LineStyle.Hidden,
+                MajorGridlineStyle = LineStyle.None,
                 AxislineColor = axisColor,
                 TicklineColor = axisColor,
                 TitleColor = OxyColor.FromRgb(102, 102, 102),

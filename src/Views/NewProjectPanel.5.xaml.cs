@@ -293,11 +293,13 @@ namespace JALVOTRO.AstroPM.Views
         }
 
         /// <summary>
-        /// Missing keys leave the current control value unchanged, so the XAML defaults remain in
-        /// place.
+        /// Starts a new project: the form is emptied and the edited project's id cleared, so the
+        /// next save makes a new row. Missing default keys leave the current control value
+        /// unchanged, so the XAML defaults remain in place.
         /// </summary>
         public void LoadDefaults()
         {
+            ResetForNewProject();
             using var db = new LogbookDbContext();
             var v = LoadSettingValue(db, KeyDefMinAlt);
             if (v != null && TxtMinAltitude != null) TxtMinAltitude.Text = v;

@@ -5,11 +5,8 @@ using System.Windows.Controls;
 using Microsoft.Win32;
 using Microsoft.EntityFrameworkCore;
 using JALVOTRO.AstroPM.Data;
-using JALVOTRO.AstroPM.Dialogs;
-using JALVOTRO.AstroPM.Helpers;
 using JALVOTRO.AstroPM.Models;
 using JALVOTRO.AstroPM.Services;
-using JALVOTRO.AstroPM.Data.Entities;
 using System.Text.Json;
 using System.Linq;
 using System.Net.Http;
@@ -23,7 +20,6 @@ using Button = System.Windows.Controls.Button;
 using Image = System.Windows.Controls.Image;
 using TextBox = System.Windows.Controls.TextBox;
 using TextBlock = System.Windows.Controls.TextBlock;
-using Detector = JALVOTRO.AstroPM.Services.TargetImageDetector.Detector;
 
 namespace JALVOTRO.AstroPM.Views;
 

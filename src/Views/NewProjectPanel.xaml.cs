@@ -67,7 +67,7 @@ namespace JALVOTRO.AstroPM.Views
         private double    _nightlyDecDeg;
         private Models.ObservingConstraints? _nightlyMoonConstraints;
         private List<(string Name, bool Allowed, System.Windows.Media.Color Color,
-                      Models.ObservingConstraints Constraints, string Exposure)>? _nightlyFilterPills;
+                      Models.ObservingConstraints Constraints, string Exposure, bool Avoid)>? _nightlyFilterPills;
         private bool      _nightlyHasGreen;
         private System.Windows.Controls.Border? _nightlyHoverBorder;
 
@@ -253,12 +253,12 @@ namespace JALVOTRO.AstroPM.Views
             TxtSiteTime.Visibility = Visibility.Visible;
         }
 
-        private void RefreshExposureCountsAsync()
+        private Task RefreshExposureCountsAsync()
         {
             // The 60-second timer and the Refresh button share this flag, so a tick that arrives
             // while a scan is running is skipped instead of starting a second scan over the same
             // rows.
-            if (_isRefreshingCounts) return;
+            if (_isRefreshingCounts) return Task.CompletedTask;
 
             var allRows = _panelExposureRows.Values
                 .SelectMany(r => r)
@@ -266,14 +266,14 @@ namespace JALVOTRO.AstroPM.Views
                 .ToList();
 
             bool hasAnyFolder = allRows.Any(r => r.HasSubsFolder || r.HasRemoteFolder);
-            if (!hasAnyFolder) return;
+            if (!hasAnyFolder) return Task.CompletedTask;
 
             _isRefreshingCounts = true;
 
             // The folder scan and database write run on a worker thread; grid and totals updates
             // are marshalled back to the dispatcher, and only there is the busy flag cleared, so
             // overlapping ticks are dropped rather than queued.
-            Task.Run(() =>
+            return Task.Run(() =>
             {
                 ExposureRowViewModel.RefreshAllFromFolder(allRows);
                 PersistInMemoryCountsToDb(allRows);
