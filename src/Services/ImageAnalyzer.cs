@@ -7,7 +7,7 @@ namespace JALVOTRO.AstroPM.Services;
 /// Analyzes StarNet-detected star data for optical issues: tilt, vignetting, collimation and exposure.
 /// Divides the image into a 3×3 grid and computes per-zone statistics.
 /// </summary>
-public static class ImageAnalyzer
+public static partial class ImageAnalyzer
 {
     /// <summary>
     /// Row-major order: index is row * 3 + col, matching BinStarsIntoZones and the gx/gy grid

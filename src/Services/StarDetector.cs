@@ -22,7 +22,7 @@ namespace JALVOTRO.AstroPM.Services
         public double FitQuality { get; init; }
     }
 
-    public class StarDetectionResult
+    public partial class StarDetectionResult
     {
         /// <summary>
         /// Defaults to an empty list, so Stars is never null when a result is created without

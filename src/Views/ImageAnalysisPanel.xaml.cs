@@ -174,13 +174,6 @@ namespace JALVOTRO.AstroPM.Views
             return null;
         }
 
-        // ── Star Detection ──
-
-        private async void BtnRunStarDetection_Click(object sender, RoutedEventArgs e)
-        {
-            await RunStarDetectionLocalAsync();
-        }
-
         // ── ASTAP & CCD Inspector ──
 
         private void CheckToolAvailability()
