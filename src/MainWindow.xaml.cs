@@ -27,6 +27,7 @@ namespace JALVOTRO.AstroPM
                 ("Framing_SkyView", "Sky View", () => new DSSFramingPanel()),
                 ("ImagingSystems", "Imaging Systems", () => new ImagingSystemsPanel()),
                 ("Equipment", "Equipment", () => new EquipmentPanel()),
+                ("ImageAnalysis", "Image Analysis", () => new ImageAnalysisPanel()),
                 ("CloudTargets", "Cloud Targets", () => new CloudProjectsPanel()),
                 ("Nina", "N.I.N.A.", () => new NinaIntegrationPanel()),
                 ("Settings", "Settings", () => new SettingsPanel()),

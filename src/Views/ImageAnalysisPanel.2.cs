@@ -322,9 +322,9 @@ namespace JALVOTRO.AstroPM.Views
         {
             var leg = new StackPanel();
             // Calculated plane (solid)
-            leg.Children.Add(LegendOverlayRow("Calculated", "#DD7FFF00", false));
+            leg.Children.Add(BuildLegendRow("Calculated", "#DD7FFF00", false));
             // Optimal plane (dashed)
-            leg.Children.Add(LegendOverlayRow("Optimal", "#CC00BCD4", true));
+            leg.Children.Add(BuildLegendRow("Optimal", "#CC00BCD4", true));
             var border = new Border { Background = new SolidColorBrush(Color.FromArgb(200, 20, 20, 20)), BorderBrush = MakeBrush("#3A3A3E"), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(4), Padding = new Thickness(8, 5, 8, 5), Child = leg };
             Canvas.SetLeft(border, rect.X + 8); Canvas.SetTop(border, rect.Y + 8);
             OverlayCanvas.Children.Add(border);

@@ -359,6 +359,7 @@ namespace JALVOTRO.AstroPM.Views
 
         private void UpdateResultsFromStarDetection(double hfr, double fwhm, double eccentricity, int starCount, double meanAdu)
         {
+            UpdateCalibrateButton();
             TxtResultsHint.Visibility = Visibility.Collapsed;
             double arcsec = GetArcsecPerPixel();
 

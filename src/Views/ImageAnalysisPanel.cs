@@ -329,6 +329,8 @@ namespace JALVOTRO.AstroPM.Views
                 LoadingText.Visibility = Visibility.Collapsed;
 
                 PopulateHeaderMetadata(imageData);
+                // Opening a frame records it as inspected for the project whose folder holds it.
+                _ = SubFrameInspectionService.MarkInspectedAsync(new[] { filePath });
 
                 // Star detection runs automatically after every successful load.
                 BtnRunStarDetection_Click(this, new RoutedEventArgs());

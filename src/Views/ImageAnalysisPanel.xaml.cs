@@ -337,6 +337,7 @@ namespace JALVOTRO.AstroPM.Views
                 if (!string.IsNullOrEmpty(AstapStars.Text)) parts.Add($"Stars: {AstapStars.Text}");
                 TxtAstapStatus.Text = parts.Count > 0 ? string.Join(" | ", parts) : "Analysis complete (no data returned)";
                 TxtAstapStatus.Foreground = Brushes.LimeGreen;
+                UpdateCalibrateButton();
             }
             catch (Exception ex)
             {
