@@ -13,6 +13,7 @@ public class DataLayerTests
         {
             db.Database.Migrate();
             Assert.Empty(db.Database.GetPendingMigrations());
+            Assert.False(db.Database.HasPendingModelChanges());
             GallerySeedData.SeedIfNeeded(db);
             GallerySeedData.SeedPlaneWaveTelescopesIfNeeded(db);
         }
