@@ -127,9 +127,10 @@ public static class StarDetector
                 radialWeight += val;
                 radialSum += val * (dx * dx + dy * dy);
             }
-            // 2.355 is the Gaussian FWHM/sigma ratio. For an RMS radius of 1.5 px the FWHM is
-            // about 3.53 px.
-            double fwhm = (radialWeight > 0 ? Math.Sqrt(radialSum / radialWeight) : 0) * 2.355;
+            // For a circular Gaussian the mean squared radius is 2σ², so σ is the RMS radius over
+            // √2, and 2.355 is the FWHM/σ ratio. For an RMS radius of 1.5 px the FWHM is about
+            // 2.50 px.
+            double fwhm = (radialWeight > 0 ? Math.Sqrt(radialSum / radialWeight / 2.0) : 0) * 2.355;
 
             // Eccentricity from intensity-weighted second moments
             double mu20 = 0, mu02 = 0, mu11 = 0;

@@ -53,6 +53,8 @@ public class ImageAnalysisTests
         Assert.Equal(placed.Count, detected.StarCount);
         foreach (var p in placed)
             Assert.Contains(detected.Stars, s => Math.Abs(s.CentroidX - p.X) < 0.3 && Math.Abs(s.CentroidY - p.Y) < 0.3);
+        Assert.Equal(2.3548 * sigma, detected.MedianFWHM, 0.4);
+        Assert.Equal(1.1774 * sigma, detected.MedianHFR, 0.4);
 
         foreach (var model in new[] { FitModel.Gaussian, FitModel.Moffat4 })
         {
