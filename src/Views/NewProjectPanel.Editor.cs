@@ -501,12 +501,7 @@ namespace JALVOTRO.AstroPM.Views
         {
             if (choice?.Id == NoLaChoiceId) return null;
             if (choice?.Id is int id && id > 0 && db.MoonAvoidanceProfiles.Find(id) is { } p)
-                return new ObservingConstraints
-                {
-                    MoonAvoidanceEnabled = true, MinMoonSeparationDeg = p.MoonSeparationDeg, MoonAvoidanceWidthDays = p.MoonAvoidanceWidthDays,
-                    MoonRelaxScale = p.MoonRelaxScale, MinMoonAltitude = p.MoonMinAltitude, MaxMoonAltitude = p.MoonMaxAltitude,
-                    MaxMoonIlluminationPct = p.MaxMoonIlluminationPct,
-                };
+                return SimulatorPanel.ConstraintsOf(p);
             return _nightlyMoonConstraints ?? new ObservingConstraints { MoonAvoidanceEnabled = true };
         }
 

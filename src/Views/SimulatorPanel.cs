@@ -241,11 +241,12 @@ namespace JALVOTRO.AstroPM.Views
         public static bool HasMoonAvoidance(ExposureSet es) => es.AvoidLunar || es.MoonAvoidanceProfileId.HasValue;
 
         /// <summary>The moon rule of a set: its own profile's, else the project's constraints.</summary>
-        private static ObservingConstraints GetMoonConstraints(ExposureSet es, ObservingConstraints project)
-        {
-            var p = es.MoonAvoidanceProfile;
-            if (p == null) return project;
-            return new ObservingConstraints
+        private static ObservingConstraints GetMoonConstraints(ExposureSet es, ObservingConstraints project) =>
+            es.MoonAvoidanceProfile is { } p ? ConstraintsOf(p) : project;
+
+        /// <summary>The moon rule a stored profile describes.</summary>
+        internal static ObservingConstraints ConstraintsOf(MoonAvoidanceProfile p) =>
+            new ObservingConstraints
             {
                 MoonAvoidanceEnabled = true,
                 MinMoonSeparationDeg = p.MoonSeparationDeg,
@@ -255,7 +256,6 @@ namespace JALVOTRO.AstroPM.Views
                 MaxMoonAltitude = p.MoonMaxAltitude,
                 MaxMoonIlluminationPct = p.MaxMoonIlluminationPct,
             };
-        }
 
         /// <summary>The moon-avoidance rule: the Moon at or below its altitude limit, or far enough from the target.</summary>
         private static bool MoonAllows(TimeSlot slot, double moonSep, ObservingConstraints c) =>
