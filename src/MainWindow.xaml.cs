@@ -42,9 +42,6 @@ namespace JALVOTRO.AstroPM
         /// <summary>The Sky View, created on first use.</summary>
         public DSSFramingPanel Panel_Framing_SkyView => (DSSFramingPanel)GetPanel("Framing_SkyView");
 
-        /// <summary>The projects list, created on first use.</summary>
-        private ProjectsListPanel ProjectsList => (ProjectsListPanel)GetPanel("Projects");
-
         private UserControl GetPanel(string key)
         {
             if (!_panels.TryGetValue(key, out var panel))
@@ -74,7 +71,7 @@ namespace JALVOTRO.AstroPM
             string panelKey = _navigation.Any(n => n.Key == key) ? key : parts[0];
             string? section = panelKey == key ? null : parts.ElementAtOrDefault(1);
             if (_navigation.All(n => n.Key != panelKey)) return;
-            if (!CanLeaveCurrentPanel(panelKey)) { SelectNavItem(_currentKey); return; }
+            if (!CanLeaveCurrentPanel()) { SelectNavItem(_currentKey); return; }
 
             var panel = GetPanel(panelKey);
             ShowContent(panel, _navigation.First(n => n.Key == panelKey).Title, panelKey);
@@ -108,7 +105,7 @@ namespace JALVOTRO.AstroPM
             CmbProjectStatus.SelectedItem is ProjectStatus s ? s : ProjectStatus.Active;
 
         /// <summary>Whether the shown panel may be left: the project editor first offers to save its changes.</summary>
-        private bool CanLeaveCurrentPanel(string targetKey) =>
+        private bool CanLeaveCurrentPanel() =>
             ContentHost.Content is not NewProjectPanel editor || editor.PromptSaveIfNeeded();
 
         /// <summary>Scrolls or switches a panel to one of its sections.</summary>
@@ -138,7 +135,7 @@ namespace JALVOTRO.AstroPM
         /// <summary>Shows the project editor with a project, or with a new one when null; false when the user stays where they are.</summary>
         private bool OpenProjectEditor(Project? project)
         {
-            if (ContentHost.Content != Editor && !CanLeaveCurrentPanel("ProjectEditor")) return false;
+            if (ContentHost.Content != Editor && !CanLeaveCurrentPanel()) return false;
             ShowContent(Editor, "Projects > New project", null);
             ProjectEditorBar.Visibility = Visibility.Visible;
             CmbProjectStatus.SelectedItem = project?.Status ?? ProjectStatus.Planning;
