@@ -500,14 +500,24 @@ namespace JALVOTRO.AstroPM.Views
                     var (ra, dec) = wcs.PixelToSky(s.CentroidX * scale + 1, s.CentroidY * scale + 1);
                     var gaia = await GaiaLookup.QueryAsync(ra, dec, Math.Max(3, arcsec * scale * 2));
                     if (gaia == null) continue;
+                    // SIMBAD tells whether the star is a catalogued variable, which the window flags and leaves out.
+                    var simbad = await SimbadLookup.QueryAsync(ra, dec, Math.Max(3, arcsec * scale * 2));
                     var (flux, peak, background) = Aperture(s);
-                    window.AddStar(new CalStar
+                    var star = new CalStar
                     {
                         Name = FormattableString.Invariant($"Gaia G{gaia.Gmag:F1} @ {ra:F4} {dec:+0.0000;-0.0000}"),
                         RaDeg = ra, DecDeg = dec, VMag = gaia.Gmag, BpRp = gaia.BpRp, ColorResolved = gaia.BpRp.HasValue,
                         NetFluxAdu = flux, PeakAdu = peak, BackgroundAdu = background, PixelScaleArcsec = arcsec * scale,
-                        Saturated = peak >= 0.98 * 65535,
-                    });
+                        Saturated = peak >= 0.98 * 65535, Variable = simbad?.IsVariable == true,
+                    };
+                    // The colour term needs the star's temperature: Gaia's Teff where it gives one, else the one
+                    // its BP−RP implies; a star with neither keeps the G default and its "set type" prompt.
+                    if (gaia.Teff is > 0 || gaia.BpRp.HasValue)
+                    {
+                        star.TempK = gaia.Teff is > 0 and var teff ? teff : Models.ExposureCalculator.TeffFromBpRp(gaia.BpRp!.Value);
+                        star.SpectralClass = Models.ExposureCalculator.ClassFromTempK(star.TempK);
+                    }
+                    window.AddStar(star);
                 }
             }
             finally { BtnCalibrate.IsEnabled = true; }
@@ -532,7 +542,9 @@ namespace JALVOTRO.AstroPM.Views
                 }
             ring.Sort();
             double bg = ring.Count > 0 ? ring[ring.Count / 2] : 0;
-            return (Math.Max(0, sum - bg * count), peak, bg);
+            // A large frame is read every step-th pixel, so each working pixel stands for step² of the original.
+            double area = d.OriginalWidth > 0 ? Math.Pow((double)d.OriginalWidth / d.Width, 2) : 1;
+            return (Math.Max(0, sum - bg * count) * area, peak, bg);
         }
 
         /// <summary>A FITS TAN (gnomonic) plate solution as ASTAP writes it: reference pixel and sky point, CD matrix.</summary>

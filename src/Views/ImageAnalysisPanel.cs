@@ -434,7 +434,7 @@ namespace JALVOTRO.AstroPM.Views
                     ? MakeBrush("#e57373") : MakeBrush("#4caf50");
                 StarDetectionResults.Visibility = Visibility.Visible;
                 ShowStarDetectionResult(result);
-                if (_activeOverlay == "Star Detection") DrawStarOverlay();
+                if (_activeOverlay == "stars") DrawStarOverlay();
                 // The star-based analyses are enabled only when detection reports no failure.
                 BtnAnalyzeTilt.IsEnabled       = result.FailReason == null;
                 BtnAnalyzeVignetting.IsEnabled = result.FailReason == null;
