@@ -401,6 +401,8 @@ public partial class DSSFramingPanel
                 break;
             case "center":
                 SetCoordBoxes(Num("ra"), Num("dec"));
+                // The timeline's altitude curve follows the new target.
+                DrawTimeline();
                 break;
             case "time":
                 _currentTimeOffsetMs = (long)Num("offsetMs");
@@ -411,7 +413,9 @@ public partial class DSSFramingPanel
                 DateDayBox.Text = _lastSimLocal.Day.ToString("D2");
                 _updatingDateFields = false;
                 TimeLabel.Text = _lastSimLocal.ToString("HH:mm");
-                if (!_timelineDragging) UpdateTimelineThumb();
+                // A time outside the drawn noon-to-noon band needs the band of its own night.
+                if (_lastSimLocal < _timelineDate || _lastSimLocal >= _timelineDate.AddDays(1)) DrawTimeline();
+                else if (!_timelineDragging) UpdateTimelineThumb();
                 break;
             case "rotation":
                 _loading = true;
@@ -562,6 +566,7 @@ public partial class DSSFramingPanel
             string name = root.TryGetProperty("name", out var n) && !string.IsNullOrEmpty(n.GetString()) ? n.GetString()!
                 : root.TryGetProperty("designations", out var d) ? d.GetString()?.Split(" - ")[0] ?? "" : "";
             SetCoordBoxes(ra, dec);
+            DrawTimeline();
             _selectedSearchName = name;
             await ShowSelectedTargetHud(name, "from Stellarium", "");
             await ExecuteJs($"dssApi.gotoRaDec({JsNum(ra)}, {JsNum(dec)})");

@@ -272,6 +272,16 @@ namespace JALVOTRO.AstroPM.Views
         private async void DSSFramingPanel_Loaded(object sender, RoutedEventArgs e)
         {
             RefreshSelectors();
+            // The main window swaps this panel out (which unloads it and drops the subscription) to
+            // show Settings, so it subscribes again here, once, and takes up the switches made meanwhile.
+            CatalogSettings.EnabledChanged -= OnSharedCatalogEnabledChanged;
+            CatalogSettings.EnabledChanged += OnSharedCatalogEnabledChanged;
+            foreach (var c in SkyViewCatalogs.All.Where(c => _catalogRows.ContainsKey(c.Id)))
+            {
+                bool enabled = CatalogSettings.GetEnabled(c);
+                if ((_catalogRows[c.Id].Visibility == Visibility.Visible) != enabled)
+                    OnSharedCatalogEnabledChanged(null, new CatalogEnabledChangedEventArgs { CatalogId = c.Id, Enabled = enabled });
+            }
             await InitializeWebView();
 
             var window = Window.GetWindow(this);

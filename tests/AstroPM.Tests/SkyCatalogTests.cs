@@ -10,6 +10,7 @@ public class SkyCatalogTests
     {
         Assert.Equal("M 31", DsoCatalog.Search("m31", 10)[0]);
         Assert.Equal("C 14", DsoCatalog.Search("NGC 869", 10)[0]);
+        Assert.Equal("M 31", DsoCatalog.Search("NGC 224", 10)[0]);      // not NGC 2244
         Assert.Contains("Andromeda Galaxy", DsoCatalog.Search("androm", 10));
         Assert.Contains("Orion Nebula", DsoCatalog.Search("Orion", 10));
         Assert.Equal(5, DsoCatalog.Search("M", 5).Count);
