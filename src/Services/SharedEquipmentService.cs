@@ -298,6 +298,8 @@ public static class SharedEquipmentService
                     Binning2x2 = true,
                     Binning3x3 = true,
                     GainModesJson = d.GainModesJson ?? "[]",
+                    ReadoutModesJson = string.IsNullOrEmpty(d.ReadoutModesJson) ? "[\"Default\"]" : d.ReadoutModesJson,
+                    DefaultReadoutMode = string.IsNullOrEmpty(d.DefaultReadoutMode) ? "Default" : d.DefaultReadoutMode,
                     Notes = d.Notes ?? "",
                     CreatedAt = DateTime.UtcNow,
                 });
@@ -415,6 +417,8 @@ public static class SharedEquipmentService
         Binning2x2 = true,
         Binning3x3 = true,
         GainModesJson = c.GainModesJson,
+        ReadoutModesJson = c.ReadoutModesJson,
+        DefaultReadoutMode = c.DefaultReadoutMode,
         Notes = c.Notes,
     };
 

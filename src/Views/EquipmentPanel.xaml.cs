@@ -21,6 +21,7 @@ namespace JALVOTRO.AstroPM.Views
         private ObservableCollection<Telescope> _telescopes = new();
         private ObservableCollection<Camera> _cameras = new();
         private ObservableCollection<Filter> _filters = new();
+        private ObservableCollection<RemoteConnection> _connections = new();
         private ObservableCollection<PlanItemRow> _planItems = new();
 
         public EquipmentPanel()
@@ -57,12 +58,15 @@ namespace JALVOTRO.AstroPM.Views
         private void Reload()
         {
             using var db = new LogbookDbContext();
+            int? siteId = (SitesGrid.SelectedItem as ObservingSite)?.Id;
             _sites = new(db.ObservingSites.AsNoTracking().OrderBy(s => s.Name).ToList());
             _telescopes = new(db.Telescopes.AsNoTracking().OrderBy(t => t.Name).ToList());
             _cameras = new(db.Cameras.AsNoTracking().OrderBy(c => c.Name).ToList());
             SitesGrid.ItemsSource = _sites;
             TelescopesGrid.ItemsSource = _telescopes;
             CamerasGrid.ItemsSource = _cameras;
+            // The selected site stays selected, so its connections stay shown after a save.
+            SitesGrid.SelectedItem = _sites.FirstOrDefault(s => s.Id == siteId);
 
             int? scopeId = (CmbFilterScope.SelectedItem as Telescope)?.Id;
             CmbFilterScope.ItemsSource = _telescopes;
@@ -76,7 +80,7 @@ namespace JALVOTRO.AstroPM.Views
             var type = e.PropertyType;
             var prop = (e.PropertyDescriptor as System.ComponentModel.PropertyDescriptor);
             bool plain = type.IsPrimitive || type == typeof(string) || type == typeof(double?) || type == typeof(int?) || type == typeof(decimal);
-            if (!plain || prop?.IsReadOnly == true || e.PropertyName is "Id" or "TelescopeId" or "GainModesJson" or "ReadoutModesJson")
+            if (!plain || prop?.IsReadOnly == true || e.PropertyName is "Id" or "TelescopeId" or "ObservingSiteId" or "GainModesJson" or "ReadoutModesJson")
                 e.Cancel = true;
         }
 
@@ -85,21 +89,36 @@ namespace JALVOTRO.AstroPM.Views
             "Sites" => (_sites, SitesGrid),
             "Telescopes" => (_telescopes, TelescopesGrid),
             "Cameras" => (_cameras, CamerasGrid),
+            "Connections" => (_connections, ConnectionsGrid),
             _ => (_filters, FiltersGrid),
         };
+
+        /// <summary>Shows the remote connections (the rig panel's and editor's Connect targets) of the selected site.</summary>
+        private void SitesGrid_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            int? siteId = (SitesGrid.SelectedItem as ObservingSite)?.Id;
+            using var db = new LogbookDbContext();
+            _connections = new(db.RemoteConnections.AsNoTracking().Where(c => c.ObservingSiteId == siteId).OrderBy(c => c.ConnectionName).ToList());
+            ConnectionsGrid.ItemsSource = _connections;
+        }
 
         // ── Rows ──
 
         private void BtnAddRow_Click(object sender, RoutedEventArgs e)
         {
             var tag = (string)((FrameworkElement)sender).Tag;
-            object row = tag switch
+            object? row = tag switch
             {
                 "Sites" => new ObservingSite { Name = "New site", TimeZoneId = TimeZoneInfo.Local.Id },
                 "Telescopes" => new Telescope { Name = "New telescope", ReducerFactor = 1.0 },
                 "Cameras" => new Camera { Name = "New camera" },
+                // A connection belongs to a saved site.
+                "Connections" when SitesGrid.SelectedItem is ObservingSite { Id: > 0 } site =>
+                    new RemoteConnection { ObservingSiteId = site.Id, ConnectionName = "New connection" },
+                "Connections" => null,
                 _ => new Filter { Name = "New filter", TelescopeId = (CmbFilterScope.SelectedItem as Telescope)?.Id },
             };
+            if (row == null) return;
             var (items, grid) = Page(tag);
             items.Add(row);
             Select(grid, row);
@@ -162,6 +181,9 @@ namespace JALVOTRO.AstroPM.Views
                         foreach (var es in db.ExposureSets.Where(es => es.FilterId == f.Id)) es.FilterId = null;
                         foreach (var i in db.ExposurePlanItems.Where(i => i.FilterId == f.Id)) i.FilterId = null;
                         db.Filters.Remove(db.Filters.Find(f.Id)!);
+                        break;
+                    case RemoteConnection c when c.Id > 0:
+                        db.RemoteConnections.Remove(db.RemoteConnections.Find(c.Id)!);
                         break;
                 }
                 db.SaveChanges();
@@ -334,7 +356,8 @@ namespace JALVOTRO.AstroPM.Views
                     foreach (var name in names ?? Enumerable.Empty<string>())
                     {
                         bool isNew = !existing.Contains(name);
-                        include[name] = isNew;
+                        // An existing telescope is still offered: the import skips it but adds its filters.
+                        include[name] = isNew || kind == "Telescope";
                         lines.Add($"{kind}: {name}{(isNew ? "" : "  (already here, skipped)")}");
                     }
                 }

@@ -16,7 +16,8 @@ public class EquipmentTests
         {
             var site = new ObservingSite { Name = "Export site", LatitudeDeg = 31.9, LongitudeDeg = -111.6, BortleClass = 3 };
             var scope = new Telescope { Name = "Export scope", ApertureMm = 130, FocalLengthMm = 910 };
-            var camera = new Camera { Name = "Export camera", SensorWidthPx = 6248, SensorHeightPx = 4176, PixelSizeUm = 3.76 };
+            var camera = new Camera { Name = "Export camera", SensorWidthPx = 6248, SensorHeightPx = 4176, PixelSizeUm = 3.76,
+                                      ReadoutModesJson = "[\"Normal\",\"High Gain\",\"Low Noise\"]", DefaultReadoutMode = "High Gain" };
             db.AddRange(site, scope, camera);
             db.SaveChanges();
             db.Filters.AddRange(new Filter { Name = "Ha", BandwidthNm = 3, TelescopeId = scope.Id },
@@ -45,7 +46,10 @@ public class EquipmentTests
             var scope = db.Telescopes.Single();
             Assert.Equal(("Imported scope", 910.0), (scope.Name, scope.FocalLengthMm));
             Assert.Equal(new[] { "Ha", "OIII" }, db.Filters.Where(f => f.TelescopeId == scope.Id).Select(f => f.Name).OrderBy(n => n).ToArray());
-            Assert.Equal(3.76, db.Cameras.Single().PixelSizeUm);
+            var camera = db.Cameras.Single();
+            Assert.Equal(3.76, camera.PixelSizeUm);
+            Assert.Equal(new[] { "Normal", "High Gain", "Low Noise" }, camera.GetReadoutModes());
+            Assert.Equal("High Gain", camera.DefaultReadoutMode);
             Assert.Equal(3, db.ObservingSites.Single().BortleClass);
 
             // Importing the same file again adds nothing: every name exists now.
