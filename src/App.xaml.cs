@@ -23,6 +23,7 @@ namespace JALVOTRO.AstroPM
                 // Gallery first: the PlaneWave seed skips telescopes the gallery already added.
                 GallerySeedData.SeedIfNeeded(db);
                 GallerySeedData.SeedPlaneWaveTelescopesIfNeeded(db);
+                GallerySeedData.SeedMoonProfilesIfNeeded(db);
             }
 
             ThemeManager.Initialize();

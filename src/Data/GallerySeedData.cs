@@ -10,6 +10,7 @@ public static class GallerySeedData
 {
     private const string SeedFlag = "Seed_GalleryProjectsV1";
     private const string PlaneWaveSeedFlag = "Seed_PlaneWaveTelescopesV1";
+    private const string MoonProfilesSeedFlag = "Seed_MoonProfilesV1";
 
     public static void SeedIfNeeded(LogbookDbContext db)
     {
@@ -1007,6 +1008,33 @@ public static class GallerySeedData
         // The flag is written whether or not any scopes were added, so the brand check runs only
         // until this save succeeds.
         db.AppSettings.Add(new AppSetting { Key = PlaneWaveSeedFlag, Value = "1" });
+        db.SaveChanges();
+    }
+
+    /// <summary>
+    /// Adds the four built-in moon profiles the editor orders and protects: "No Moon" (the Moon
+    /// must be down), then Strict, Moderate and Relaxed, each asking less separation and a
+    /// narrower window around full moon. A profile whose name is already taken is left alone.
+    /// </summary>
+    public static void SeedMoonProfilesIfNeeded(LogbookDbContext db)
+    {
+        var existing = db.AppSettings.FirstOrDefault(s => s.Key == MoonProfilesSeedFlag);
+        if (existing != null && existing.Value == "1") return;
+        if (existing != null) db.AppSettings.Remove(existing);
+
+        var builtIn = new[]
+        {
+            new MoonAvoidanceProfile { Name = "No Moon", Description = "Only while the Moon is below the horizon.", MoonSeparationDeg = 180, MoonAvoidanceWidthDays = 14, MoonMaxAltitude = 0, MaxMoonIlluminationPct = 0 },
+            new MoonAvoidanceProfile { Name = "Strict", Description = "Far from the Moon around full moon.", MoonSeparationDeg = 120, MoonAvoidanceWidthDays = 14 },
+            new MoonAvoidanceProfile { Name = "Moderate", Description = "Between Strict and Relaxed.", MoonSeparationDeg = 90, MoonAvoidanceWidthDays = 10 },
+            new MoonAvoidanceProfile { Name = "Relaxed", Description = "Close to the Moon is allowed.", MoonSeparationDeg = 60, MoonAvoidanceWidthDays = 7 },
+        };
+        foreach (var profile in builtIn.Where(p => !db.MoonAvoidanceProfiles.Any(x => x.Name == p.Name)))
+        {
+            profile.IsBuiltIn = true;
+            db.MoonAvoidanceProfiles.Add(profile);
+        }
+        db.AppSettings.Add(new AppSetting { Key = MoonProfilesSeedFlag, Value = "1" });
         db.SaveChanges();
     }
 

@@ -322,6 +322,9 @@ namespace JALVOTRO.AstroPM.Views
             if (v != null && TxtMinMoonAlt != null) TxtMinMoonAlt.Text = v;
             v = LoadSettingValue(db, KeyDefMaxMoonAlt);
             if (v != null && TxtMaxMoonAlt != null) TxtMaxMoonAlt.Text = v;
+            // Only now, with the defaults written, does an edit count as a change.
+            _suppressChanges = false;
+            _hasUnsavedChanges = false;
         }
     }
 

@@ -45,7 +45,11 @@ namespace JALVOTRO.AstroPM.Views
 
         // ── New project ──
 
-        /// <summary>Empties the form for a new project: no id, target, equipment, images, mosaic or exposure rows.</summary>
+        /// <summary>
+        /// Empties the form for a new project: no id, target, equipment, images, mosaic or exposure
+        /// rows, the sky boxes at the XAML's values. Changes stay suppressed: the caller
+        /// (LoadDefaults) writes the stored defaults and then marks the form clean.
+        /// </summary>
         private void ResetForNewProject()
         {
             _suppressChanges = true;
@@ -59,6 +63,9 @@ namespace JALVOTRO.AstroPM.Views
             foreach (var box in new[] { TxtTargetName, TxtCatalogNames, TxtDescription, TxtRAh, TxtRAm, TxtRAs, TxtDecD, TxtDecM, TxtDecS, TxtFOV })
                 box.Text = "";
             TxtRotation.Text = "0";
+            (TxtMinAltitude.Text, TxtMoonSeparation.Text, TxtMoonAvoidWidth.Text, TxtMoonRelaxScale.Text, TxtMinMoonAlt.Text, TxtMaxMoonAlt.Text) = ("30", "60", "7", "0", "-15", "5");
+            CmbTwilightType.SelectedIndex = 0;
+            ChkMoonAvoidance.IsChecked = false;
             CmbTargetType.SelectedIndex = -1;
             DpStartDate.SelectedDate = DateTime.Today;
             foreach (var img in new[] { TargetImage, ReferenceImage, FinalImage }) { img.Source = null; img.Visibility = Visibility.Collapsed; }
@@ -72,8 +79,10 @@ namespace JALVOTRO.AstroPM.Views
             PopulateExposurePlanCombo(null);
             UpdateImageButtonStates();
             ShowChartPlaceholder();
-            _suppressChanges = false;
-            _hasUnsavedChanges = false;
+            // The previous project's night is not left drawn behind the placeholder.
+            NightlyGraphCanvas.Children.Clear();
+            NightlyYAxisCanvas.Children.Clear();
+            NightlyXAxisCanvas.Children.Clear();
         }
 
         // ── Saving ──
@@ -502,11 +511,12 @@ namespace JALVOTRO.AstroPM.Views
             if (choice?.Id == NoLaChoiceId) return null;
             if (choice?.Id is int id && id > 0 && db.MoonAvoidanceProfiles.Find(id) is { } p)
                 return SimulatorPanel.ConstraintsOf(p);
-            return _nightlyMoonConstraints ?? new ObservingConstraints { MoonAvoidanceEnabled = true };
+            return CollectFilterMoonProfiles().FirstOrDefault(m => m.Name == "Project Default").Constraints
+                   ?? new ObservingConstraints { MoonAvoidanceEnabled = true };
         }
 
-        /// <summary>One pill per filter with planned subs: its colour, exposure, and whether and how it avoids the Moon.</summary>
-        private List<(string Name, bool Allowed, Color Color, ObservingConstraints Constraints, string Exposure, bool Avoid)> BuildNightlyPillInfo()
+        /// <summary>One pill per filter with planned subs: its colour, its moon profile's name (the hover tip's), and whether and how it avoids the Moon.</summary>
+        private List<(string Name, bool Allowed, Color Color, ObservingConstraints Constraints, string Profile, bool Avoid)> BuildNightlyPillInfo()
         {
             var pills = new List<(string, bool, Color, ObservingConstraints, string, bool)>();
             using var db = new LogbookDbContext();
@@ -516,7 +526,7 @@ namespace JALVOTRO.AstroPM.Views
                 if (pills.Any(p => p.Item1 == row.FilterName)) continue;
                 var constraints = moonAvoidanceOn ? ConstraintsForChoice(row.SelectedMoonProfile, db) : null;
                 pills.Add((row.FilterName, row.Enabled, FilterDetailViewModel.GetFilterColor(row.FilterName), constraints!,
-                           $"{row.ExposureSec:F0}s", constraints != null));
+                           row.SelectedMoonProfile?.Name ?? "Project Default", constraints != null));
             }
             return pills;
         }

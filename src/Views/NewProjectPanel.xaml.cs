@@ -67,7 +67,7 @@ namespace JALVOTRO.AstroPM.Views
         private double    _nightlyDecDeg;
         private Models.ObservingConstraints? _nightlyMoonConstraints;
         private List<(string Name, bool Allowed, System.Windows.Media.Color Color,
-                      Models.ObservingConstraints Constraints, string Exposure, bool Avoid)>? _nightlyFilterPills;
+                      Models.ObservingConstraints Constraints, string Profile, bool Avoid)>? _nightlyFilterPills;
         private bool      _nightlyHasGreen;
         private System.Windows.Controls.Border? _nightlyHoverBorder;
 

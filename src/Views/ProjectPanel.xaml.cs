@@ -201,7 +201,8 @@ public partial class NewProjectPanel
         const double slackHours = 1.0;
         DateTime? sunRiseUtc = null, sunSetUtc = null;
         {
-            double prevSun = AstroCalculator.SunAltitudeAtTime(windowStartUtc.ToUniversalTime(), siteLat, siteLon);
+            double prevSun = AstroCalculator.SunAltitudeAtTime(
+                TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(windowStartUtc, DateTimeKind.Unspecified), _nightlySiteTz), siteLat, siteLon);
             // Scans the 24 h from noon in 10-minute steps. The first step where the Sun goes below
             // 0° sets sunRiseUtc, and the next step where it comes back above sets sunSetUtc. The
             // names are swapped relative to what they mark: sunRiseUtc holds the evening crossing
@@ -210,7 +211,9 @@ public partial class NewProjectPanel
             for (int m = 10; m <= 24 * 60; m += 10)
             {
                 DateTime tUtc = windowStartUtc.AddMinutes(m);
-                double sunAlt = AstroCalculator.SunAltitudeAtTime(tUtc.ToUniversalTime(), siteLat, siteLon);
+                // The window's times are site wall-clock times, so they are read in the site's zone.
+                double sunAlt = AstroCalculator.SunAltitudeAtTime(
+                    TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(tUtc, DateTimeKind.Unspecified), _nightlySiteTz), siteLat, siteLon);
                 if (sunRiseUtc == null && prevSun >= 0 && sunAlt < 0) sunRiseUtc = tUtc;
                 else if (sunRiseUtc != null && sunSetUtc == null && prevSun < 0 && sunAlt >= 0)
                 {

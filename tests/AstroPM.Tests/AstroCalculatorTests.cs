@@ -86,4 +86,20 @@ public class AstroCalculatorTests
             Assert.Equal(0, v.UsableHours);
         });
     }
+
+    [Fact]
+    public void YearlyVisibility_DarkHoursFollowTheTwilightLimit_AndUsableHoursTheMoonRule()
+    {
+        // The full-moon night of 2024-04-23 on the equator, the target beside the Moon (antisolar point).
+        VisibilityData Night(ObservingConstraints c) =>
+            AstroCalculator.CalculateYearlyVisibility(new DateTime(2024, 4, 23), 14.1, -12.6, 0, 0, "", c)[0];
+        var astronomical = Night(new ObservingConstraints());
+        Assert.True(Night(new ObservingConstraints { SunAltitudeThreshold = -12 }).DarkHours > astronomical.DarkHours + 0.3);
+
+        var avoiding = Night(new ObservingConstraints { MoonAvoidanceEnabled = true });
+        Assert.True(avoiding.UsableHoursNoMoon > 4);
+        Assert.True(avoiding.UsableHours < avoiding.UsableHoursNoMoon - 3);
+        var anyMoon = Night(new ObservingConstraints { MaxMoonIlluminationPct = 100 });
+        Assert.Equal(anyMoon.UsableHoursNoMoon, anyMoon.UsableHours, 6);
+    }
 }

@@ -1,4 +1,5 @@
 using JALVOTRO.AstroPM.Data;
+using JALVOTRO.AstroPM.Views;
 using Microsoft.EntityFrameworkCore;
 using Xunit;
 
@@ -16,6 +17,7 @@ public class DataLayerTests
             Assert.False(db.Database.HasPendingModelChanges());
             GallerySeedData.SeedIfNeeded(db);
             GallerySeedData.SeedPlaneWaveTelescopesIfNeeded(db);
+            GallerySeedData.SeedMoonProfilesIfNeeded(db);
         }
 
         int projects, sites, scopes, cameras, filters, sets;
@@ -43,8 +45,14 @@ public class DataLayerTests
             db.Database.Migrate();
             GallerySeedData.SeedIfNeeded(db);
             GallerySeedData.SeedPlaneWaveTelescopesIfNeeded(db);
+            GallerySeedData.SeedMoonProfilesIfNeeded(db);
             Assert.Equal((projects, sites, scopes, cameras, filters, sets), (db.Projects.Count(), db.ObservingSites.Count(),
                 db.Telescopes.Count(), db.Cameras.Count(), db.Filters.Count(), db.ExposureSets.Count()));
+            // The built-in moon profiles, once each, strictest first.
+            var builtIn = db.MoonAvoidanceProfiles.Where(p => p.IsBuiltIn).OrderByDescending(p => p.MoonSeparationDeg).ToList();
+            Assert.Equal(new[] { "No Moon", "Strict", "Moderate", "Relaxed" }, builtIn.Select(p => p.Name));
+            Assert.True(TierClassifier.IsNoMoonProfile(builtIn[0]));
+            Assert.True(builtIn[1].MoonAvoidanceWidthDays > builtIn[2].MoonAvoidanceWidthDays && builtIn[2].MoonAvoidanceWidthDays > builtIn[3].MoonAvoidanceWidthDays);
         }
     }
 }

@@ -45,7 +45,8 @@ public class SchedulerTests
         var slots = SimulatorPanel.BuildTimeSlotsStatic(night, Site, Tz);
         // RA 1h transits near local midnight in mid-October.
         var set = new ExposureSet { PlannedCount = 10, ExposureLengthSec = 300, Enabled = true };
-        var up = MakeProject(1.0, 30.0, set);
+        // A disabled set adds nothing to the work left.
+        var up = MakeProject(1.0, 30.0, set, new ExposureSet { PlannedCount = 5, ExposureLengthSec = 300, Enabled = false });
         var down = MakeProject(12.0, -70.0, new ExposureSet { PlannedCount = 10, ExposureLengthSec = 300, Enabled = true });
         var profiles = SimulatorPanel.BuildTargetProfilesStatic(new List<Project> { up, down }, slots, Site, false);
 
@@ -111,5 +112,28 @@ public class SchedulerTests
         // Everything planned is taken: only a bonus pick returns a set.
         Assert.Null(SimulatorPanel.PickExposureSetShared(prof, mid, slots, state, settings, null, false, null).es);
         Assert.NotNull(SimulatorPanel.PickExposureSetShared(prof, mid, slots, state, settings, null, true, null).es);
+    }
+
+    [Fact]
+    public void MoonRules_ASetsOwnProfileOverridesTheProjects_AndThePickerPassesOverAMoonUnsafeSet()
+    {
+        var project = new ObservingConstraints { MinMoonSeparationDeg = 60, MoonAvoidanceWidthDays = 7 };
+        var fullMoon = new SimulatorPanel.TimeSlot { UtcStart = new DateTime(2024, 4, 23, 23, 49, 0, DateTimeKind.Utc), MoonAltDeg = 40, MoonIllumPct = 100 };
+        ExposureSet WithProfile(double sep) => new() { MoonAvoidanceProfileId = 2, MoonAvoidanceProfile = new MoonAvoidanceProfile { Id = 2, Name = "P", MoonSeparationDeg = sep, MoonAvoidanceWidthDays = 7 } };
+        Assert.False(SimulatorPanel.IsExposureSetMoonSafe(WithProfile(120), fullMoon, 90, project));
+        Assert.True(SimulatorPanel.IsExposureSetMoonSafe(WithProfile(30), fullMoon, 45, project));
+
+        // Ha avoids the Moon and has the most left, so it is taken only when the Moon allows it.
+        var ha = new ExposureSet { PlannedCount = 10, ExposureLengthSec = 300, Enabled = true, AvoidLunar = true, Filter = new Filter { Name = "Ha" } };
+        var oiii = new ExposureSet { PlannedCount = 2, ExposureLengthSec = 300, Enabled = true, Filter = new Filter { Name = "OIII" } };
+        var target = MakeProject(14.1, -12.6, ha, oiii);
+        string? Pick(double moonSep)
+        {
+            var prof = new SimulatorPanel.TargetProfile { Project = target, Constraints = project, MoonSepPerSlot = new[] { moonSep } };
+            return SimulatorPanel.PickExposureSetShared(prof, 0, new List<SimulatorPanel.TimeSlot> { fullMoon }, new SimulatorPanel.ScheduleSessionState(),
+                (false, 1, true, 60, 0.0), null, false, null).es?.Filter?.Name;
+        }
+        Assert.Equal("OIII", Pick(10));
+        Assert.Equal("Ha", Pick(120));
     }
 }
