@@ -100,6 +100,9 @@ public static class ProjectSyncService
                 .Include(x => x.Panels).ThenInclude(m => m.ExposureSets).ThenInclude(es => es.Filter)
                 .FirstOrDefault(x => x.Id == projectId);
             if (p == null) return;
+            // With "sync only active projects" the cloud keeps active projects alone (the Cloud
+            // Targets panel deletes the others), so no other project is pushed.
+            if (Views.SettingsPanel.IsSyncActiveOnlyEnabled && p.Status != Models.ProjectStatus.Active) return;
             var sets = p.Panels.SelectMany(m => m.ExposureSets).ToList();
             project = new
             {

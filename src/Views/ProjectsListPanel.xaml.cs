@@ -94,7 +94,9 @@ namespace JALVOTRO.AstroPM.Views
             var card = FindCard(projectId);
             if (card == null) return;
             using var db = new LogbookDbContext();
-            var sets = db.ExposureSets.AsNoTracking()
+            // Identity resolution gives the sets of one panel the same MosaicPanel object, which
+            // UpdateProgress groups by.
+            var sets = db.ExposureSets.AsNoTrackingWithIdentityResolution()
                 .Include(es => es.Filter).Include(es => es.MosaicPanel)
                 .Where(es => es.MosaicPanel.ProjectId == projectId).ToList();
             card.UpdateProgress(sets);
