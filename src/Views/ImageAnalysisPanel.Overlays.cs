@@ -492,16 +492,17 @@ namespace JALVOTRO.AstroPM.Views
 
             double scale = _imageData.OriginalWidth > 0 ? (double)_imageData.OriginalWidth / _imageData.Width : 1;
             double arcsec = wcs.ScaleArcsecPerPx > 0 ? wcs.ScaleArcsecPerPx : GetArcsecPerPixel();
+            double radius = Math.Max(3, arcsec * scale * 2);
             BtnCalibrate.IsEnabled = false;
             try
             {
                 foreach (var s in _lastStarResult.Stars.OrderByDescending(s => s.Peak).Take(25))
                 {
                     var (ra, dec) = wcs.PixelToSky(s.CentroidX * scale + 1, s.CentroidY * scale + 1);
-                    var gaia = await GaiaLookup.QueryAsync(ra, dec, Math.Max(3, arcsec * scale * 2));
+                    var gaia = await GaiaLookup.QueryAsync(ra, dec, radius);
                     if (gaia == null) continue;
                     // SIMBAD tells whether the star is a catalogued variable, which the window flags and leaves out.
-                    var simbad = await SimbadLookup.QueryAsync(ra, dec, Math.Max(3, arcsec * scale * 2));
+                    var simbad = await SimbadLookup.QueryAsync(ra, dec, radius);
                     var (flux, peak, background) = Aperture(s);
                     var star = new CalStar
                     {
