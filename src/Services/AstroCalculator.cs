@@ -88,6 +88,18 @@ public static class AstroCalculator
 
     // ── Public API ──
 
+    /// <summary>
+    /// A site's wall-clock time as UTC. Unlike <see cref="TimeZoneInfo.ConvertTimeToUtc(DateTime, TimeZoneInfo)"/>
+    /// it cannot throw: a time in the hour skipped when the clocks go forward gives the instant just
+    /// after the change, and every time that exists gives the same UTC.
+    /// </summary>
+    public static DateTime SiteTimeToUtc(DateTime siteTime, TimeZoneInfo tz)
+    {
+        // Unspecified, so GetUtcOffset reads the time in tz and not as machine-local.
+        var t = DateTime.SpecifyKind(siteTime, DateTimeKind.Unspecified);
+        return DateTime.SpecifyKind(t - tz.GetUtcOffset(t), DateTimeKind.Utc);
+    }
+
     /// <summary>The Sun's altitude in degrees.</summary>
     public static double SunAltitudeAtTime(DateTime utc, double lat, double lon)
     {

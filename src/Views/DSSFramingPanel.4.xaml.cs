@@ -65,10 +65,9 @@ namespace JALVOTRO.AstroPM.Views
             }
             catch { tz = TimeZoneInfo.Local; }
 
-            // The wall-clock time is marked Unspecified so ConvertTimeToUtc reads it in the site's
-            // zone rather than rejecting or reinterpreting a Local-kind value.
-            var utcTarget = TimeZoneInfo.ConvertTimeToUtc(
-                DateTime.SpecifyKind(localTarget, DateTimeKind.Unspecified), tz);
+            // The wall-clock time is read in the site's zone, not as machine-local; a time in the
+            // hour skipped when the clocks go forward gives the instant just after the change.
+            var utcTarget = AstroCalculator.SiteTimeToUtc(localTarget, tz);
             // The sky view runs on "now plus offset", so the chosen local moment is stored as
             // milliseconds from the current UTC clock; a target one hour ahead gives 3600000, a
             // past date gives a negative value.

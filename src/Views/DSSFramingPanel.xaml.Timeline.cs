@@ -49,9 +49,9 @@ public partial class DSSFramingPanel
             // strip.
             double frac = (i + 0.5) / segments;
             var localTime = _timelineDate.AddHours(frac * 24);
-            // Band times are wall-clock times in the site zone. They are marked Unspecified so
-            // ConvertTimeToUtc reads them in tz and not as machine-local.
-            var utc = TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(localTime, DateTimeKind.Unspecified), tz);
+            // Band times are wall-clock times in the site zone, so they are read in tz and not as
+            // machine-local.
+            var utc = AstroCalculator.SiteTimeToUtc(localTime, tz);
             double alt = GetSunAltitude(utc, lat, lon);
             // Colour bands follow the Sun's altitude: daytime blends up to +12°, then civil (-6°),
             // nautical (-12°) and astronomical (-18°) twilight; anything below -18° is a single
@@ -128,7 +128,7 @@ public partial class DSSFramingPanel
             {
                 double frac = (p + 0.5) / pts;
                 var localTime = _timelineDate.AddHours(frac * 24);
-                var utc = TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(localTime, DateTimeKind.Unspecified), tz);
+                var utc = AstroCalculator.SiteTimeToUtc(localTime, tz);
                 double alt = GetObjectAltitude(utc, lat, lon, targetRa, targetDec);
                 // Altitudes below the horizon are pinned to the bottom edge rather than drawn off
                 // the canvas.
@@ -150,7 +150,7 @@ public partial class DSSFramingPanel
             {
                 double frac = (p + 0.5) / mpts;
                 var localTime = _timelineDate.AddHours(frac * 24);
-                var utc = TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(localTime, DateTimeKind.Unspecified), tz);
+                var utc = AstroCalculator.SiteTimeToUtc(localTime, tz);
                 double alt = GetMoonAltitude(utc, lat, lon);
                 double norm = Math.Max(0, alt) / 90.0;
                 double x = frac * w;
@@ -266,7 +266,7 @@ public partial class DSSFramingPanel
             ? TimeZoneInfo.FindSystemTimeZoneById(_selectedSite!.TimeZoneId)! : TimeZoneInfo.Local;
         }
         catch { tz = TimeZoneInfo.Local; }
-        var utcTarget = TimeZoneInfo.ConvertTimeToUtc(localTime, tz);
+        var utcTarget = AstroCalculator.SiteTimeToUtc(localTime, tz);
         long rawMs = (long)(utcTarget - DateTime.UtcNow).TotalMilliseconds;
         // Integer division truncates toward zero, so negative offsets snap toward zero as well.
         // Example: -1,250,000 ms becomes -600,000, not -1,200,000.

@@ -556,7 +556,7 @@ namespace JALVOTRO.AstroPM.Views
             for (int i = 0; i <= steps; i++)
             {
                 var local = _nightlyGraphStart.AddHours(_nightlyTotalHours * i / steps);
-                var utc = TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(local, DateTimeKind.Unspecified), _nightlySiteTz);
+                var utc = AstroCalculator.SiteTimeToUtc(local, _nightlySiteTz);
                 double sunAlt = AstroCalculator.SunAltitudeAtTime(utc, _nightlyLatDeg, _nightlyLonDeg);
                 double targetAlt = AstroCalculator.TargetAltitudeAtTime(utc, _nightlyRaHours, _nightlyDecDeg, _nightlyLatDeg, _nightlyLonDeg);
                 double moonAlt = AstroCalculator.MoonAltitudeAtMidnight(utc, _nightlyLatDeg, _nightlyLonDeg);

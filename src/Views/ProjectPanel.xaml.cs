@@ -202,7 +202,7 @@ public partial class NewProjectPanel
         DateTime? sunRiseUtc = null, sunSetUtc = null;
         {
             double prevSun = AstroCalculator.SunAltitudeAtTime(
-                TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(windowStartUtc, DateTimeKind.Unspecified), _nightlySiteTz), siteLat, siteLon);
+                AstroCalculator.SiteTimeToUtc(windowStartUtc, _nightlySiteTz), siteLat, siteLon);
             // Scans the 24 h from noon in 10-minute steps. The first step where the Sun goes below
             // 0° sets sunRiseUtc, and the next step where it comes back above sets sunSetUtc. The
             // names are swapped relative to what they mark: sunRiseUtc holds the evening crossing
@@ -213,7 +213,7 @@ public partial class NewProjectPanel
                 DateTime tUtc = windowStartUtc.AddMinutes(m);
                 // The window's times are site wall-clock times, so they are read in the site's zone.
                 double sunAlt = AstroCalculator.SunAltitudeAtTime(
-                    TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(tUtc, DateTimeKind.Unspecified), _nightlySiteTz), siteLat, siteLon);
+                    AstroCalculator.SiteTimeToUtc(tUtc, _nightlySiteTz), siteLat, siteLon);
                 if (sunRiseUtc == null && prevSun >= 0 && sunAlt < 0) sunRiseUtc = tUtc;
                 else if (sunRiseUtc != null && sunSetUtc == null && prevSun < 0 && sunAlt >= 0)
                 {
@@ -298,8 +298,7 @@ public partial class NewProjectPanel
         var hoverDt = _nightlyGraphStart.AddHours(fraction * _nightlyTotalHours);
 
         // Interpret hover time in site TZ, convert to UTC for Meeus
-        var hoverUtc = TimeZoneInfo.ConvertTimeToUtc(
-            DateTime.SpecifyKind(hoverDt, DateTimeKind.Unspecified), _nightlySiteTz);
+        var hoverUtc = AstroCalculator.SiteTimeToUtc(hoverDt, _nightlySiteTz);
         var moonAlt = AstroCalculator.MoonAltitudeAtMidnight(hoverUtc, _nightlyLatDeg, _nightlyLonDeg);
         var targetAlt = AstroCalculator.TargetAltitudeAtTime(hoverUtc, _nightlyRaHours, _nightlyDecDeg,
                                                               _nightlyLatDeg, _nightlyLonDeg);
