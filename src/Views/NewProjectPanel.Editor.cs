@@ -63,7 +63,13 @@ namespace JALVOTRO.AstroPM.Views
             foreach (var box in new[] { TxtTargetName, TxtCatalogNames, TxtDescription, TxtRAh, TxtRAm, TxtRAs, TxtDecD, TxtDecM, TxtDecS, TxtFOV })
                 box.Text = "";
             TxtRotation.Text = "0";
-            (TxtMinAltitude.Text, TxtMoonSeparation.Text, TxtMoonAvoidWidth.Text, TxtMoonRelaxScale.Text, TxtMinMoonAlt.Text, TxtMaxMoonAlt.Text) = ("30", "60", "7", "0", "-15", "5");
+            TxtMinAltitude.Text = "30";
+            TxtMoonSeparation.Text = "60";
+            TxtMoonAvoidWidth.Text = "7";
+            TxtMoonRelaxScale.Text = "0";
+            TxtMinMoonAlt.Text = "-15";
+            TxtMaxMoonAlt.Text = "5";
+            TxtMinTimeOnTarget.Text = "1";
             CmbTwilightType.SelectedIndex = 0;
             ChkMoonAvoidance.IsChecked = false;
             CmbTargetType.SelectedIndex = -1;
@@ -79,7 +85,9 @@ namespace JALVOTRO.AstroPM.Views
             PopulateExposurePlanCombo(null);
             UpdateImageButtonStates();
             ShowChartPlaceholder();
-            // The previous project's night is not left drawn behind the placeholder.
+            // The previous project's night is not left drawn behind the placeholder, nor read by
+            // the hover.
+            _nightlyHasGreen = false;
             NightlyGraphCanvas.Children.Clear();
             NightlyYAxisCanvas.Children.Clear();
             NightlyXAxisCanvas.Children.Clear();
@@ -525,8 +533,10 @@ namespace JALVOTRO.AstroPM.Views
             {
                 if (pills.Any(p => p.Item1 == row.FilterName)) continue;
                 var constraints = moonAvoidanceOn ? ConstraintsForChoice(row.SelectedMoonProfile, db) : null;
+                // A pill with no moon rule is named "No LA", as in the choice list, also when moon
+                // avoidance is off.
                 pills.Add((row.FilterName, row.Enabled, FilterDetailViewModel.GetFilterColor(row.FilterName), constraints!,
-                           row.SelectedMoonProfile?.Name ?? "Project Default", constraints != null));
+                           constraints == null ? "No LA" : row.SelectedMoonProfile?.Name ?? "Project Default", constraints != null));
             }
             return pills;
         }

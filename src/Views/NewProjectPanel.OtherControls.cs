@@ -242,9 +242,9 @@ namespace JALVOTRO.AstroPM.Views
                 // Totals rows and rows with nothing planned never contribute a profile, so a
                 // profile chosen only on unplanned rows is left out of the simulation.
                 if (row.IsTotalsRow || row.Planned <= 0) continue;
-                int? id = row.SelectedMoonProfile?.Id;
-                // A row with no selected profile adds nothing here; it is not treated as Project
-                // Default.
+                // The "Project Default" choice has no id, so it is read as id 0; a row with no
+                // selected profile at all adds nothing here.
+                int? id = row.SelectedMoonProfile == null ? null : row.SelectedMoonProfile.Id ?? 0;
                 if (id == null) continue;
 
                 // "No LA" sentinel — moon avoidance disabled for this row.
