@@ -327,6 +327,8 @@ public partial class DSSFramingPanel
         if (_coordBoxUpdating || _loading || !_webViewReady) return;
         if (GetTargetRaDec() is not { } t) return;
         await ExecuteJs($"dssApi.gotoRaDec({JsNum(t.ra)}, {JsNum(t.dec)})");
+        // The timeline's altitude curve follows the typed target.
+        DrawTimeline();
     }
 
     private void CoordBox_GotFocus(object sender, RoutedEventArgs e) => (sender as TextBox)?.SelectAll();
