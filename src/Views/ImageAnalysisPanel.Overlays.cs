@@ -69,7 +69,7 @@ namespace JALVOTRO.AstroPM.Views
         {
             var buttons = new (Button Button, string[] Overlays)[]
             {
-                (BtnShowStarDetection, new[] { "stars", "Star Detection" }), (BtnAnalyzeTilt, new[] { "tilt2d", "tilt" }),
+                (BtnShowStarDetection, new[] { "stars" }), (BtnAnalyzeTilt, new[] { "tilt2d", "tilt" }),
                 (BtnAnalyzeVignetting, new[] { "vignetting" }), (BtnAnalyzeCollimation, new[] { "collimation" }),
                 (BtnAnalyzeEccentricity, new[] { "eccentricity" }), (BtnAnalyzeDust, new[] { "dust" }),
                 (BtnAnalyzeExposure, new[] { "exposure" }), (BtnAnalyzePSF, new[] { "psf" }),
@@ -501,14 +501,14 @@ namespace JALVOTRO.AstroPM.Views
                     var (ra, dec) = wcs.PixelToSky(s.CentroidX * scale + 1, s.CentroidY * scale + 1);
                     var gaia = await GaiaLookup.QueryAsync(ra, dec, radius);
                     if (gaia == null) continue;
-                    // SIMBAD tells whether the star is a catalogued variable, which the window flags and leaves out.
+                    // SIMBAD tells whether the star is a catalogued variable, which the window flags for the user to untick.
                     var simbad = await SimbadLookup.QueryAsync(ra, dec, radius);
                     var (flux, peak, background) = Aperture(s);
                     var star = new CalStar
                     {
                         Name = FormattableString.Invariant($"Gaia G{gaia.Gmag:F1} @ {ra:F4} {dec:+0.0000;-0.0000}"),
                         RaDeg = ra, DecDeg = dec, VMag = gaia.Gmag, BpRp = gaia.BpRp, ColorResolved = gaia.BpRp.HasValue,
-                        NetFluxAdu = flux, PeakAdu = peak, BackgroundAdu = background, PixelScaleArcsec = arcsec * scale,
+                        NetFluxAdu = flux, PeakAdu = peak, BackgroundAdu = background, PixelScaleArcsec = arcsec,
                         Saturated = peak >= 0.98 * 65535, Variable = simbad?.IsVariable == true,
                     };
                     // The colour term needs the star's temperature: Gaia's Teff where it gives one, else the one
