@@ -949,7 +949,7 @@ public static class ArtifactDetector
 
         // Circularity: how uniform is this ring profile in all directions?
         double circularity = MeasureCircularity(candidate, residual, width, height,
-            ringRadius, isNegativeRing ? minVal : -maxVal);
+            ringRadius, isNegativeRing ? minVal : maxVal, isRing: true);
         if (circularity < MinCircularity) return null;
 
         double contrast = maxVal / globalSigma;
@@ -976,7 +976,7 @@ public static class ArtifactDetector
     /// </summary>
     private static double MeasureCircularity(
         ArtifactCandidate candidate, float[] residual, int width, int height,
-        double expectedRadius, double centerDepth)
+        double expectedRadius, double centerDepth, bool isRing = false)
     {
         double cx = candidate.CenterX;
         double cy = candidate.CenterY;
@@ -1006,7 +1006,8 @@ public static class ArtifactDetector
 
                 // Negative depth: find where value rises above threshold
                 // Otherwise: find where value drops below threshold
-                if (centerDepth < 0)
+                // A ring's inside is quiet, so its rays search the other way, for the ring itself.
+                if ((centerDepth < 0) != isRing)
                 {
                     if (val > searchThreshold)
                     {

@@ -135,5 +135,12 @@ public class ImageAnalysisTests
         Assert.True(result.DustCount >= 1);
         var clean = ArtifactDetector.Detect(SyntheticFrames.Stars(w, h, [], noise: 0.001, background: 0.3), w, h);
         Assert.Empty(clean.Artifacts);
+
+        // A bright ring 12–24 px from (300, 250) is a reflection ring; its right half alone is not round.
+        bool InRing(int x, int y) => Math.Abs(Math.Sqrt((x - 300) * (x - 300) + (y - 250) * (y - 250)) - 18) < 6;
+        var ring = ArtifactDetector.Detect(SyntheticFrames.Stars(w, h, [], noise: 0.001, backgroundAt: (x, y) => InRing(x, y) ? 0.33 : 0.3), w, h);
+        Assert.Contains(ring.Artifacts, a => a.Type == ArtifactType.ReflectionRing && Math.Abs(a.CenterX - 300) < 8 && Math.Abs(a.CenterY - 250) < 8);
+        var arc = ArtifactDetector.Detect(SyntheticFrames.Stars(w, h, [], noise: 0.001, backgroundAt: (x, y) => x > 300 && InRing(x, y) ? 0.33 : 0.3), w, h);
+        Assert.DoesNotContain(arc.Artifacts, a => Math.Abs(a.CenterX - 300) < 30 && Math.Abs(a.CenterY - 250) < 30);
     }
 }
