@@ -92,12 +92,15 @@ public static partial class ImageAnalyzer
         var gx = new double[] { -1,  0, +1, -1, 0, +1, -1, 0, +1 };
         var gy = new double[] { -1, -1, -1,  0, 0,  0, +1, +1, +1 };
 
-        double sumX2 = 0, sumY2 = 0;
+        double sumX = 0, sumY = 0, sumXY = 0, sumX2 = 0, sumY2 = 0;
         double sumz = 0, sumXz = 0, sumYz = 0;
         int n = 0;
         for (int i = 0; i < 9; i++)
         {
             if (zoneHFR[i] <= 0) continue;
+            sumX  += gx[i];
+            sumY  += gy[i];
+            sumXY += gx[i] * gy[i];
             sumX2 += gx[i] * gx[i];
             sumY2 += gy[i] * gy[i];
             sumXz += gx[i] * zoneHFR[i];
@@ -108,11 +111,18 @@ public static partial class ImageAnalyzer
 
         // With no valid zones the intercept falls back to 1, so the corner plane stays flat at 1
         // and the tilt score depends only on the global median.
-        double a  = n > 0 ? sumz / n : 1;   // intercept = mean zone HFR
-        // Slope is Σxz/Σx². Example with a full grid: columns of 2, 3 and 4 give Σxz = 3·(4−2) = 6
+        // Slopes solve the centred normal equations; with a full grid this reduces to Σxz/Σx².
+        // Example with a full grid: columns of 2, 3 and 4 give Σxz = 3·(4−2) = 6
         // and Σx² = 6, so b = 1 HFR per grid unit.
-        double b  = sumX2 > 0 ? sumXz / sumX2 : 0;  // ∂HFR/∂x (px HFR per unit)
-        double d  = sumY2 > 0 ? sumYz / sumY2 : 0;  // ∂HFR/∂y
+        double sxx = n > 0 ? sumX2 - sumX * sumX / n : 0;
+        double syy = n > 0 ? sumY2 - sumY * sumY / n : 0;
+        double sxy = n > 0 ? sumXY - sumX * sumY / n : 0;
+        double sxz = n > 0 ? sumXz - sumX * sumz / n : 0;
+        double syz = n > 0 ? sumYz - sumY * sumz / n : 0;
+        double det = sxx * syy - sxy * sxy;
+        double b  = det > 1e-9 ? (sxz * syy - syz * sxy) / det : sxx > 1e-9 ? sxz / sxx : 0;  // ∂HFR/∂x (px HFR per unit)
+        double d  = det > 1e-9 ? (syz * sxx - sxz * sxy) / det : sxx <= 1e-9 && syy > 1e-9 ? syz / syy : 0;  // ∂HFR/∂y
+        double a  = n > 0 ? (sumz - b * sumX - d * sumY) / n : 1;   // intercept at the grid centre
 
         // Plane evaluated at each corner (x,y = ±1)
         var planeCorner = new double[]

@@ -93,6 +93,11 @@ public class ImageAnalysisTests
         var even = ImageAnalyzer.AnalyzeTilt(ImageAnalyzer.DetectStars(SyntheticFrames.ToImage(
             SyntheticFrames.Stars(W, H, SyntheticFrames.Grid(W, H, 9, 6, (_, _) => 1.6)), W, H), 5).Stars, W, H);
         Assert.True(even.TiltSeverity < tilt.TiltSeverity / 2);
+
+        // The same even field with no stars in its left third is still even.
+        var leftEmpty = ImageAnalyzer.AnalyzeTilt(ImageAnalyzer.DetectStars(SyntheticFrames.ToImage(
+            SyntheticFrames.Stars(W, H, SyntheticFrames.Grid(W, H, 9, 6, (_, _) => 1.6).Where(s => s.X > W / 3.0)), W, H), 5).Stars, W, H);
+        Assert.True(leftEmpty.TiltSeverity < tilt.TiltSeverity / 2);
     }
 
     [Fact]
