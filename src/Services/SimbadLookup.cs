@@ -74,11 +74,12 @@ public static class SimbadLookup
         var decFormatted  = decDeg.ToString("F6", ic);
         var radiusFormatted = radiusDeg.ToString("F6", ic);
 
-        // TOP 1 makes the service return at most one row inside the circle.
+        // TOP 1 with ORDER BY distance makes the service return the nearest row inside the circle.
         var adql =
             "SELECT TOP 1 main_id, sp_type, otype " +
             "FROM basic " +
-            $"WHERE CONTAINS(POINT('ICRS', ra, dec), CIRCLE('ICRS', {raFormatted}, {decFormatted}, {radiusFormatted}))=1";
+            $"WHERE CONTAINS(POINT('ICRS', ra, dec), CIRCLE('ICRS', {raFormatted}, {decFormatted}, {radiusFormatted}))=1 " +
+            $"ORDER BY DISTANCE(POINT('ICRS', ra, dec), POINT('ICRS', {raFormatted}, {decFormatted})) ASC";
 
         var form = new FormUrlEncodedContent(new[]
         {
