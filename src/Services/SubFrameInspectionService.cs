@@ -327,8 +327,10 @@ namespace JALVOTRO.AstroPM.Services
                 // instead.
                 if (common.Count == 0) return fileTags[0]; // nothing in common → just scan first path
                 string commonPath = string.Join(Path.DirectorySeparatorChar, common);
-                // The joined prefix of a drive-only root such as "C:" is not a full path, so it is
-                // checked for existence before use.
+                // The joined prefix of a drive-only root such as "C:" is not a full path, so the
+                // separator is added to make it the drive root, and it is checked for existence
+                // before use.
+                if (commonPath.EndsWith(Path.VolumeSeparatorChar)) commonPath += Path.DirectorySeparatorChar;
                 return Directory.Exists(commonPath) ? commonPath : fileTags[0];
             }
             catch { return ""; }
