@@ -946,9 +946,10 @@ public partial class ImagingSystemsPanel : UserControl
         string lat = site.LatitudeDeg.ToString("F6", ci);
         string lon = site.LongitudeDeg.ToString("F6", ci);
         // The name lands in HTML and inside a single-quoted JavaScript string, so markup
-        // characters are entity-escaped and single quotes are backslash-escaped. Double quotes and
-        // backslashes are not touched.
-        string name = (site.Name ?? "Site").Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("'", "\\'");
+        // characters are entity-escaped and backslashes, single quotes and line breaks are
+        // backslash-escaped. Double quotes are not touched.
+        string name = (site.Name ?? "Site").Replace("\\", "\\\\").Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("'", "\\'")
+            .Replace("\r", "\\r").Replace("\n", "\\n").Replace("\u2028", "\\u2028").Replace("\u2029", "\\u2029");
 
         return $@"<!DOCTYPE html>
 <html>
