@@ -172,9 +172,9 @@ namespace JALVOTRO.AstroPM.Views
                 darkArea.Points.Add(new OxyPlot.DataPoint(x, dp.DarkHours));
                 moonlessArea.Points.Add(new OxyPlot.DataPoint(x, dp.MoonlessHours));
                 above30Area.Points.Add(new OxyPlot.DataPoint(x, dp.TargetAbove30Hours));
-                // The moon series is plotted on the hours axis while its value is an illumination
-                // percentage. Values above rightMax run past the top of the axis.
-                moonArea.Points.Add(new OxyPlot.DataPoint(x, dp.MoonIlluminationPct));
+                // The moon series is plotted on the hours axis, so the illumination percentage is
+                // scaled to the night's dark hours and stays within the axis.
+                moonArea.Points.Add(new OxyPlot.DataPoint(x, dp.DarkHours * dp.MoonIlluminationPct / 100.0));
                 maxAltSeries.Points.Add(new OxyPlot.DataPoint(x, dp.TargetMaxAltDeg));
                 if (recAllocations != null)
                 {
