@@ -737,21 +737,23 @@ namespace JALVOTRO.AstroPM.Views
                 if (reserve > 0)
                 {
                     if (EngineTrace.Enabled) EngineTrace.Log("PASS3A", $"[{r.Profile.DisplayName}] win={r.FirstUsableSlot}-{r.LastUsableSlot} W={winUnpainted} acc={accSec/60:F0}m demandWin={winDemand/60:F0}m reserve={reserve}slots");
-                    // Painting here decrements the row's work, while accessibleWork keeps the
-                    // value from before the pre-claim.
+                    // Painting here decrements the row's work, and accessibleWork is lowered by
+                    // the same amount.
+                    double workBefore = r.TotalWorkSec;
                     PaintChunks(matrix, r,
                         s => !matrix.MoonDown[s] && r.UsableSlot[s] && matrix.SlotAssignment[s] < 0 &&
                              s >= r.FirstUsableSlot && s <= r.LastUsableSlot,
                         SlotWorkType.NonLaPreferred,
                         reserve * 300.0);
+                    accessibleWork[rowIdx] = Math.Max(0, accSec - (workBefore - r.TotalWorkSec));
                 }
             }
 
             TraceAssignments(matrix, "after Pass 3a (window-exclusive pre-claim)");
             EngineTrace.Log("PASS3", $"Moon-up: candidates=[{string.Join(", ", moonUpCandidates.Select(r => $"{r.Profile.DisplayName}(access={accessibleWork.GetValueOrDefault(r.RowIndex)/60:F0}m)"))}]");
 
-            // The Pass 3 demand is the precomputed accessibleWork, not live remaining work, so
-            // slots pre-claimed in Pass 3a do not lower this figure.
+            // The Pass 3 demand is the precomputed accessibleWork, not live remaining work, less
+            // the work pre-claimed in Pass 3a.
             PaintPassFairShare(matrix, moonUpCandidates,
                 (ri, s) => !matrix.MoonDown[s] && matrix.Rows[ri].UsableSlot[s] && matrix.SlotAssignment[s] < 0,
                 SlotWorkType.NonLaPreferred,
