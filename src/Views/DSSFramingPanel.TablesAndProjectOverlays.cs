@@ -35,7 +35,7 @@ public partial class DSSFramingPanel : UserControl
 
     // (control name, settings key, default color) rows for project-status
     // overlay checkboxes. The control names are those of the code-built fields
-    // (DSSFramingPanel.5.xaml.cs), looked up through NamedCheckBox.
+    // (DSSFramingPanel.Layout.cs), looked up through NamedCheckBox.
     private static readonly (string Control, string Key, string Color)[] ProjectOverlayCheckboxes =
     {
         ("ProjPlanning", "DSS_ProjOverlay_Planning", "#555555"),
