@@ -437,10 +437,10 @@ public partial class DSSFramingPanel
     /// rotation in degrees, the equipment and site by id, and the mosaic. Waits for the page when
     /// it is still loading.
     /// </summary>
-    public async void LoadTarget(double raDeg, double decDeg, double rotationDeg, int? telescopeId, int? cameraId,
+    public async void LoadTarget(double raHours, double decDeg, double rotationDeg, int? telescopeId, int? cameraId,
                                  int? siteId, int mosaicCols, int mosaicRows, int overlapPct)
     {
-        double raDegrees = raDeg * 15.0;
+        double raDegrees = raHours * 15.0;
         _pendingLoadTarget = true;
         _loading = true;
         try

@@ -25,9 +25,9 @@ namespace JALVOTRO.AstroPM.Views
             var mw = Window.GetWindow(this) as MainWindow;
             if (mw == null) return;
 
-            double raDeg;
+            double raHours;
             double decDeg;
-            if (!TryParseRaFromForm(out raDeg) || !TryParseDecFromForm(out decDeg))
+            if (!TryParseRaFromForm(out raHours) || !TryParseDecFromForm(out decDeg))
             {
                 DarkMessageBox.Show("Please enter valid RA and Dec coordinates first.",
                     "Missing Coordinates", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -43,7 +43,7 @@ namespace JALVOTRO.AstroPM.Views
             mw.Panel_Framing_SkyView.ShowLoadingOverlay("Loading target...");
 
             mw.NavigateToPanel("Framing_SkyView");
-            mw.Panel_Framing_SkyView.LoadTarget(raDeg, decDeg, rotationDeg,
+            mw.Panel_Framing_SkyView.LoadTarget(raHours, decDeg, rotationDeg,
                 _importedTelescopeId, _importedCameraId, _importedObservingSiteId,
                 _mosaicCols, _mosaicRows, (int)_mosaicOverlapPct);
         }
