@@ -79,10 +79,10 @@ namespace JALVOTRO.AstroPM.Services
             var setById = allSets.GroupBy(es => es.Id).ToDictionary(g => g.Key, g => g.First());
 
             var scratchProjects = new List<Models.Project> { project };
-            // Every requirement is disabled so the walk emits whatever the painted matrix allows;
-            // the profile argument is ignored.
-            static (bool IsScientific, int MinSubsPerFilter, bool RespectConsecutiveFiltersLimit,
-                     int MaxConsecutiveSubsPerFilterSet, double MinEffectiveMipppSec) NoRequirements(SimulatorPanel.TargetProfile _) =>
+            // Dithering and moon avoidance are off so the walk emits whatever the painted matrix
+            // allows; the profile argument is ignored.
+            static (bool dither, int interval, bool moonAvoidOn, int moonAvoidSep, double ditherPx)
+                NoDitherOrMoonAvoidance(SimulatorPanel.TargetProfile _) =>
                 (false, 1, false, 1, 0);
 
             for (var dayOffset = 0; dayOffset < maxDays; dayOffset++)
@@ -111,7 +111,7 @@ namespace JALVOTRO.AstroPM.Services
                 // A fresh session each night, so emitted counts never carry over; only
                 // AcceptedCount carries state between nights.
                 var session = new SimulatorPanel.ScheduleSessionState();
-                ScheduleEngine.WalkToLog(matrix, session, tz, NoRequirements, ScheduleEngine.DefaultSortChain, false);
+                ScheduleEngine.WalkToLog(matrix, session, tz, NoDitherOrMoonAvoidance, ScheduleEngine.DefaultSortChain, false);
 
                 if (session.EmittedSubsByEsId.Count == 0) continue;
 
