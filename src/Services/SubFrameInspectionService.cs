@@ -297,7 +297,7 @@ namespace JALVOTRO.AstroPM.Services
 
                 // The rest of the query runs in memory, because Directory.Exists and NormalizePath
                 // cannot be translated to SQL.
-                var fileTags = db.ExposureSets
+                var folders = db.ExposureSets
                     .Include(es => es.MosaicPanel)
                     .Where(es => es.MosaicPanel.ProjectId == projectId)
                     .Select(es => es.SubsFolderPath)
@@ -307,12 +307,12 @@ namespace JALVOTRO.AstroPM.Services
                     .Distinct(StringComparer.OrdinalIgnoreCase)
                     .ToList();
 
-                if (fileTags.Count == 0) return "";
-                if (fileTags.Count == 1) return fileTags[0]; // single path → scan it directly
+                if (folders.Count == 0) return "";
+                if (folders.Count == 1) return folders[0]; // single path → scan it directly
 
                 // Paths are compared one segment at a time, ignoring case, so a partial name such
                 // as "M31" and "M31b" never counts as shared.
-                var parts = fileTags.Select(p => p.Split(Path.DirectorySeparatorChar)).ToList();
+                var parts = folders.Select(p => p.Split(Path.DirectorySeparatorChar)).ToList();
                 int minLen = parts.Min(s => s.Length);
                 var common = new List<string>();
                 for (int i = 0; i < minLen; i++)
@@ -325,13 +325,13 @@ namespace JALVOTRO.AstroPM.Services
 
                 // Paths on different drives share no segment, so the first folder is returned
                 // instead.
-                if (common.Count == 0) return fileTags[0]; // nothing in common → just scan first path
+                if (common.Count == 0) return folders[0]; // nothing in common → just scan first path
                 string commonPath = string.Join(Path.DirectorySeparatorChar, common);
                 // The joined prefix of a drive-only root such as "C:" is not a full path, so the
                 // separator is added to make it the drive root, and it is checked for existence
                 // before use.
                 if (commonPath.EndsWith(Path.VolumeSeparatorChar)) commonPath += Path.DirectorySeparatorChar;
-                return Directory.Exists(commonPath) ? commonPath : fileTags[0];
+                return Directory.Exists(commonPath) ? commonPath : folders[0];
             }
             catch { return ""; }
         }
