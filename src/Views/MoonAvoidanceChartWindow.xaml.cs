@@ -343,7 +343,7 @@ namespace JALVOTRO.AstroPM.Views
             }
 
             // Generate Target Separation and Target Below segments against the new settings (with relaxation)
-            bool? lastCallWasCull = null;
+            bool? lastWasClear = null;
             // Quarter-day steps give 121 samples, which is finer than the daily reference curves.
             // This lets the spline-drawn target line follow the Moon's motion smoothly.
             for (double day = 0; day <= 30; day += 0.25)
@@ -358,32 +358,32 @@ namespace JALVOTRO.AstroPM.Views
                 // This must use the same formula and the same new relaxed values as newVal, so the
                 // white/red split lines up with the green "New Settings" curve.
                 double avoidReq = newAdjSep / (1 + (moonAge * moonAge) / (newAdjWidth * newAdjWidth));
-                bool called = dist >= avoidReq;
+                bool isClear = dist >= avoidReq;
 
                 var pt = new MoonChartPoint { Day = day, Value = dist, DateLabel = dateLabel };
 
                 // When the state flips, the sample also goes into the series being left, so that
                 // series' last segment reaches the crossing instead of stopping a quarter day
                 // short.
-                if (lastCallWasCull != null && lastCallWasCull != called)
+                if (lastWasClear != null && lastWasClear != isClear)
                 {
                     // Transition boundary - add point to both series to ensure visual continuity
-                    if (called)
+                    if (isClear)
                         targetBelowLinePoints.Add(pt);
                     else
                         targetSepPoints.Add(pt);
                 }
 
-                if (called)
+                if (isClear)
                     targetSepPoints.Add(pt);
                 else
                     targetBelowLinePoints.Add(pt);
 
                 // Add separator NaN to break line
-                if (lastCallWasCull != null && lastCallWasCull != called)
+                if (lastWasClear != null && lastWasClear != isClear)
                 {
                     var nanPoint = new MoonChartPoint { Day = day, Value = double.NaN, DateLabel = dateLabel };
-                    if (called)
+                    if (isClear)
                         targetBelowLinePoints.Add(nanPoint);
                     else
                         targetSepPoints.Add(nanPoint);
@@ -391,7 +391,7 @@ namespace JALVOTRO.AstroPM.Views
 
                 // This stays null only for the first sample, so no transition point or NaN is
                 // added at day 0.
-                lastCallWasCull = called;
+                lastWasClear = isClear;
             }
 
             // ========== ANNOTATIONS ==========
