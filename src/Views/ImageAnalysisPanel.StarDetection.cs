@@ -40,7 +40,7 @@ public partial class ImageAnalysisPanel : UserControl
             var result = await Task.Run(() =>
                 ImageAnalyzer.DetectStarsVendor(imageData, StarExtractorParams.Defaults with { Sigma = sigma }, MaxStarsInput));
 
-            // Moffat4 refitting detekovanych hvezd
+            // Moffat4 refitting of the detected stars
             if (useMoffat && result.StarCount > 0)
             {
                 TxtStarDetectionStatus.Text = $"Fitting Moffat4 to {result.StarCount} stars...";
@@ -96,17 +96,17 @@ public partial class ImageAnalysisPanel : UserControl
             BadgeMean.Text = mean < 1 ? $"{mean:F4}" : $"{Math.Round(mean)}";
             ImageStatsBar.Visibility = System.Windows.Visibility.Visible;
 
-            // Uložit result pro overlay
+            // Save the result for the overlay
             _lastStarResult = result;
 
-            // Autorun: spustit analýzy
+            // Autorun: run the analyses
             if (ChkAutorun?.IsChecked == true)
             {
                 // Autorun starts only after the new result is stored in _lastStarResult.
                 RunAutoAnalyses();
             }
 
-            // Aktivovat analysis tlačítka
+            // Enable the analysis buttons
             BtnAnalyzeTilt.IsEnabled = true;
             BtnAnalyzeVignetting.IsEnabled = true;
             BtnAnalyzeCollimation.IsEnabled = true;
@@ -215,7 +215,7 @@ public partial class ImageAnalysisPanel : UserControl
 
             _lastStarResult = result;
 
-            // Autorun: spustit analýzy
+            // Autorun: run the analyses
             if (ChkAutorun?.IsChecked == true) RunAutoAnalyses();
 
             BtnAnalyzeTilt.IsEnabled = true;
