@@ -109,8 +109,6 @@ public static partial class ImageAnalyzer
             n++;
         }
 
-        // With no valid zones the intercept falls back to 1, so the corner plane stays flat at 1
-        // and the tilt score depends only on the global median.
         // Slopes solve the centred normal equations; with a full grid this reduces to Σxz/Σx².
         // Example with a full grid: columns of 2, 3 and 4 give Σxz = 3·(4−2) = 6
         // and Σx² = 6, so b = 1 HFR per grid unit.
@@ -120,8 +118,12 @@ public static partial class ImageAnalyzer
         double sxz = n > 0 ? sumXz - sumX * sumz / n : 0;
         double syz = n > 0 ? sumYz - sumY * sumz / n : 0;
         double det = sxx * syy - sxy * sxy;
+        // Zones on one line, such as a single row or column, leave the plane open, so only one
+        // slope is fitted and the other is 0.
         double b  = det > 1e-9 ? (sxz * syy - syz * sxy) / det : sxx > 1e-9 ? sxz / sxx : 0;  // ∂HFR/∂x (px HFR per unit)
         double d  = det > 1e-9 ? (syz * sxx - sxz * sxy) / det : sxx <= 1e-9 && syy > 1e-9 ? syz / syy : 0;  // ∂HFR/∂y
+        // With no valid zones the intercept falls back to 1, so the corner plane stays flat at 1
+        // and the tilt score depends only on the global median.
         double a  = n > 0 ? (sumz - b * sumX - d * sumY) / n : 1;   // intercept at the grid centre
 
         // Plane evaluated at each corner (x,y = ±1)
