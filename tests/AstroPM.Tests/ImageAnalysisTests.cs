@@ -130,7 +130,7 @@ public class ImageAnalysisTests
     }
 
     [Fact]
-    public void ArtifactDetector_FindsADarkRingPlacedOnTheFrame()
+    public void ArtifactDetector_FindsTheRingsPlacedOnTheFrame_ButNoArc()
     {
         const int w = 800, h = 600;
         // A dust shadow: a dark ring 6–30 px from (300, 250), 7 % below the background.
