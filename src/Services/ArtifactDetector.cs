@@ -1004,9 +1004,9 @@ public static class ArtifactDetector
 
                 double val = residual[py * width + px];
 
-                // Negative depth: find where value rises above threshold
-                // Otherwise: find where value drops below threshold
-                // A ring's inside is quiet, so its rays search the other way, for the ring itself.
+                // A disc with negative depth: find where value rises above threshold; otherwise
+                // where it drops below. A ring's inside is quiet, so its rays search the other
+                // way, for the ring itself.
                 if ((centerDepth < 0) != isRing)
                 {
                     if (val > searchThreshold)
