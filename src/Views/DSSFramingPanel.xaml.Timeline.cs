@@ -114,7 +114,7 @@ public partial class DSSFramingPanel
         var thumb = new Rectangle { Width = 8, Height = h,
             Fill = new SolidColorBrush(Color.FromArgb(200, 255, 255, 255)),
             Stroke = new SolidColorBrush(Color.FromArgb(100, 180, 180, 180)), StrokeThickness = 1,
-            RadiusX = 2, RadiusY = 2, IsHitTestVisible = false };
+            RadiusX = 2, RadiusY = 2, IsHitTestVisible = false, Tag = "thumb" };
         Canvas.SetLeft(thumb, camX - 4); Canvas.SetTop(thumb, 0);
         c.Children.Add(thumb);
 
@@ -170,7 +170,7 @@ public partial class DSSFramingPanel
             double tx = camX + tick * 2;
             var tickLine = new Line { X1 = tx, X2 = tx, Y1 = h * 0.3, Y2 = h * 0.7,
                 Stroke = new SolidColorBrush(Color.FromArgb(120, 80, 80, 80)), StrokeThickness = 1,
-                IsHitTestVisible = false };
+                IsHitTestVisible = false, Tag = "thumb" };
             c.Children.Add(tickLine);
         }
     }
@@ -195,8 +195,8 @@ public partial class DSSFramingPanel
         offsetDays = Math.Max(0, Math.Min(1, offsetDays));
         double camX = offsetDays * w;
 
-        // Only elements tagged "thumb" are replaced. The thumb and ticks drawn by DrawTimeline
-        // carry no tag, so they stay until the next full redraw.
+        // Only elements tagged "thumb" are replaced: the thumb and ticks, whether drawn here or by
+        // DrawTimeline.
         foreach (var child in c.Children.OfType<FrameworkElement>().Where(e => "thumb".Equals(e.Tag)).ToList())
             c.Children.Remove(child);
 
