@@ -246,7 +246,7 @@ namespace JALVOTRO.AstroPM.Views
             var cyan = MakeBrush("#9000BCD4");
             var dashes = new DoubleCollection { 6, 4 };
             // ── Edges ──
-            // Calculated (dashed): connects ideal outer corners
+            // Optimal (dashed): connects ideal outer corners
             for (int i = 0; i < 4; i++)
             {
                 // Wrapping the index closes the loop back to the first point.
@@ -257,7 +257,7 @@ namespace JALVOTRO.AstroPM.Views
                     Stroke = cyan, StrokeThickness = 1.5, StrokeDashArray = dashes
                 });
             }
-            // Middle edges (calculated) - subtle
+            // Middle edges (optimal) - subtle
             var midCyan = MakeBrush("#5000BCD4");
             for (int i = 0; i < 4; i++)
             {
@@ -268,7 +268,7 @@ namespace JALVOTRO.AstroPM.Views
                     Stroke = midCyan, StrokeThickness = 1.0, StrokeDashArray = dashes
                 });
             }
-            // Optimal (solid): outline through displaced outer and middle points
+            // Calculated (solid): outline through displaced outer and middle points
             var outline = MakeBrush("#DD7FFF00");
             // Interleaving outer and mid points traces the full eight-point perimeter clockwise.
             Point[] outlinePts = { outerDispl[0], midDispl[0], outerDispl[1], midDispl[1], outerDispl[2], midDispl[2], outerDispl[3], midDispl[3] };
