@@ -569,8 +569,8 @@ public partial class NewProjectPanel
             double assigned = 0;
             if (lunarLeft > 0)
             {
-                // Moon-avoiding hours are limited by both the night's usable hours and its
-                // moonless usable hours.
+                // Moon-avoiding hours are limited by the night's usable hours under the moon rule,
+                // which never exceed its usable hours without it.
                 double take = Math.Min(day.UsableHours, Math.Min(noMoonHours, lunarLeft));
                 take = Math.Max(0, take);
                 assigned += take;
@@ -580,8 +580,9 @@ public partial class NewProjectPanel
             double noLunarAssigned = 0;
             if (noLunarLeft > 0)
             {
-                // Moon-tolerant hours only fill the moonless hours left after the moon-avoiding
-                // share. For example, 6 moonless hours with 4 already taken leaves 2.
+                // Moon-tolerant hours fill the usable hours without the moon rule, moonlit ones
+                // included, left after the moon-avoiding share. For example, 6 usable hours with 4
+                // already taken leaves 2.
                 double take = Math.Min(noMoonHours - assigned, noLunarLeft);
                 take = Math.Max(0, take);
                 assigned += take;
