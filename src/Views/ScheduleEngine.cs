@@ -325,7 +325,7 @@ namespace JALVOTRO.AstroPM.Views
 
             // Prefilter. For each tier, work is capped by the time where the tier may run. If the
             // sum stays below the minimum visit, the target is dropped. For example, tier 0 with
-            // 1800 s of work and 4 safe slots gives 1200 s accessible; against a 3600 s minimum,
+            // 1800 s of work and 4 safe slots gives 1200 s accessible; against its 1800 s minimum,
             // the target is filtered out.
             foreach (var row in matrix.Rows)
             {
@@ -389,7 +389,7 @@ namespace JALVOTRO.AstroPM.Views
                         EngineTrace.Log("GREEDY-A", $"[{row.Profile.DisplayName}] tier {tier}: {painted} moon-down slots ({painted*5}min)");
                 }
 
-                int mdPainted = 0;
+                int muPainted = 0;
                 for (int s = 0; s < matrix.Slots.Count; s++)
                 {
                     // Moon-up pass. Each open slot goes to the lowest-numbered safe tier ≥1 that
@@ -417,11 +417,11 @@ namespace JALVOTRO.AstroPM.Views
                         var hint = usableTier > 0 ? SlotWorkType.NonLaPreferred : SlotWorkType.Any;
                         matrix.SlotWorkHint[s] = hint;
                         row.TierWorkSec[usableTier] = Math.Max(0, row.TierWorkSec[usableTier] - 300);
-                        mdPainted++;
+                        muPainted++;
                     }
                 }
-                if (mdPainted > 0)
-                    EngineTrace.Log("GREEDY-B", $"[{row.Profile.DisplayName}] {mdPainted} moon-up slots ({mdPainted*5}min)");
+                if (muPainted > 0)
+                    EngineTrace.Log("GREEDY-B", $"[{row.Profile.DisplayName}] {muPainted} moon-up slots ({muPainted*5}min)");
             }
 
             // Log after both greedy passes
@@ -2211,11 +2211,11 @@ namespace JALVOTRO.AstroPM.Views
             sb.AppendLine();
 
             // Counts every slot in the usable range; unassigned ones are labelled "unassigned".
-            int imageCount = 0, bonusCount = 0;
+            int imageCount = 0, unassignedCount = 0;
             for (int s = first; s <= last; s++)
                 if (matrix.SlotAssignment[s] >= 0) imageCount++;
-                else bonusCount++;
-            sb.AppendLine($"Slots: {imageCount} assigned, {bonusCount} unassigned, {last - first + 1} total ({(last - first + 1) * 5}min night)");
+                else unassignedCount++;
+            sb.AppendLine($"Slots: {imageCount} assigned, {unassignedCount} unassigned, {last - first + 1} total ({(last - first + 1) * 5}min night)");
             foreach (var row in matrix.Rows)
             {
                 int assigned = 0;

@@ -107,18 +107,18 @@ namespace JALVOTRO.AstroPM.Views
     }
 
     /// <summary>
-    /// Per-slot overlap state: how many targets in each tier are near SOT.
+    /// Per-slot overlap state: how many candidate rows can image the slot.
     /// </summary>
     internal class OverlapInfo
     {
         /// <summary>
-        /// Number of candidate rows near SOT at the winning (least restrictive) tier.
+        /// Number of candidate rows (not prefiltered, with work left) that can image the slot.
         /// 1 = exclusive (only one candidate), 2+ = contended.
         /// </summary>
         public int Contention { get; set; }
 
         /// <summary>
-        /// Row indices of candidates at the winning tier.
+        /// Row indices of those candidates.
         /// </summary>
         public int[] CandidateRows { get; set; } = Array.Empty<int>();
 

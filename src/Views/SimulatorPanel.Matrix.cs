@@ -29,10 +29,10 @@ namespace JALVOTRO.AstroPM.Views
         /// </summary>
         public double RemainingLaSec
         {
-            // The setters below do nothing, so assigned values are discarded and these always
-            // reflect TierWorkSec.
+            // The setter writes through to TierWorkSec: the new total (clamped at 0) is spread over
+            // tiers 1..N in proportion to the work each still holds.
             get => TierWorkSec.Length <= 1 ? 0 : TierWorkSec.Skip(1).Sum();
-            set { /* settable for RecomputeLiveState */ }
+            set { double cur = RemainingLaSec; for (int t = 1; t < TierWorkSec.Length; t++) TierWorkSec[t] = cur > 0 ? TierWorkSec[t] * Math.Max(0, value) / cur : 0; }
         }
 
         /// <summary>
@@ -40,8 +40,9 @@ namespace JALVOTRO.AstroPM.Views
         /// </summary>
         public double RemainingNonLaSec
         {
+            // The setter writes tier 0, clamped at 0.
             get => TierWorkSec.Length == 0 ? 0 : TierWorkSec[0];
-            set { /* settable for RecomputeLiveState */ }
+            set { if (TierWorkSec.Length > 0) TierWorkSec[0] = Math.Max(0, value); }
         }
 
         public int RowIndex { get; set; }
@@ -52,7 +53,7 @@ namespace JALVOTRO.AstroPM.Views
         public int MoonDownSlots { get; set; }
 
         /// <summary>
-        /// Count of slots safe for no-LA (moon below threshold).
+        /// Count of usable slots where the Moon is down or the project's moon rule allows imaging.
         /// </summary>
         public int MoonSafeSlots { get; set; }
 
@@ -141,7 +142,7 @@ namespace JALVOTRO.AstroPM.Views
         }
 
         /// <summary>
-        /// True if target peaks above altitude limit during its visibility window.
+        /// True if the usable window is shorter than two minimum visits.
         /// </summary>
         public bool IsConstrained { get; set; }
         public double PeakAltitude { get; set; }
@@ -169,9 +170,9 @@ namespace JALVOTRO.AstroPM.Views
         public bool[] MoonDown { get; set; } = System.Array.Empty<bool>();
 
         /// <summary>
-        /// [tierIdx][col] = slot is safe for work type associated with this tier.
-        /// tierIdx 0 = No LA, tierIdx 1..N = LA tiers Restrictiveness-ascending.
-        /// tierSafe[t][col] = above alt[col] && tierMoonOk(t, col).
+        /// [row][tier][col] = slot is safe for work type associated with this tier.
+        /// tier 0 = No LA, tier 1..N = LA tiers Restrictiveness-ascending.
+        /// TierSafe[row][t][col] = above alt[col] && tierMoonOk(t, col).
         /// </summary>
         public bool[][][] TierSafe { get; set; } = System.Array.Empty<bool[][]>();
 
