@@ -233,9 +233,8 @@ public static class ArtifactDetector
                 if (Math.Abs(smoothProfile[i]) < halfMax) { rightBin = i; break; }
 
             double ringWidth = rightBin - leftBin;
-            // The reported radius is the inner half-maximum edge, not the peak bin, so the
-            // diameter is measured to the inner edge of the ring.
-            double ringRadius = leftBin;
+            // The reported radius is the peak bin; the half-maximum edges give only the width.
+            double ringRadius = bin;
             double estDiameter = ringRadius * 2.0;
 
             // Frame-centred rings must be at least 100 px across; smaller structures are left to
@@ -243,7 +242,7 @@ public static class ArtifactDetector
             if (estDiameter < 100) continue;
 
             double circularity = MeasureRingCircularity(
-                pixels, width, height, cx, cy, ringRadius, ringWidth, profileBg, bin);
+                residual, width, height, cx, cy, ringRadius, ringWidth, profileBg, bin);
 
             if (circularity < 0.5) continue;
 
@@ -325,7 +324,7 @@ public static class ArtifactDetector
         double[] validProfiles = sectorProfiles.Where((_, i) => sectorCounts[i] > 0).ToArray();
         double mean = validProfiles.Average();
 
-        // Raw pixel means near zero would blow up the coefficient of variation.
+        // A residual mean near zero (no ring) would blow up the coefficient of variation.
         if (Math.Abs(mean) < 1e-10) return 0;
 
         double std = Math.Sqrt(validProfiles.Average(v => (v - mean) * (v - mean)));
@@ -823,18 +822,17 @@ public static class ArtifactDetector
         float[] residual, int width, int height, double globalSigma)
     {
         // Average the innermost bins (the shadow core)
-        double outerSample = 0;
-        // Despite the name, this averages the innermost sixth of the bins, which forms the shadow
-        // core.
+        double coreSample = 0;
+        // The innermost sixth of the bins forms the shadow core.
         int outerBins = Math.Max(1, numBins / 6);
-        for (int i = 0; i < outerBins; i++) outerSample += profile[i];
-        outerSample /= outerBins;
+        for (int i = 0; i < outerBins; i++) coreSample += profile[i];
+        coreSample /= outerBins;
 
         // The core must be significantly below the background
-        if (outerSample >= -globalSigma * 0.5) return null; // Not dark enough
+        if (coreSample >= -globalSigma * 0.5) return null; // Not dark enough
 
         // Find the edge: where does the profile recover to 50% of the core depth?
-        double halfDepth = outerSample * 0.5;
+        double halfDepth = coreSample * 0.5;
         int edgeBin = -1;
         for (int i = 1; i < numBins; i++)
         {
@@ -856,11 +854,11 @@ public static class ArtifactDetector
         if (diameter < MinDiameterPx || diameter > MaxDiameterPx) return null;
 
         // Compute circularity: check ring of samples at the measured radius
-        double circularity = MeasureCircularity(candidate, residual, width, height, radius, outerSample);
+        double circularity = MeasureCircularity(candidate, residual, width, height, radius, coreSample);
         if (circularity < MinCircularity) return null;
 
         // Compute contrast depth
-        double contrast = Math.Abs(outerSample) / globalSigma;
+        double contrast = Math.Abs(coreSample) / globalSigma;
         // Confidence saturates at 5σ core depth, then is scaled by circularity; below 0.15 the
         // mote is dropped.
         double confidence = Math.Clamp(contrast / 5.0, 0, 1) * circularity;
@@ -917,16 +915,16 @@ public static class ArtifactDetector
         }
 
         // The region inside the ring must be quieter than the ring itself
-        double outerSample = 0;
+        double innerSample = 0;
         // The inner reference covers the bins inside half the ring radius; at least one bin is
         // always used.
         int outerBins = Math.Max(1, maxBin / 2);
-        for (int i = 0; i < outerBins; i++) outerSample += Math.Abs(profile[i]);
-        outerSample /= outerBins;
+        for (int i = 0; i < outerBins; i++) innerSample += Math.Abs(profile[i]);
+        innerSample /= outerBins;
 
         // Rejects profiles whose interior is at least 60% as strong as the ring, where no distinct
         // ring stands out.
-        if (outerSample > maxVal * 0.6) return null; // Ring too uniform, could be noise
+        if (innerSample > maxVal * 0.6) return null; // Ring too uniform, could be noise
 
         // Find ring radius: where the profile peaks
         int ringBin = maxBin;
@@ -1059,12 +1057,12 @@ public static class ArtifactDetector
                 double dist = Math.Sqrt(
                     Math.Pow(candidate.CenterX - existing.CenterX, 2) +
                     Math.Pow(candidate.CenterY - existing.CenterY, 2));
-                // Despite the name, this is the radius of the smaller artifact, so a small mote
-                // inside a large ring is merged only if its centre is close to the ring's centre.
-                double avgRadius = Math.Min(candidate.DiameterPx, existing.DiameterPx) / 2;
+                // The radius of the smaller artifact, so a small mote inside a large ring is
+                // merged only if its centre is close to the ring's centre.
+                double smallerRadius = Math.Min(candidate.DiameterPx, existing.DiameterPx) / 2;
 
                 // If centers are within 70% of the smaller artifact's radius, it's a dup
-                if (dist < avgRadius * 0.7)
+                if (dist < smallerRadius * 0.7)
                 {
                     isDuplicate = true;
                     break;

@@ -4,7 +4,7 @@ using JALVOTRO.AstroPM;
 namespace JALVOTRO.AstroPM.Services;
 
 /// <summary>
-/// Analyzes StarNet-detected star data for optical issues: tilt, vignetting, collimation and exposure.
+/// Analyzes the star data detected by StarDetector for optical issues: tilt, vignetting, collimation and exposure.
 /// Divides the image into a 3×3 grid and computes per-zone statistics.
 /// </summary>
 public static partial class ImageAnalyzer
@@ -266,18 +266,19 @@ public static partial class ImageAnalyzer
         for (int i = 0; i < 9; i++)
         {
             zoneCounts[i] = zones[i].Count;
-            // Zones with fewer than two stars report eccentricity 0, so any asymmetry against them
-            // equals the other zone's full value.
+            // Zones with fewer than two stars report eccentricity 0; pairs with such a zone are
+            // left out of the asymmetries below.
             zoneEcc[i] = zones[i].Count >= 2
                 ? Median(zones[i].Select(s => (double)s.Eccentricity))
                 : 0;
         }
 
         // Opposing corner asymmetry
-        double diag1 = Math.Abs(zoneEcc[0] - zoneEcc[8]); // TL vs BR
-        double diag2 = Math.Abs(zoneEcc[2] - zoneEcc[6]); // TR vs BL
-        double horiz = Math.Abs(zoneEcc[3] - zoneEcc[5]); // ML vs MR
-        double vert = Math.Abs(zoneEcc[1] - zoneEcc[7]); // Top vs Bot
+        double Asym(int a, int b) => zoneCounts[a] >= 2 && zoneCounts[b] >= 2 ? Math.Abs(zoneEcc[a] - zoneEcc[b]) : 0;
+        double diag1 = Asym(0, 8); // TL vs BR
+        double diag2 = Asym(2, 6); // TR vs BL
+        double horiz = Asym(3, 5); // ML vs MR
+        double vert = Asym(1, 7); // Top vs Bot
         double maxAsymmetry = new[] { diag1, diag2, horiz, vert }.Max();
 
         // Zone with the highest eccentricity
@@ -930,7 +931,7 @@ public static partial class ImageAnalyzer
         double CentroidY,
         /// <summary>HFR of this star (pixels).</summary>
         double HFR,
-        /// <summary>Peak ADU value of this star.</summary>
+        /// <summary>Background-subtracted peak of this star, on the reader's 0–1 scale.</summary>
         double PeakADU,
         /// <summary>Peak ADU normalized between the faintest star peak and the saturation level (0-1).</summary>
         double NormalizedPeak);

@@ -76,7 +76,7 @@ public static class StarCalibration
                           .ToList();
         // Flags are reset first so outlier marks from an earlier fit never survive into this one,
         // including stars now excluded.
-        foreach (var s in usable) s.IsOutlier = false;
+        foreach (var s in stars) s.IsOutlier = false;
         // Returns zeros with count 0 when nothing is usable; callers must treat count 0 as no
         // calibration.
         if (usable.Count == 0) return (0, 0, 0);

@@ -75,7 +75,9 @@ namespace JALVOTRO.AstroPM.Views
                 Padding = new Thickness(8, 4, 8, 4)
             };
             var labelStack = new StackPanel();
-            labelStack.Children.Add(new TextBlock { Text = $"Shift: {result.ShiftPixels:F1} px ({result.ShiftPercent:F1}%)", FontSize = 11, FontWeight = FontWeights.SemiBold, Foreground = new SolidColorBrush(shiftColor) });
+            // The shift is measured in working pixels and shown in sensor pixels, as the other sizes are.
+            double shiftSensorPx = result.ShiftPixels * (_imageData.OriginalWidth > 0 ? (double)_imageData.OriginalWidth / imgW : 1.0);
+            labelStack.Children.Add(new TextBlock { Text = $"Shift: {shiftSensorPx:F1} px ({result.ShiftPercent:F1}%)", FontSize = 11, FontWeight = FontWeights.SemiBold, Foreground = new SolidColorBrush(shiftColor) });
             labelStack.Children.Add(new TextBlock { Text = $"Direction: {result.ShiftDirection}", FontSize = 10, Foreground = MakeBrush("#AAAAAA") });
             labelBg.Child = labelStack;
             double labelOffsetX = ocx + 20, labelOffsetY = ocy - 15;
@@ -145,7 +147,7 @@ namespace JALVOTRO.AstroPM.Views
             // Marks are stored in displayed-image pixels and converted to original sensor pixels
             // for the label. OriginalWidth 6000 over Width 3000 gives 2.0, so a 50 px mark reads
             // as 100 px. If either width is zero, the factor falls back to 1.0.
-            double origToImg = (_imageData.OriginalWidth > 0 && _imageData.Width > 0)
+            double imgToOrig = (_imageData.OriginalWidth > 0 && _imageData.Width > 0)
                 ? (double)_imageData.OriginalWidth / _imageData.Width : 1.0;
 
             // Draw sensor center reticle
@@ -175,14 +177,13 @@ namespace JALVOTRO.AstroPM.Views
                 OverlayCanvas.Children.Add(ellipse);
 
                 // Size label below the circle
-                string label = $"Ø {(h.DiameterPx * origToImg):F0}px";
+                string label = $"Ø {(h.DiameterPx * imgToOrig):F0}px";
                 // The distance is added only when pixel size and focal ratio are both positive;
                 // otherwise the label shows the diameter alone.
                 if (_pixelSizeUm > 0 && _focalRatio > 0)
                 {
-                    // Binning enlarges the effective pixel. 3.76 µm at bin 2 gives 7.52 µm.
-                    double effPx = _pixelSizeUm * _binning;
-                    double distMm = ArtifactDetector.EstimateDustDistanceMm(h.DiameterPx * origToImg, effPx, _focalRatio);
+                    // XPIXSZ is already the binned pixel width, so it is used as it is.
+                    double distMm = ArtifactDetector.EstimateDustDistanceMm(h.DiameterPx * imgToOrig, _pixelSizeUm, _focalRatio);
                     label += $"  ~{distMm:F1}mm from sensor";
                 }
                 var labelBg = new Border

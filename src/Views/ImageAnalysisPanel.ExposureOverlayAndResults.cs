@@ -352,7 +352,7 @@ namespace JALVOTRO.AstroPM.Views
             // An explicit plate scale takes precedence over the optics-derived value.
             if (_plateScaleArcsecPerPx > 0) return _plateScaleArcsecPerPx;
             if (_focalLengthMm > 0 && _pixelSizeUm > 0)
-                return _pixelSizeUm * _binning * 206.265 / _focalLengthMm;
+                return _pixelSizeUm * 206.265 / _focalLengthMm;
             // 0 means "scale unknown"; callers test arcsec > 0 and fall back to pixel-only labels.
             return 0;
         }

@@ -85,7 +85,7 @@ public partial class ImageAnalysisPanel : UserControl
             // halves to even, so 1234.5 shows "1234".
             ResultMean.Text = mean < 1 ? $"{mean:F4}" : $"{Math.Round(mean)}";
 
-            // Zobrazit star detection results a stats bar
+            // Show the star detection results and the stats bar
             StarDetectionResults.Visibility = System.Windows.Visibility.Visible;
             UpdateResultsFromStarDetection(hfr, fwhm, result.MedianEccentricity, result.StarCount, mean);
             BadgeHFR.Text = $"{hfr:F2}";
@@ -98,6 +98,7 @@ public partial class ImageAnalysisPanel : UserControl
 
             // Save the result for the overlay
             _lastStarResult = result;
+            PopulateAirmassInHeader(result);
 
             // Autorun: run the analyses
             if (ChkAutorun?.IsChecked == true)
@@ -120,7 +121,7 @@ public partial class ImageAnalysisPanel : UserControl
             TxtStarDetectionStatus.Text = $"Detected {result.StarCount} stars";
             TxtStarDetectionStatus.Foreground = System.Windows.Media.Brushes.LimeGreen;
 
-            // Rebuild tilt scene pokud je tilt aktivni
+            // Rebuild the tilt scene if tilt is active
             if (_activeOverlay == "tilt")
             {
                 // The tilt scene is rebuilt from the new star list with the working Width and
@@ -174,10 +175,16 @@ public partial class ImageAnalysisPanel : UserControl
             var imageData = _imageData;
             var sigma = SigmaSlider.Value;
 
-            // This path runs the first detection pass only, with no Moffat4 refit, whatever fit
-            // model is selected.
+            var useMoffat = (CmbFitModel.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Content?.ToString() == "Moffat4";
             var result = await Task.Run(() =>
                 ImageAnalyzer.DetectStarsVendor(imageData, StarExtractorParams.Defaults with { Sigma = sigma }, MaxStarsInput));
+            // With Moffat4 selected, the first pass's stars are refitted as in the Run path.
+            if (useMoffat && result.StarCount > 0)
+            {
+                var minR2 = R2Slider.Value;
+                result = await Task.Run(() => ImageAnalyzer.DetectStarsVendor(imageData,
+                    StarExtractorParams.Defaults with { Sigma = sigma, FitModel = FitModel.Moffat4 }, MaxStarsInput, result.Stars, minR2, refitOnly: true));
+            }
 
             // Scale to original image coordinates
             var scale = imageData.OriginalWidth > 0 && imageData.Width > 0
@@ -231,7 +238,7 @@ public partial class ImageAnalysisPanel : UserControl
             TxtStarDetectionStatus.Text = $"Detected {result.StarCount} stars (σ={sigma:F1})";
             TxtStarDetectionStatus.Foreground = System.Windows.Media.Brushes.LimeGreen;
 
-            // Rebuild tilt scene pokud je tilt aktivni
+            // Rebuild the tilt scene if tilt is active
             if (_activeOverlay == "tilt")
             {
                 var tiltResult = ImageAnalyzer.AnalyzeTilt(result.Stars, imageData.Width, imageData.Height);

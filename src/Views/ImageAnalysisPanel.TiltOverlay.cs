@@ -24,12 +24,11 @@ namespace JALVOTRO.AstroPM.Views
             var zoneHFR = tilt.ZoneHFR;
             // Only zones with a measured HFR (>0) count. With none, both ends default to 1.0.
             double minHFR = zoneHFR.Where(v => v > 0).DefaultIfEmpty(1.0).Min();
-            // Despite its name, this is the HFR range, max minus min, used as the divisor for
-            // normalising. Example: zones 2.0..3.5 give min 2.0 and range 1.5, so a zone at 2.75
-            // maps to 0.5.
-            double maxHFR = zoneHFR.Where(v => v > 0).DefaultIfEmpty(1.0).Max() - minHFR;
+            // The HFR range, max minus min, is the divisor for normalising. Example: zones 2.0..3.5
+            // give min 2.0 and range 1.5, so a zone at 2.75 maps to 0.5.
+            double hfrRange = zoneHFR.Where(v => v > 0).DefaultIfEmpty(1.0).Max() - minHFR;
             // A near-zero range, where all zones are equal, would divide by ~0.
-            if (maxHFR < 0.01) maxHFR = 1.0;
+            if (hfrRange < 0.01) hfrRange = 1.0;
             // Bilinear interpolation of the 3x3 zone grid to a surface
             var surface = ImageAnalyzer.InterpolateTiltSurface(zoneHFR, Math.Max(w, h));
             int S = surface.GetLength(0);
@@ -50,13 +49,13 @@ namespace JALVOTRO.AstroPM.Views
                     int r1 = r0 + 1, c1 = c0 + 1;
                     double fy = sy - r0, fx = sx - c0;
                     double val = ((surface[r0, c0] * (1 - fy) * (1 - fx)) + (surface[r0, c1] * (1 - fy) * fx) +
-                                  (surface[r1, c0] * fy * (1 - fx)) + (surface[r1, c1] * fy * fx) - minHFR) / maxHFR;
+                                  (surface[r1, c0] * fy * (1 - fx)) + (surface[r1, c1] * fy * fx) - minHFR) / hfrRange;
                     val = Math.Clamp(val, 0, 1);
                     // Tilt severity scales the overlay opacity: 30% severity is full strength. The
                     // 0.15 floor keeps a faint map for low tilt. Example: severity 6 gives 0.2,
                     // and severity 3 is clamped to 0.15.
                     double normalized = Math.Clamp(tilt.TiltSeverity / 30.0, 0.15, 1.0);
-                    byte intensity = (byte)(val * ResBarMaxWidth * normalized);
+                    byte intensity = (byte)(val * TiltHeatMaxAlpha * normalized);
                     int idx = (y * w + x) * 4;
                     // Bgra32 stores bytes as blue, green, red, alpha. Every pixel is the same red
                     // tint, and only alpha carries the interpolated value.
@@ -92,7 +91,7 @@ namespace JALVOTRO.AstroPM.Views
             // is zero.
             double scaleRatio = _imageData!.OriginalWidth > 0 && _imageData.Width > 0 ? (double)_imageData.OriginalWidth / _imageData.Width : 1.0;
 
-            // Best-fit plane rectangles: measured (dashed) vs displaced (solid)
+            // Best-fit plane rectangles: optimal ideal plane (dashed) vs calculated measured one (solid)
             Point[] displaced = DrawTiltRectangles(imageRect, tilt, scaleRatio);
 
             // Legend with dual lines
@@ -106,7 +105,7 @@ namespace JALVOTRO.AstroPM.Views
                     if (zoneHFR[z] <= 0) continue;
                     double hfrF = zoneHFR[z] * scaleRatio; // Full-res FITS HFR
                     double hfdF = hfrF * 2.0; // Full-res FITS HFD
-                    var color = GetQualityColor((zoneHFR[z] - minHFR) / maxHFR, 0.3, 0.6);
+                    var color = GetQualityColor((zoneHFR[z] - minHFR) / hfrRange, 0.3, 0.6);
                     var badge = new Border
                     {
                         Background = new SolidColorBrush(Color.FromArgb(200, 20, 20, 20)),
@@ -175,7 +174,7 @@ namespace JALVOTRO.AstroPM.Views
             UpdateResultTilt(tilt.TiltSeverity, tilt.TiltDirection);
             UpdateResultCurvature(curvature, curveSeverity);
         }
-        /// <summary>Draws dual rect systems: dashed=calculated measured, solid=optimal displaced.
+        /// <summary>Draws dual rect systems: dashed=optimal (ideal), solid=calculated (measured, displaced).
         /// Returns the badge positions derived from the displaced points.</summary>
         private Point[] DrawTiltRectangles(Rect rect, TiltResult tilt, double scaleRatio)
         {

@@ -27,7 +27,7 @@ namespace JALVOTRO.AstroPM.Views
         private bool _hasRestoredSettings = false;
         private string? _loadedFilePath;
         private ImageData? _imageData;
-        private int _binning = 1;   // current binning factor, used to scale pixel size
+        private int _binning = 1;   // current binning factor, shown beside the pixel size
         private StarDetectionResult? _lastStarResult;
         private List<ArtifactMeasurement> _manualArtifacts = new();
         private double _plateScaleArcsecPerPx    = 0;
@@ -64,6 +64,7 @@ namespace JALVOTRO.AstroPM.Views
         private VignetteResult? _lastVignetteResult;
         private double _vigSampleX = 0.5, _vigSampleY = 0.5;
         private const double ResBarMaxWidth        = 180.0;
+        private const double TiltHeatMaxAlpha      = 180.0;   // heat map alpha at the widest HFR
 
         public ImageAnalysisPanel()
         {
@@ -270,7 +271,13 @@ namespace JALVOTRO.AstroPM.Views
             PlaceholderText.Visibility = Visibility.Collapsed;
             LoadingText.Visibility = Visibility.Visible;
             PreviewImage.Source = null;
+            LoadingText.Text = "Loading image…";
             _lastStarResult = null;
+            _plateScaleArcsecPerPx = 0;
+            _pixelSizeUm = 0;
+            _manualArtifacts.Clear();
+            AstapResults.Visibility = Visibility.Collapsed;
+            TxtAstapStatus.Text = "";
             ClearOverlay(); HideTiltMainView();
             ResetZoom();
             StarDetectionResults.Visibility = Visibility.Collapsed;
@@ -306,19 +313,18 @@ namespace JALVOTRO.AstroPM.Views
                 TxtImageDimensions.Text = $"{imageData.OriginalWidth} x {imageData.OriginalHeight}";
 
                 string ext = System.IO.Path.GetExtension(_loadedFilePath)?.TrimStart('.').ToUpperInvariant() ?? "";
-                // For example, "m31.fit" gives "FIT" and is shown as "FITS". Unlisted extensions
-                // such as "fts" are shown as they are.
+                // For example, "m31.fit" gives "FIT" and is shown as "FITS".
                 string fileType = ext switch
                 {
-                    "FITS" or "FIT"                         => "FITS",
+                    "FITS" or "FIT" or "FTS"                => "FITS",
                     "XISF"                                  => "XISF",
                     "CR2" or "CR3" or "NEF" or "ARW" or "RAF" or "DNG" => "RAW",
                     _                                       => ext
                 };
 
-                float pixMin = pixMin = float.MinValue;
-                { foreach (var v in imageData.Pixels) if (!float.IsNaN(v) && !float.IsInfinity(v) && v > pixMin) pixMin = v; }
-                int  bitDepth     = ImageAnalyzer.InferBitDepthPublic(pixMin, imageData.Headers);
+                float pixMax = float.MinValue;
+                { foreach (var v in imageData.Pixels) if (!float.IsNaN(v) && !float.IsInfinity(v) && v > pixMax) pixMax = v; }
+                int  bitDepth     = ImageAnalyzer.InferBitDepthPublic(pixMax, imageData.Headers);
                 string bitDepthStr = bitDepth == 32 ? "32-bit Float" : $"{bitDepth}-bit";
 
                 TxtFileType.Text = fileType;
@@ -407,9 +413,8 @@ namespace JALVOTRO.AstroPM.Views
             // touch WPF controls.
             float detSigma = (float)SigmaSlider.Value;
             // With no fit model selected, "Auto" is passed.
-            string r2 = (CmbFitModel.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Content?.ToString() ?? "Auto";
+            string model = (CmbFitModel.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Content?.ToString() ?? "Auto";
             float r2f = (float)R2Slider.Value;
-            string model = r2;
             try
             {
                 TxtStarDetectionStatus.Text       = "";

@@ -63,11 +63,11 @@ namespace JALVOTRO.AstroPM.Views
                 MetaDec.Text = dec.Trim();
             else if (h.TryGetValue("DEC", out dec) && double.TryParse(dec, NumberStyles.Any, CultureInfo.InvariantCulture, out var decVal))
             {
-                string sign = decVal >= 0 ? "+" : "";
-                int dd = (int)Math.Truncate(decVal);
-                // Degrees keep the sign, while minutes and seconds come from the absolute
-                // fraction. For example, 41.2692 gives 41° 16' 9.1".
-                double decAbs = Math.Abs(decVal - dd) * 60;
+                string sign = decVal < 0 ? "-" : "+";
+                int dd = (int)Math.Abs(decVal);
+                // The sign comes from the value, and degrees, minutes and seconds from its absolute
+                // value. For example, 41.2692 gives +41° 16' 9.1" and -0.823111 gives -0° 49' 23.2".
+                double decAbs = (Math.Abs(decVal) - dd) * 60;
                 int dm = (int)decAbs; double ds = (decAbs - dm) * 60;
                 MetaDec.Text = $"{sign}{dd}° {dm:D2}' {ds:F1}\"";
             }
@@ -138,7 +138,7 @@ namespace JALVOTRO.AstroPM.Views
             { MetaFocalRatio.Text = $"f/{frVal:F1}"; _focalRatio = frVal; }
             else { MetaFocalRatio.Text = "—"; _focalRatio = 0; }
 
-            // Pixel Size (adjusted for binning)
+            // Pixel Size (XPIXSZ is already the binned pixel width)
             _binning = 1;
             // Only a positive integer replaces the default binning of 1.
             if (h.TryGetValue("XBINNING", out var binXS) && int.TryParse(binXS.Trim(), out var binVal) && binVal > 0)
@@ -368,9 +368,9 @@ namespace JALVOTRO.AstroPM.Views
                 {
                     if (double.TryParse(ExtractFitsValue(l), NumberStyles.Any, CultureInfo.InvariantCulture, out var dec))
                     {
-                        string sign = dec >= 0 ? "+" : "";
-                        int dd = (int)Math.Truncate(dec);
-                        double decAbs = Math.Abs(dec - dd) * 60;
+                        string sign = dec < 0 ? "-" : "+";
+                        int dd = (int)Math.Abs(dec);
+                        double decAbs = (Math.Abs(dec) - dd) * 60;
                         int dm = (int)decAbs; double ds = (decAbs - dm) * 60;
                         AstapDec.Text = $"{sign}{dd}° {dm:D2}' {ds:F1}\"";
                     }
@@ -455,7 +455,7 @@ namespace JALVOTRO.AstroPM.Views
                         }
                     }
                 }
-                // "stars = 247" or "nstars = 247"
+                // "stars = 247"
                 if (l.Contains("stars", StringComparison.OrdinalIgnoreCase) && string.IsNullOrEmpty(AstapStars.Text))
                 {
                     var parts = l.Split(new[] { ' ', '=', ',' }, StringSplitOptions.RemoveEmptyEntries);

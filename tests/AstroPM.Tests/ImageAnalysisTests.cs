@@ -127,6 +127,14 @@ public class ImageAnalysisTests
         Assert.True(result.ShiftPercent > 2);
         Assert.Contains(result.ShiftDirection, new[] { "E", "NE", "SE" });
         Assert.Equal(W / 2.0, result.GeometricCenterX, 1);
+
+        // An even field reads about as even with its top-left zone empty: that zone is left out of the asymmetry.
+        var even = SyntheticFrames.Grid(W, H, 12, 8, (_, _) => 1.6);
+        var full = ImageAnalyzer.AnalyzeCollimation(ImageAnalyzer.DetectStars(SyntheticFrames.ToImage(SyntheticFrames.Stars(W, H, even), W, H), 5).Stars, W, H);
+        var holed = ImageAnalyzer.AnalyzeCollimation(ImageAnalyzer.DetectStars(SyntheticFrames.ToImage(
+            SyntheticFrames.Stars(W, H, even.Where(s => s.X > W / 3.0 || s.Y > H / 3.0)), W, H), 5).Stars, W, H);
+        Assert.Equal(0, holed.ZoneStarCount[0]);
+        Assert.True(holed.AsymmetryScore <= full.AsymmetryScore + 0.01, $"{holed.AsymmetryScore} vs {full.AsymmetryScore}");
     }
 
     [Fact]
@@ -140,6 +148,13 @@ public class ImageAnalysisTests
         Assert.True(result.DustCount >= 1);
         var clean = ArtifactDetector.Detect(SyntheticFrames.Stars(w, h, [], noise: 0.001, background: 0.3), w, h);
         Assert.Empty(clean.Artifacts);
+        var noise = ArtifactDetector.Detect(SyntheticFrames.Stars(w, h, [], noise: 0.002, background: 0.3, seed: 2), w, h);
+        Assert.DoesNotContain(noise.Artifacts, a => a.Type == ArtifactType.ReflectionRing);
+
+        // A faint ring of radius 150 px (σ 4 px) round the frame centre is reported at its true diameter.
+        double Centred(int x, int y) { double d = Math.Sqrt((x - 400.0) * (x - 400.0) + (y - 300.0) * (y - 300.0)) - 150; return 0.3 + 0.02 * Math.Exp(-d * d / 32); }
+        var centred = ArtifactDetector.Detect(SyntheticFrames.Stars(w, h, [], noise: 0.002, backgroundAt: Centred), w, h);
+        Assert.Contains(centred.Artifacts, a => a.Type == ArtifactType.ReflectionRing && Math.Abs(a.DiameterPx - 300) < 6);
 
         // A bright ring 12–24 px from (300, 250) is a reflection ring; its right half alone is not round.
         bool InRing(int x, int y) => Math.Abs(Math.Sqrt((x - 300) * (x - 300) + (y - 250) * (y - 250)) - 18) < 6;
@@ -147,5 +162,19 @@ public class ImageAnalysisTests
         Assert.Contains(ring.Artifacts, a => a.Type == ArtifactType.ReflectionRing && Math.Abs(a.CenterX - 300) < 8 && Math.Abs(a.CenterY - 250) < 8);
         var arc = ArtifactDetector.Detect(SyntheticFrames.Stars(w, h, [], noise: 0.001, backgroundAt: (x, y) => x > 300 && InRing(x, y) ? 0.33 : 0.3), w, h);
         Assert.DoesNotContain(arc.Artifacts, a => Math.Abs(a.CenterX - 300) < 30 && Math.Abs(a.CenterY - 250) < 30);
+    }
+
+    [Fact]
+    public void Calibration_FlagsTheOutlyingZeroPoint_AndDropsTheFlagOnceTheStarIsExcluded()
+    {
+        var stars = new[] { 21.0, 21.1, 21.2, 21.1, 23.0 }.Select(zp => new CalStar { ZeroPoint = zp, EPerSec = 100 }).ToList();
+        var (zp, _, count) = StarCalibration.Fit(stars);
+        Assert.True(stars[4].IsOutlier);
+        Assert.Equal(4, count);
+        Assert.Equal(21.1, zp, 3);
+
+        stars[4].Included = false;
+        StarCalibration.Fit(stars);
+        Assert.False(stars[4].IsOutlier);
     }
 }
