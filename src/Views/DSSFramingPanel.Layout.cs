@@ -404,8 +404,8 @@ namespace JALVOTRO.AstroPM.Views
             BtnExitFullscreen.Click += BtnFullscreen_Click;
 
             TabSurvey.Content = "Survey";
-            // These tab buttons open the side panels; each panel's column is Auto-sized, so the
-            // toggle handlers can hide a panel to give its width back to the sky view.
+            // These tab buttons open the side panels; ShowSidebarPanel sets each panel's column
+            // width (0 when hidden), so a hidden panel gives its width back to the sky view.
             TabSurvey.Click += SurveyToggleBtn_Click;
             TabFilters.Content = "Filters";
             TabFilters.Click += FiltersToggleBtn_Click;
@@ -549,7 +549,7 @@ namespace JALVOTRO.AstroPM.Views
             TimeControlsToggleBtn.Content = TimeControlsChevron;
             TimeControlsToggleBtn.Click += TimeControlsToggle_Click;
 
-            // Date fields commit on lost focus or on a key press, not on each keystroke, so partly
+            // Date fields commit on lost focus or on Enter, not on each keystroke, so partly
             // typed values such as a two-digit year are never applied.
             foreach (var dateBox in new[] { DateYearBox, DateMonthBox, DateDayBox })
             {
@@ -565,8 +565,8 @@ namespace JALVOTRO.AstroPM.Views
             BtnMoonAltitude.Content = Row(MoonIconPath, MoonLabelText);
             BtnMoonAltitude.Click += MoonAltitudeToggle_Click;
 
-            // Down, move, up and leave together form one drag on the timeline; leave lets a drag
-            // end when the pointer exits without a button release.
+            // Down, move and up together form one drag on the timeline; the captured mouse still
+            // gets the button release outside the canvas.
             TimelineCanvas.MouseLeftButtonDown += Timeline_MouseDown;
             TimelineCanvas.MouseMove += Timeline_MouseMove;
             TimelineCanvas.MouseLeftButtonUp += Timeline_MouseUp;

@@ -20,7 +20,7 @@ public partial class DSSFramingPanel : UserControl
         "#FFFF00", "#FF4444", "#00FF00", "#00FFFF", "#FF8800", "#FF00FF", "#FFFFFF", "#88FF00"
     };
 
-    // (value, label) pairs for the survey combobox. "__default__" falls back
+    // (Id, Name) pairs for the survey combobox. "__default__" falls back
     // to the configured default survey.
     private static readonly (string Id, string Name)[] Surveys =
     {

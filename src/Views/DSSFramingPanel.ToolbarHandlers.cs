@@ -357,7 +357,8 @@ namespace JALVOTRO.AstroPM.Views
                     SearchPositionSection.Margin = new Thickness(4);
                     LocationSection.Margin = new Thickness(4);
                     ToolbarContent.Visibility = Visibility.Collapsed;
-                    ToolbarSmallRow.Visibility = Visibility.Visible;
+                    // A collapsed toolbar stays collapsed in small mode too.
+                    ToolbarSmallRow.Visibility = _toolbarOpen ? Visibility.Visible : Visibility.Collapsed;
                     ToolbarTabs.SelectedIndex = 0;
                 }
                 else
@@ -530,7 +531,8 @@ namespace JALVOTRO.AstroPM.Views
                 HorizonAdjustPanel.Visibility = Visibility.Visible;
 
                 // The sliders are reset with _loading set so their change handlers do not act on
-                // the reset; the zero values are then saved explicitly.
+                // the reset; the zero values are then saved, and the labels and the page are
+                // updated, as the slider handler does.
                 _loading = true;
                 HorizonRotSlider.Value = 0;
                 HorizonShiftSlider.Value = 0;
@@ -540,6 +542,7 @@ namespace JALVOTRO.AstroPM.Views
                 SaveSetting(HorizonKey("DSS_HorizonRotation"), "0");
                 SaveSetting(HorizonKey("DSS_HorizonShift"), "0");
                 SaveSetting(HorizonKey("DSS_HorizonBrightness"), "0");
+                _ = SendHorizonAdjust();
             }
             catch (Exception ex)
             {

@@ -173,7 +173,7 @@ namespace JALVOTRO.AstroPM.Views
                 if (recordSize < 5 || recordSize > 6) continue;
 
                 bool hasMag = recordSize >= 6;
-                double lastDec = 0;
+                double lastMag = 0;
                 int pos = 110;
 
                 while (pos + recordSize <= data.Length)
@@ -183,15 +183,15 @@ namespace JALVOTRO.AstroPM.Views
                     sbyte mag = hasMag && pos + 5 < data.Length ? (sbyte)data[pos + 5] : (sbyte)0;
 
                     // A record starting with three 255 bytes is a marker, not a star. Its value is
-                    // stored in lastDec and used as the magnitude of the star records that follow
+                    // stored in lastMag and used as the magnitude of the star records that follow
                     // it.
                     if (b0 == 255 && b1 == 255 && b2 == 255)
                     {
                         // For example, b4 = 2 and b3 = 0 give (8 + 0) * 0.025 = 0.2.
-                        lastDec = ((b4 << 2) + b3) * 0.025;
+                        lastMag = ((b4 << 2) + b3) * 0.025;
                         // Reading of this file stops at the first marker above maxMag, so its
                         // remaining records are never read.
-                        if (lastDec > maxMag) break;
+                        if (lastMag > maxMag) break;
                         pos += recordSize;
                         continue;
                     }
@@ -216,10 +216,10 @@ namespace JALVOTRO.AstroPM.Views
                     else if (m < 1.4) sp = 5;
                     else sp = 6;
 
-                    // Stars before the first marker in a file get magnitude 0, because lastDec
+                    // Stars before the first marker in a file get magnitude 0, because lastMag
                     // starts at 0.
-                    if (lastDec <= maxMag && ra >= 0 && ra < 360 && dec >= -90 && dec <= 90)
-                        starEntries.Add((ra, dec, lastDec, sp));
+                    if (lastMag <= maxMag && ra >= 0 && ra < 360 && dec >= -90 && dec <= 90)
+                        starEntries.Add((ra, dec, lastMag, sp));
 
                     pos += recordSize;
                 }

@@ -227,6 +227,8 @@ public partial class DSSFramingPanel
         // The sky view is told a drag has begun before the first offset arrives, and it is told
         // only when WebView2 is ready.
         if (_webViewReady) await ExecuteJs("dssApi.beginTimeDrag()");
+        // The bucket is cleared so the click itself is never skipped as a repeat.
+        _lastTimelineUpdateMs = long.MinValue;
         await SetTimeFromTimelinePosition(e.GetPosition(TimelineCanvas).X);
     }
 
@@ -269,12 +271,12 @@ public partial class DSSFramingPanel
         var utcTarget = AstroCalculator.SiteTimeToUtc(localTime, tz);
         long rawMs = (long)(utcTarget - DateTime.UtcNow).TotalMilliseconds;
         // Integer division truncates toward zero, so negative offsets snap toward zero as well.
-        // Example: -1,250,000 ms becomes -600,000, not -1,200,000.
+        // Example: -1,250,000 ms becomes -1,200,000, not -1,800,000.
         long snapped = (rawMs / 600000L) * 600000L;
 
         // While dragging, moves inside the same 10-minute bucket are dropped so the sky view and
-        // the redraw are not flooded; clicks always go through because they come before the
-        // dragging check is relevant.
+        // the redraw are not flooded; clicks always go through because MouseDown clears the
+        // bucket first.
         if (_timelineDragging && snapped == _lastTimelineUpdateMs) return;
         _lastTimelineUpdateMs = snapped;
         // The stored offset is the unsnapped value; only the skip test uses the snapped bucket.

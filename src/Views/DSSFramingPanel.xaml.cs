@@ -78,12 +78,12 @@ namespace JALVOTRO.AstroPM.Views
                 var savedId = ctx.AppSettings.FirstOrDefault(s => s.Key == "DSS_LastSurveyId")?.Value;
                 // No survey id saved yet, so fall back to the older index key. For example, a
                 // stored index of 2 resolves to Surveys[3].Id. An index whose successor is past
-                // the end of Surveys leaves savedId null.
+                // the end of Surveys, or no stored index, leaves savedId null.
                 if (savedId == null)
                 {
                     // Legacy index key -> resolve to the URL id of (index + 1).
-                    var legacyIdx = LoadSavedId(ctx, "DSS_LastSurveyIndex");
-                    if (legacyIdx >= 0)
+                    var legacyValue = ctx.AppSettings.FirstOrDefault(s => s.Key == "DSS_LastSurveyIndex")?.Value;
+                    if (int.TryParse(legacyValue, out var legacyIdx) && legacyIdx >= 0)
                         savedId = legacyIdx + 1 < Surveys.Length ? Surveys[legacyIdx + 1].Id : null;
                 }
                 int savedIdx = savedId != null
@@ -122,6 +122,10 @@ namespace JALVOTRO.AstroPM.Views
                 if (e.NewValue is true)
                 {
                     RefreshSelectors();
+                    // RefreshSelectors sets the selections with the handlers suppressed, so the
+                    // field of view is updated here as the selector handlers would.
+                    await UpdateFov();
+                    await UpdateSecondaryFov();
                     var vis = SettingsPanel.IsStellariumConfigured() ? Visibility.Visible : Visibility.Collapsed;
                     BtnLoadFromStellarium.Visibility = vis;
                     BtnLoadToStellarium.Visibility = vis;
