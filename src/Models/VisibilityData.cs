@@ -23,7 +23,7 @@ public class VisibilityData
     public double MoonlessHours { get; set; }
 
     /// <summary>Hours where target is above MinTargetAltitude during darkness.</summary>
-    public double TargetAbove30Hours { get; set; }
+    public double TargetAboveMinAltHours { get; set; }
 
     /// <summary>Usable hours: target at/above MinTargetAltitude AND dark AND moon-free.</summary>
     public double UsableHours { get; set; }

@@ -212,7 +212,7 @@ public static class AstroCalculator
                 v.DarkHours += step;
                 if (moonAlt < 0) v.MoonlessHours += step;
                 if (targetAlt < constraints.MinTargetAltitude) continue;
-                v.TargetAbove30Hours += step;
+                v.TargetAboveMinAltHours += step;
                 v.UsableHoursNoMoon += step;
                 if (MoonAllows(t, moonAlt, MoonTargetSeparation(t, ra, dec, lon), MoonIllumination(t), constraints))
                     v.UsableHours += step;

@@ -320,7 +320,7 @@ namespace JALVOTRO.AstroPM.Views
                 double day = i;
                 // This is the distance in days from Full Moon, not the age itself. With targetDay
                 // = 14.765, day 0 gives 14.765 and day 15 gives 0.235.
-                double moonAge = Math.Abs(i - targetDay);
+                double daysFromFull = Math.Abs(i - targetDay);
                 var d = _cycleStart.AddDays(i);
                 string dateLabel = d.ToString("MMM d");
 
@@ -332,13 +332,13 @@ namespace JALVOTRO.AstroPM.Views
                 // The required separation is SEP / (1 + (age/width)²). It is at its peak at Full
                 // Moon and exactly half at width days away. With SEP 40 and width 5, day 10 (4.765
                 // days from Full) gives 40 / 1.908 ≈ 20.96°.
-                double curVal = currentAdjSep / (1 + (moonAge * moonAge) / (currentAdjWidth * currentAdjWidth));
+                double curVal = currentAdjSep / (1 + (daysFromFull * daysFromFull) / (currentAdjWidth * currentAdjWidth));
                 currentPoints.Add(new MoonChartPoint { Day = day, Value = curVal, DateLabel = dateLabel });
 
-                double curNoRelaxVal = currentPureSep / (1 + (moonAge * moonAge) / (currentPureWidth * currentPureWidth));
+                double curNoRelaxVal = currentPureSep / (1 + (daysFromFull * daysFromFull) / (currentPureWidth * currentPureWidth));
                 currentNoRelaxPoints.Add(new MoonChartPoint { Day = day, Value = curNoRelaxVal, DateLabel = dateLabel });
 
-                double newVal = newAdjSep / (1 + (moonAge * moonAge) / (newAdjWidth * newAdjWidth));
+                double newVal = newAdjSep / (1 + (daysFromFull * daysFromFull) / (newAdjWidth * newAdjWidth));
                 newPoints.Add(new MoonChartPoint { Day = day, Value = newVal, DateLabel = dateLabel });
             }
 
@@ -348,7 +348,7 @@ namespace JALVOTRO.AstroPM.Views
             // This lets the spline-drawn target line follow the Moon's motion smoothly.
             for (double day = 0; day <= 30; day += 0.25)
             {
-                double moonAge = Math.Abs(day - targetDay);
+                double daysFromFull = Math.Abs(day - targetDay);
                 var d = _cycleStart.AddDays(day);
                 string dateLabel = d.ToString("MMM d");
 
@@ -357,7 +357,7 @@ namespace JALVOTRO.AstroPM.Views
                 double dist = AstroCalculator.MoonTargetSeparation(d.AddHours(12), _raHours, _decDeg, _lonDeg);
                 // This must use the same formula and the same new relaxed values as newVal, so the
                 // white/red split lines up with the green "New Settings" curve.
-                double avoidReq = newAdjSep / (1 + (moonAge * moonAge) / (newAdjWidth * newAdjWidth));
+                double avoidReq = newAdjSep / (1 + (daysFromFull * daysFromFull) / (newAdjWidth * newAdjWidth));
                 bool isClear = dist >= avoidReq;
 
                 var pt = new MoonChartPoint { Day = day, Value = dist, DateLabel = dateLabel };

@@ -10,6 +10,7 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using JALVOTRO.AstroPM.Data;
 using JALVOTRO.AstroPM.Models;
+using JALVOTRO.AstroPM.Services;
 using OxyPlot;
 using Microsoft.Web.WebView2.Core;
 
@@ -127,7 +128,7 @@ namespace JALVOTRO.AstroPM.Views
                 YAxisKey = "RightAxis",
             };
 
-            // Moonless time above minimum altitude
+            // Dark moon-free hours, with no condition on the target
             var moonlessArea = new OxyPlot.Series.AreaSeries
             {
                 Title = "Target Moonless Hrs",
@@ -171,7 +172,7 @@ namespace JALVOTRO.AstroPM.Views
                 var x = OxyPlot.Axes.DateTimeAxis.ToDouble(dp.Date);
                 darkArea.Points.Add(new OxyPlot.DataPoint(x, dp.DarkHours));
                 moonlessArea.Points.Add(new OxyPlot.DataPoint(x, dp.MoonlessHours));
-                above30Area.Points.Add(new OxyPlot.DataPoint(x, dp.TargetAbove30Hours));
+                above30Area.Points.Add(new OxyPlot.DataPoint(x, dp.TargetAboveMinAltHours));
                 // The moon series is plotted on the hours axis, so the illumination percentage is
                 // scaled to the night's dark hours and stays within the axis.
                 moonArea.Points.Add(new OxyPlot.DataPoint(x, dp.DarkHours * dp.MoonIlluminationPct / 100.0));
@@ -396,7 +397,7 @@ namespace JALVOTRO.AstroPM.Views
             try
             {
                 // Coordinates are rounded to two decimals, which is about 1 km.
-                var url = $"http://www.7timer.info/bin/astro.php?lon={lon:F2}&lat={lat:F2}&output=json";
+                var url = $"http://www.7timer.info/bin/astro.php?lon={lon.ToString("F2", Numbers.Inv)}&lat={lat.ToString("F2", Numbers.Inv)}&output=json";
                 // The same token is passed to the request, and a newer call cancels it, so only
                 // the latest site's forecast reaches the view. A cancelled request lands in the
                 // TaskCanceledException catch and shows nothing.

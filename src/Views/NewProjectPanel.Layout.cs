@@ -335,32 +335,23 @@ public partial class NewProjectPanel : UserControl
 
     private void LoadImagingConstraintsFromProject(Models.Project project)
     {
-        // A null project value leaves the text box unchanged. Text from an earlier project can
-        // remain unless it is cleared elsewhere.
-        if (project.MinTargetAltitude.HasValue && TxtMinAltitude != null)
-            TxtMinAltitude.Text = project.MinTargetAltitude.Value.ToString();
-        if (project.MinTimeOnTargetHrs.HasValue && TxtMinTimeOnTarget != null)
-            TxtMinTimeOnTarget.Text = project.MinTimeOnTargetHrs.Value.ToString();
+        // A null project value shows the box's XAML default (the values ResetForNewProject uses),
+        // so nothing from an earlier project remains.
+        TxtMinAltitude.Text = (project.MinTargetAltitude ?? 30).ToString();
+        TxtMinTimeOnTarget.Text = (project.MinTimeOnTargetHrs ?? 1).ToString();
 
-        if (project.MoonAvoidanceEnabled.HasValue && ChkMoonAvoidance != null)
-            ChkMoonAvoidance.IsChecked = project.MoonAvoidanceEnabled.Value;
+        ChkMoonAvoidance.IsChecked = project.MoonAvoidanceEnabled ?? false;
         // The moon panel is synced to the checkbox even when the project has no stored flag.
         if (PnlMoonAvoidance != null)
             PnlMoonAvoidance.Visibility = ChkMoonAvoidance?.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
 
-        if (project.MoonSeparationDeg.HasValue && TxtMoonSeparation != null)
-            TxtMoonSeparation.Text = project.MoonSeparationDeg.Value.ToString();
-        if (project.MoonAvoidanceWidthDays.HasValue && TxtMoonAvoidWidth != null)
-            TxtMoonAvoidWidth.Text = project.MoonAvoidanceWidthDays.Value.ToString();
-        if (project.MoonRelaxScale.HasValue && TxtMoonRelaxScale != null)
-            TxtMoonRelaxScale.Text = project.MoonRelaxScale.Value.ToString();
-        if (project.MoonMinAltitude.HasValue && TxtMinMoonAlt != null)
-            TxtMinMoonAlt.Text = project.MoonMinAltitude.Value.ToString();
-        if (project.MoonMaxAltitude.HasValue && TxtMaxMoonAlt != null)
-            TxtMaxMoonAlt.Text = project.MoonMaxAltitude.Value.ToString();
+        TxtMoonSeparation.Text = (project.MoonSeparationDeg ?? 60).ToString();
+        TxtMoonAvoidWidth.Text = (project.MoonAvoidanceWidthDays ?? 7).ToString();
+        TxtMoonRelaxScale.Text = (project.MoonRelaxScale ?? 0).ToString();
+        TxtMinMoonAlt.Text = (project.MoonMinAltitude ?? -15).ToString();
+        TxtMaxMoonAlt.Text = (project.MoonMaxAltitude ?? 5).ToString();
 
-        if (project.TwilightTypeIndex.HasValue && CmbTwilightType != null)
-            CmbTwilightType.SelectedIndex = project.TwilightTypeIndex.Value;
+        CmbTwilightType.SelectedIndex = project.TwilightTypeIndex ?? 0;
     }
 
     private void LoadFilters()

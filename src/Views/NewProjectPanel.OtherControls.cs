@@ -211,6 +211,9 @@ namespace JALVOTRO.AstroPM.Views
                 TxtMinMoonAlt.Text = chartWindow.ResultMinAlt.ToString("F0", Numbers.Inv);
                 TxtMaxMoonAlt.Text = chartWindow.ResultMaxAlt.ToString("F0", Numbers.Inv);
                 _suppressChanges = false;
+                // Set after suppression is lifted, because the writes above were not tracked as
+                // edits.
+                _hasUnsavedChanges = true;
 
                 UpdateVisibilityChart();
                 UpdateNightlyGraph();
@@ -409,6 +412,7 @@ namespace JALVOTRO.AstroPM.Views
                 TxtMaxMoonAlt.Text = profile.MoonMaxAltitude.ToString("F0", Numbers.Inv);
             }
             _suppressChanges = false;
+            _hasUnsavedChanges = true;
 
             // Show rename/delete buttons only for non-builtin, non-default profiles.
             bool isEditable = profile.Id != 0 && !profile.IsBuiltIn;

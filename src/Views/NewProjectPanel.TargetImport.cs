@@ -175,8 +175,9 @@ namespace JALVOTRO.AstroPM.Views
                 double imRm = (raHoursImport - ih) * 60;
                 int im = (int)imRm;
                 double imS = (imRm - im) * 60;
-                // Unlike the Stellarium path, no carry is applied here, so seconds that round up
-                // can show as 60.0.
+                // Rounding seconds to F1 can print 60.0; normalizing carries that into the
+                // minutes and hours before display.
+                Numbers.NormalizeHms(ref ih, ref im, ref imS);
                 TxtRAh.Text = ih.ToString("D2");
                 TxtRAm.Text = im.ToString("D2");
                 TxtRAs.Text = imS.ToString("F1", Numbers.Inv);
@@ -192,6 +193,7 @@ namespace JALVOTRO.AstroPM.Views
                 double dm = (absDec - dd) * 60;
                 int dmArc = (int)dm;
                 double ds = (dm - dmArc) * 60;
+                Numbers.NormalizeDms(ref dd, ref dmArc, ref ds);
                 TxtDecD.Text = sign + dd;
                 TxtDecM.Text = dmArc.ToString("D2");
                 TxtDecS.Text = ds.ToString("F1", Numbers.Inv);
@@ -387,14 +389,8 @@ namespace JALVOTRO.AstroPM.Views
                         if (root.TryGetProperty("raJ2000", out System.Text.Json.JsonElement raEl))
                         {
                             double raVal = raEl.GetDouble();
-                            double raHours;
-                            // Values within ±24 are taken as hours and anything larger as degrees,
-                            // so a degree value of 24 or less (RA 0° to 24°) would be read as
-                            // hours.
-                            if (raVal >= -24.0 && raVal <= 24.0)
-                                raHours = raVal;
-                            else
-                                raHours = raVal / 15.0;
+                            // Stellarium gives raJ2000 in degrees (-180 to 180).
+                            double raHours = raVal / 15.0;
                             // Folds any value into [0, 24), negative input included. Example: -1.5
                             // h becomes ((-1.5 % 24) + 24) % 24 = 22.5 h.
                             raHours = ((raHours % 24.0) + 24.0) % 24.0;
@@ -554,14 +550,14 @@ namespace JALVOTRO.AstroPM.Views
 
         private static string MapStellariumType(string stellariumType)
         {
-            // Checks run in order and the first match wins, so "planetary nebula" and "supernova
-            // remnant nebula" both map to "Nebula" before the later checks are reached.
+            // Checks run in order and the first match wins, so "planetary" and "supernova" are
+            // tested before the plain "nebula" that "planetary nebula" also contains.
             string t = stellariumType.ToLowerInvariant();
+            if (t.Contains("planetary")) return "Planetary Nebula";
+            if (t.Contains("supernova")) return "Supernova Remnant";
             if (t.Contains("nebula") || t.Contains("hii")) return "Nebula";
             if (t.Contains("galaxy")) return "Galaxy";
             if (t.Contains("cluster")) return "Cluster";
-            if (t.Contains("planetary")) return "Planetary Nebula";
-            if (t.Contains("supernova")) return "Supernova Remnant";
             if (t.Contains("star")) return "Star";
             return null;
         }

@@ -61,9 +61,9 @@ namespace JALVOTRO.AstroPM.Views
 
             // Use observatory TZ for "today" — consistent with site calendar and monthly plan.
             var siteToday = TimeZoneInfo.ConvertTime(DateTime.UtcNow, _chartSiteTz);
-            // The year of visibility starts on January 1 of the site's current year, not on today.
-            // Allocations below start on today's date instead.
-            var startDate = new DateTime(siteToday.Year, 1, 1);
+            // The year of visibility starts on the site's today, the same day as the allocations
+            // below.
+            var startDate = siteToday.Date;
             var lat = chartSite.LatitudeDeg;
             var lon = chartSite.LongitudeDeg;
             var tzId = chartSite.TimeZoneId;
@@ -92,9 +92,9 @@ namespace JALVOTRO.AstroPM.Views
                 var filterProfiles = CollectFilterMoonProfiles();
                 if (filterProfiles.Count > 0)
                 {
-                    // Only the last filter's moon profile is applied, so the choice depends on the
-                    // order returned by CollectFilterMoonProfiles.
-                    var profile = filterProfiles[filterProfiles.Count - 1].Item2;
+                    // The strictest filter's moon profile is applied (CollectFilterMoonProfiles
+                    // returns it first), as in the nightly graph.
+                    var profile = filterProfiles[0].Item2;
                     constraints.MoonAvoidanceEnabled = true;
                     constraints.MinMoonSeparationDeg = profile.MinMoonSeparationDeg;
                     constraints.MoonAvoidanceWidthDays = profile.MoonAvoidanceWidthDays;

@@ -127,7 +127,7 @@ function getValue(p, rowIdx) {{
         case 1: return p.seeing;
         case 2: return p.transparency;
         case 3: return p.wind10m ? p.wind10m.speed : 0;
-        case 4: return p.rh2m;
+        case 4: return Math.min(100, (p.rh2m + 4) * 5); // ASTRO class -4..16 to percent
         case 5: return p.temp2m;
     }}
     return 0;

@@ -59,7 +59,7 @@ namespace JALVOTRO.AstroPM.Views
 
         // ── Nightly chart state ────────────────────────────────────────────────
         private bool      _suppressNightlyDayChange;
-        private DateTime  _nightlyGraphStart;   // sunset UTC for currently rendered night
+        private DateTime  _nightlyGraphStart;   // site time, one hour before sunset, of the rendered night
         private double    _nightlyTotalHours;
         private double    _nightlyLatDeg;
         private double    _nightlyLonDeg;

@@ -176,22 +176,22 @@ public partial class NewProjectPanel
 
         // Start at noon IN THE SITE TZ (not local). If not yet past noon at the site,
         // we're still in the "previous 12h" of a night whose midnight just passed.
-        DateTime windowStartUtc;
+        DateTime windowStartSite;
         // The window always starts at 12:00 on the chosen or current date, so one 24 h window
         // covers a whole night across midnight.
         if (nightDate.HasValue)
         {
             var nightLocal = nightDate.Value.Date;
-            windowStartUtc = nightLocal.AddHours(12);
+            windowStartSite = nightLocal.AddHours(12);
         }
         else
         {
             var siteStart = TimeZoneInfo.ConvertTime(DateTime.UtcNow, _nightlySiteTz);
             var siteTodayDate = siteStart.Date;
-            windowStartUtc = siteTodayDate.AddHours(12);
+            windowStartSite = siteTodayDate.AddHours(12);
             // Before noon at the site, the night in progress began yesterday, so the window moves
             // back a day.
-            if (siteStart.Hour < 12) windowStartUtc = windowStartUtc.AddDays(-1);
+            if (siteStart.Hour < 12) windowStartSite = windowStartSite.AddDays(-1);
         }
 
         double siteLat = site?.LatitudeDeg ?? 0;
@@ -199,39 +199,37 @@ public partial class NewProjectPanel
 
         // Find the span during which the Sun is below the horizon within the 24 h window.
         const double slackHours = 1.0;
-        DateTime? sunRiseUtc = null, sunSetUtc = null;
+        DateTime? sunsetSite = null, sunriseSite = null;
         {
             double prevSun = AstroCalculator.SunAltitudeAtTime(
-                AstroCalculator.SiteTimeToUtc(windowStartUtc, _nightlySiteTz), siteLat, siteLon);
+                AstroCalculator.SiteTimeToUtc(windowStartSite, _nightlySiteTz), siteLat, siteLon);
             // Scans the 24 h from noon in 10-minute steps. The first step where the Sun goes below
-            // 0° sets sunRiseUtc, and the next step where it comes back above sets sunSetUtc. The
-            // names are swapped relative to what they mark: sunRiseUtc holds the evening crossing
-            // and sunSetUtc the morning one. With 10-minute steps, each crossing is placed up to
-            // 10 minutes late.
+            // 0° sets sunsetSite, and the next step where it comes back above sets sunriseSite.
+            // With 10-minute steps, each crossing is placed up to 10 minutes late.
             for (int m = 10; m <= 24 * 60; m += 10)
             {
-                DateTime tUtc = windowStartUtc.AddMinutes(m);
+                DateTime tSite = windowStartSite.AddMinutes(m);
                 // The window's times are site wall-clock times, so they are read in the site's zone.
                 double sunAlt = AstroCalculator.SunAltitudeAtTime(
-                    AstroCalculator.SiteTimeToUtc(tUtc, _nightlySiteTz), siteLat, siteLon);
-                if (sunRiseUtc == null && prevSun >= 0 && sunAlt < 0) sunRiseUtc = tUtc;
-                else if (sunRiseUtc != null && sunSetUtc == null && prevSun < 0 && sunAlt >= 0)
+                    AstroCalculator.SiteTimeToUtc(tSite, _nightlySiteTz), siteLat, siteLon);
+                if (sunsetSite == null && prevSun >= 0 && sunAlt < 0) sunsetSite = tSite;
+                else if (sunsetSite != null && sunriseSite == null && prevSun < 0 && sunAlt >= 0)
                 {
-                    sunSetUtc = tUtc;
+                    sunriseSite = tSite;
                     break;
                 }
                 prevSun = sunAlt;
             }
         }
-        DateTime windowNoonUtc = windowStartUtc;
+        DateTime windowNoonSite = windowStartSite;
         // If the Sun never crosses the horizon, as in polar day or night, the full noon-to-noon
         // window is kept.
-        windowStartUtc = sunRiseUtc ?? windowStartUtc;
-        DateTime windowEndUtcRaw = sunSetUtc ?? windowNoonUtc.AddHours(24);
+        windowStartSite = sunsetSite ?? windowStartSite;
+        DateTime windowEndSiteRaw = sunriseSite ?? windowNoonSite.AddHours(24);
         // One hour of slack on each side keeps the twilight edges visible. For example, sunset at
         // 19:40 and sunrise at 06:20 give a graph from 18:40 to 07:20, 12.67 h long.
-        _nightlyGraphStart = windowStartUtc.AddHours(-slackHours);
-        DateTime nightlyGraphEnd = windowEndUtcRaw.AddHours(slackHours);
+        _nightlyGraphStart = windowStartSite.AddHours(-slackHours);
+        DateTime nightlyGraphEnd = windowEndSiteRaw.AddHours(slackHours);
         _nightlyTotalHours = (nightlyGraphEnd - _nightlyGraphStart).TotalHours;
         // A span under 2 h would make the hour-to-pixel scale too coarse, so it is replaced by a
         // fixed 12 h.
@@ -242,8 +240,8 @@ public partial class NewProjectPanel
         _nightlyRaHours = raHours;
         _nightlyDecDeg = decDeg;
         var moonProfiles = CollectFilterMoonProfiles();
-        // The first filter's moon profile takes precedence. The text boxes are only used when
-        // avoidance is on but no profile exists.
+        // The strictest filter's moon profile (listed first) takes precedence. The text boxes
+        // are only used when avoidance is on but no profile exists.
         if (ChkMoonAvoidance?.IsChecked == true && moonProfiles.Count > 0)
             _nightlyMoonConstraints = moonProfiles[0].Constraints;
         else if (ChkMoonAvoidance?.IsChecked == true)
@@ -268,9 +266,9 @@ public partial class NewProjectPanel
             () =>
             {
                 _nightlyFilterPills = BuildNightlyPillInfo();
-                DrawNightlyGraph(windowStartUtc, windowEndUtcRaw, recHours);
+                DrawNightlyGraph(windowStartSite, windowEndSiteRaw, recHours);
                 DrawNightlyYAxis();
-                DrawNightlyXAxis(windowStartUtc, windowEndUtcRaw);
+                DrawNightlyXAxis(windowStartSite, windowEndSiteRaw);
             });
     }
 
@@ -307,7 +305,7 @@ public partial class NewProjectPanel
         var moonSep = AstroCalculator.MoonTargetSeparation(hoverUtc, _nightlyRaHours,
                                                             _nightlyDecDeg, _nightlyLonDeg);
         double reqSep = 0;
-        string? dominantProfile = null;   // profile name with the highest required sep
+        string? dominantProfile = null;   // profile name with the largest configured MinMoonSeparationDeg
         // Required separation and the dominant profile are only worked out while it is dark enough
         // and the target is above the minimum altitude.
         if (_nightlyFilterPills != null && currentSunAlt < _nightlySunAltThreshold && targetAlt >= _currentMinAlt)

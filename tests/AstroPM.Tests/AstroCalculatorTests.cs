@@ -73,7 +73,7 @@ public class AstroCalculatorTests
         Assert.All(polaris, v =>
         {
             Assert.InRange(v.TargetMaxAltDeg, 44, 46.5);
-            Assert.Equal(v.DarkHours, v.TargetAbove30Hours, 6);
+            Assert.Equal(v.DarkHours, v.TargetAboveMinAltHours, 6);
             Assert.InRange(v.UsableHours, 0, v.UsableHoursNoMoon + 1e-9);
         });
         Assert.True(polaris[0].DarkHours > polaris[170].DarkHours);   // long winter nights, short summer ones
@@ -82,7 +82,7 @@ public class AstroCalculatorTests
         Assert.All(southern, v =>
         {
             Assert.True(v.TargetMaxAltDeg < 0);
-            Assert.Equal(0, v.TargetAbove30Hours);
+            Assert.Equal(0, v.TargetAboveMinAltHours);
             Assert.Equal(0, v.UsableHours);
         });
     }
