@@ -452,7 +452,7 @@ public static class ExposureCalculator
     public static string CanonicalFilterKey(string? filterName)
     {
         // Normalize α/Α → "A" first so names like "Hα" resolve to HA.
-        var lower = (filterName ?? "")
+        var upper = (filterName ?? "")
             .ToUpperInvariant()
             .Replace("α", "A")
             .Replace("Α", "A")
@@ -460,16 +460,16 @@ public static class ExposureCalculator
         // Order matters: "HA" is checked first, so any name containing it, such as "HALPHA", and
         // only incidentally any other text containing "HA", maps to HA before later rules are
         // tried.
-        if (lower.Contains("HA") || lower.Contains("HALPHA")) return "HA";
-        if (lower.Contains("OIII") || lower.Contains("O3")) return "OIII";
-        if (lower.Contains("SII") || lower.Contains("S2")) return "SII";
-        if (lower.Contains("DUAL") || lower.Contains("NB")) return "NB";
-        if (lower.Contains("IR")) return "IR";
+        if (upper.Contains("HA") || upper.Contains("HALPHA")) return "HA";
+        if (upper.Contains("OIII") || upper.Contains("O3")) return "OIII";
+        if (upper.Contains("SII") || upper.Contains("S2")) return "SII";
+        if (upper.Contains("DUAL") || upper.Contains("NB")) return "NB";
+        if (upper.Contains("IR")) return "IR";
         // The single-letter prefixes are tested last, so names like "RGB" or "BLUE" hit the right
         // broadband key only after the narrowband and IR checks.
-        if (lower.StartsWith("R") || lower.Contains("RED")) return "R";
-        if (lower.StartsWith("G") || lower.Contains("GREEN")) return "G";
-        if (lower.StartsWith("B") || lower.Contains("BLUE")) return "B";
+        if (upper.StartsWith("R") || upper.Contains("RED")) return "R";
+        if (upper.StartsWith("G") || upper.Contains("GREEN")) return "G";
+        if (upper.StartsWith("B") || upper.Contains("BLUE")) return "B";
         return "L";
     }
 
@@ -478,16 +478,16 @@ public static class ExposureCalculator
     /// </summary>
     public static double FilterCenterNmByName(string? filterName)
     {
-        var lower = (filterName ?? "").Trim().ToUpperInvariant().Replace("-", "").Replace("_", "").Replace(" ", "");
-        // This rule set has no α normalization, so "Hα" does not match here the way it does in
-        // CanonicalFilterKey.
-        if (lower.Contains("HA") || lower.Contains("HALPHA") || lower.Contains("HÀ")) return 656;
-        if (lower.Contains("OIII") || lower.Contains("O3")) return 501;
-        if (lower.Contains("SII") || lower.Contains("S2")) return 672;
-        if (lower.Contains("IR")) return 810;
-        if (lower.StartsWith("R") || lower.Contains("RED")) return 640;
-        if (lower.StartsWith("G") || lower.Contains("GREEN")) return 530;
-        if (lower.StartsWith("B") || lower.Contains("BLUE")) return 460;
+        // α/Α is normalized to "A" as in CanonicalFilterKey, so "Hα" matches like "Ha".
+        var upper = (filterName ?? "").Trim().ToUpperInvariant().Replace("α", "A").Replace("Α", "A")
+            .Replace("-", "").Replace("_", "").Replace(" ", "");
+        if (upper.Contains("HA") || upper.Contains("HALPHA") || upper.Contains("HÀ")) return 656;
+        if (upper.Contains("OIII") || upper.Contains("O3")) return 501;
+        if (upper.Contains("SII") || upper.Contains("S2")) return 672;
+        if (upper.Contains("IR")) return 810;
+        if (upper.StartsWith("R") || upper.Contains("RED")) return 640;
+        if (upper.StartsWith("G") || upper.Contains("GREEN")) return 530;
+        if (upper.StartsWith("B") || upper.Contains("BLUE")) return 460;
         return 550; // unknown/luminance ≈ V band
     }
 

@@ -94,7 +94,7 @@ public static class FitsReader
     }
 
     /// <summary>The value part of a card: a quoted string without its quotes (and '' as '), or the text before the comment.</summary>
-    private static string ParseValue(string field)
+    internal static string ParseValue(string field)
     {
         var t = field.TrimStart();
         if (t.StartsWith('\''))

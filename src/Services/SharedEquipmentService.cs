@@ -123,9 +123,8 @@ public static class SharedEquipmentService
                   ?? throw new InvalidDataException("equipment.json missing or invalid.");
 
         using var db = new LogbookDbContext();
-        // Case-insensitive sets: "My Dob" and "my dob" both show as already present. CommitImport
-        // compares with the database's own collation, which for SQLite is case-sensitive by
-        // default, so a badge can appear for an item that will still be added.
+        // Case-insensitive sets: "My Dob" and "my dob" both show as already present, and
+        // CommitImport skips them alike.
         var existingSiteNames = db.ObservingSites.Select(s => s.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
         var existingTelescopeNames = db.Telescopes.Select(t => t.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
         var existingCameraNames = db.Cameras.Select(c => c.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
@@ -173,7 +172,7 @@ public static class SharedEquipmentService
                 // Skip check runs against the database only. Two package entries that resolve to
                 // the same name are both added, because the first one is not yet saved when the
                 // second is checked.
-                bool exists = db.ObservingSites.Any(s => s.Name == name);
+                bool exists = db.ObservingSites.Any(s => s.Name.ToLower() == name.ToLower());
                 if (exists)
                 {
                     result.SkippedSites++;
@@ -214,7 +213,7 @@ public static class SharedEquipmentService
                     ? newName.Trim()
                     : d.Name;
 
-                var existing = db.Telescopes.FirstOrDefault(t => t.Name == name);
+                var existing = db.Telescopes.FirstOrDefault(t => t.Name.ToLower() == name.ToLower());
                 if (existing != null)
                 {
                     // An existing local telescope with the same (possibly renamed) name still
@@ -267,7 +266,7 @@ public static class SharedEquipmentService
                     ? newName.Trim()
                     : d.Name;
 
-                bool exists = db.Cameras.Any(c => c.Name == name);
+                bool exists = db.Cameras.Any(c => c.Name.ToLower() == name.ToLower());
                 if (exists)
                 {
                     result.SkippedCameras++;

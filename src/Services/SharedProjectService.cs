@@ -168,7 +168,7 @@ public static class SharedProjectService
         {
             foreach (var f in package.Filters)
             {
-                var existing = db.Filters.FirstOrDefault(x => x.Name == f.Name);
+                var existing = db.Filters.FirstOrDefault(x => x.Name == f.Name && x.TelescopeId == telescopeId);
                 if (existing is null)
                 {
                     var newFilter = new Filter

@@ -201,8 +201,8 @@ public static class StarCatalogInstaller
     ///   bytes  12      : TYC3 (byte)
     ///   bytes  16– 27  : mean RA (deg, J2000)
     ///   bytes  29– 40  : mean Dec (deg, J2000)
-    ///   bytes  41– 50  : pmRA (mas/yr)
-    ///   bytes  52– 61  : pmDec (mas/yr)
+    ///   bytes  42– 48  : pmRA (mas/yr)
+    ///   bytes  50– 56  : pmDE (mas/yr)
     ///   bytes 111– 116 : "BTmag"   (Tycho B magnitude)
     ///   bytes 124– 129 : "VTmag"   (Tycho V magnitude)
     /// We prefer VTmag where present (some faint stars only have BTmag).
@@ -232,14 +232,14 @@ public static class StarCatalogInstaller
             // Offsets are zero-based, one less than the one-based byte columns listed above.
             if (!TryParseFixed(line, 15,  12, out double ra))  continue;
             if (!TryParseFixed(line, 28,  12, out double dec)) continue;
-            double? bt = TryParseFixed(line, 123, 6, out double bV) ? bV : (double?)null;
-            double? vt = TryParseFixed(line, 110, 6, out double vV) ? vV : (double?)null;
+            double? vt = TryParseFixed(line, 123, 6, out double vV) ? vV : (double?)null;
+            double? bt = TryParseFixed(line, 110, 6, out double bV) ? bV : (double?)null;
             double  mag;
-            // With 10.0 at offset 123 and 11.0 at offset 110 this gives 10.0 - 0.09 × 1.0 = 9.91.
-            // With only the offset 110 value, 0.85 is subtracted from it.
-            if (bt.HasValue && vt.HasValue) mag = bt.Value - 0.09 * (vt.Value - bt.Value);
-            else if (bt.HasValue)            mag = bt.Value;
-            else if (vt.HasValue)            mag = vt.Value - 0.85;
+            // BT 11.0 and VT 10.0 give 10.0 - 0.09 × 1.0 = 9.91. With only BT, 0.85 is
+            // subtracted from it.
+            if (vt.HasValue && bt.HasValue) mag = vt.Value - 0.09 * (bt.Value - vt.Value);
+            else if (vt.HasValue)            mag = vt.Value;
+            else if (bt.HasValue)            mag = bt.Value - 0.85;
             else                              continue;
             // Rejects out-of-range positions, keeping RA in [0, 360) and Dec in [-90, 90].
             if (ra < 0 || ra >= 360 || dec < -90 || dec > 90) continue;

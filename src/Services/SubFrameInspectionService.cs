@@ -118,12 +118,11 @@ namespace JALVOTRO.AstroPM.Services
                     // Update InspectedCount on affected sets.
                     foreach (var setId in resolved.Keys)
                     {
-                        // The count comes from every stored row of the set, not only this call's
-                        // rows, and takes no account of whether the files are still on disk.
-                        int count = db.SubFrameInspections.Count(si => si.ExposureSetId == setId);
+                        // The count is worked out as every refresh does: stored rows whose files
+                        // are still on disk.
                         var es = db.ExposureSets.Find(setId);
-                        if (es != null && es.InspectedCount != count)
-                            es.InspectedCount = count;
+                        if (es != null)
+                            es.InspectedCount = ComputeInspectedCount(db, es);
                     }
 
                     db.SaveChanges();
@@ -285,7 +284,7 @@ namespace JALVOTRO.AstroPM.Services
         }
 
         /// <summary>
-        /// Returns the shallowest common root folder across all existing subs folders
+        /// Returns the deepest folder holding every existing subs folder
         /// of a project's exposure sets, taken from the database (SubsFolderPath).
         /// Falls back to the first folder when there is no usable common root.
         /// </summary>

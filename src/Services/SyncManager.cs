@@ -94,8 +94,8 @@ public static class SyncManager
                 var toCopy = new List<(string Src, string Dst)>();
                 foreach (var (remoteDir, localDir) in setPairs)
                 {
-                    // An unreachable remote folder is skipped silently and adds nothing to Errors.
-                    if (!Directory.Exists(remoteDir)) continue;
+                    // An unreachable remote folder is skipped and counted as an error.
+                    if (!Directory.Exists(remoteDir)) { progress.Errors++; continue; }
 
                     foreach (var file in CloudFileHelper.EnumerateFilesSafe(remoteDir))
                     {
@@ -127,9 +127,15 @@ public static class SyncManager
                 }
 
                 progress.Total = toCopy.Count;
-                // Nothing to copy marks the run up to date and ends it before the counts are
-                // refreshed.
-                if (toCopy.Count == 0) { progress.IsUpToDate = true; Finish(projectId, progress); return; }
+                // Nothing to copy refreshes the counts, since frames may have arrived another way,
+                // and ends the run; it is up to date only when every remote was reached.
+                if (toCopy.Count == 0)
+                {
+                    progress.IsUpToDate = progress.Errors == 0;
+                    RefreshCountsFromDisk(projectId, includeRemote: true);
+                    Finish(projectId, progress);
+                    return;
+                }
 
                 ProgressChanged?.Invoke(projectId);
 
@@ -228,8 +234,8 @@ public static class SyncManager
                 // Refresh acquired/accepted counts from local disk for all sets.
                 // Since LightFrames is a superset mirror, local = current truth.
                 RefreshCountsFromDisk(projectId, includeRemote: true);
-                // Counts are refreshed only after a run that copied something or tried to; early
-                // exits skip it.
+                // Counts are refreshed after every run that found folder pairs; only the early exit
+                // with none skips it.
                 Finish(projectId, progress);
             }
             catch
@@ -288,8 +294,8 @@ public static class SyncManager
             JALVOTRO.AstroPM.Views.ExposureRowViewModel.RefreshAllFromFolder(rows);
 
             // Write refreshed counts back to DB entities (matched by panel, filter and exposure).
-            // If the local dir is empty or missing (cloud not downloaded), preserve the
-            // prior DB value — overwriting with 0 would wrongly suggest the logic ran on 0 frames.
+            // If the local dir is missing (cloud not downloaded), preserve the prior DB value —
+            // overwriting with 0 would wrongly suggest the logic ran on 0 frames.
             foreach (var es in allSets)
             {
                 // The match uses panel index, filter name and exposure within 0.01 s; two sets
@@ -301,8 +307,8 @@ public static class SyncManager
 
                 if (row != null)
                 {
-                    // A missing or empty local folder keeps the stored counts rather than writing
-                    // zero.
+                    // A missing local folder keeps the stored counts rather than writing zero; an
+                    // existing empty one is counted as 0.
                     if (!string.IsNullOrEmpty(es.SubsFolderPath) && Directory.Exists(es.SubsFolderPath))
                     {
                         es.AcquiredCount = row.Acquired;
@@ -319,7 +325,8 @@ public static class SyncManager
                 foreach (var es in allSets)
                 {
                     // Zeroed first so sets with no remote path, or not first in their group, end
-                    // up with 0.
+                    // up with 0; a set whose remote can't be reached keeps its last counts.
+                    if (!string.IsNullOrEmpty(es.RemoteFolderPath) && !Directory.Exists(es.RemoteFolderPath)) continue;
                     es.RemoteAcquiredCount = 0;
                     es.UnsyncedCount = 0;
                 }
@@ -334,13 +341,8 @@ public static class SyncManager
                 foreach (var grp in setsByRemote)
                 {
                     var remoteSetsInGroup = grp.ToList();
-                    // An unreachable remote still stamps the scan time but leaves the counts at 0.
-                    if (!Directory.Exists(grp.Key))
-                    {
-                        foreach (var es in remoteSetsInGroup)
-                            es.RemoteScannedAt = scannedAt;
-                        continue;
-                    }
+                    // An unreachable remote keeps its last counts and scan time.
+                    if (!Directory.Exists(grp.Key)) continue;
                     // Build combined local basename set for this remote folder group.
                     var localBase = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                     foreach (var es in remoteSetsInGroup)

@@ -221,9 +221,9 @@ public class ExposureRowViewModel
                 // is ignored.
                 if (keyword == "FILTER" && filter is null)
                 {
-                    // The value runs from byte 10 to the first '/', and the quotes around a FITS
-                    // string are stripped. For example "FILTER  = 'Ha      ' / name" gives "Ha".
-                    var value = card[10..].Split('/')[0].Trim().Trim('\'').Trim();
+                    // A quoted value runs to its closing quote, as FitsReader reads it; otherwise
+                    // to the first '/'. For example "FILTER  = 'UV/IR Cut' / name" gives "UV/IR Cut".
+                    var value = Services.FitsReader.ParseValue(card[10..]);
                     filter = value;
                 }
                 else if ((keyword == "EXPTIME" || keyword == "EXPOSURE") && exposureSec == 0)
@@ -329,7 +329,9 @@ public class ExposureRowViewModel
 
     private static string FilterMatchKey(string name)
     {
-        var trimmed = name.Trim().ToUpperInvariant();
+        // Row names go through the same normalization as file headers, so "Ha 7nm" on both sides
+        // pairs up.
+        var trimmed = NormalizeFilter(name).ToUpperInvariant();
 
         return trimmed switch
         {
@@ -386,6 +388,8 @@ public class ExposureRowViewModel
         {
             var folderPath  = folderGroup.Key;
             var folderRows  = folderGroup.ToList();
+            // An offline folder is skipped, so its rows keep their last counts.
+            if (!Directory.Exists(folderPath)) continue;
 
             foreach (var (fullPath, isRejected) in Services.SubFolderScanner.EnumerateSubs(folderPath))
             {

@@ -55,6 +55,11 @@ public class EquipmentTests
             // Importing the same file again adds nothing: every name exists now.
             var again = SharedEquipmentService.CommitImport(file, choices);
             Assert.Equal(0, again.AddedSites + again.AddedTelescopes + again.AddedCameras + again.AddedFilters);
+
+            // A name that differs only in case is the same equipment, as the preview marks it.
+            choices.TelescopeRenames["Export scope"] = "IMPORTED SCOPE";
+            var cased = SharedEquipmentService.CommitImport(file, choices);
+            Assert.Equal((0, 1), (cased.AddedTelescopes, cased.SkippedTelescopes));
         }
         finally { File.Delete(file); }
     }

@@ -57,4 +57,16 @@ public class NumbersTests
         Numbers.NormalizeDms(ref d, ref m, ref s);
         Assert.Equal(90, d);
     }
+
+    [Fact]
+    public void FilterNames_ReadHAlphaWrittenWithTheGreekLetter_SoCalibrationAppliesItsColourTerm()
+    {
+        Assert.Equal(656, JALVOTRO.AstroPM.Models.ExposureCalculator.FilterCenterNmByName("Hα"));
+        // Two V = 10 stars of the same flux, an A0 and an M, calibrate to different Hα zero points.
+        var a0 = new CalStar { VMag = 10, TempK = 9500, NetFluxAdu = 1000 };
+        var m = new CalStar { VMag = 10, TempK = 3500, NetFluxAdu = 1000 };
+        foreach (var star in new[] { a0, m })
+            StarCalibration.Compute(star, JALVOTRO.AstroPM.Models.ExposureCalculator.FilterCenterNmByName("Hα"), 1, 1);
+        Assert.True(Math.Abs(m.ZeroPoint - a0.ZeroPoint) > 0.5);
+    }
 }

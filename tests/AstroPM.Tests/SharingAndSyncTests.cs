@@ -33,6 +33,15 @@ public class SharingAndSyncTests
         try
         {
             using var fresh = TestEnvironment.UseFreshDatabase();
+            // The recipient has a filter of the same name on another telescope, which the import must not borrow.
+            using (var db = new LogbookDbContext())
+            {
+                var redCat = new Telescope { Name = "My RedCat", ApertureMm = 51, FocalLengthMm = 250 };
+                db.Add(redCat);
+                db.SaveChanges();
+                db.Filters.Add(new Filter { Name = filterNames[0], BandwidthNm = 7, TelescopeId = redCat.Id });
+                db.SaveChanges();
+            }
             var preview = SharedProjectService.ReadPreview(shareFile);
             Assert.False(preview.TelescopeMatch);
             var choices = new SharedProjectImportChoices
@@ -54,6 +63,7 @@ public class SharingAndSyncTests
                 Assert.Equal(filterNames, importedSets.Where(es => es.Filter != null).Select(es => es.Filter!.Name).Distinct().OrderBy(n => n).ToArray());
                 Assert.Contains(importedSets, es => es.MoonAvoidanceProfile?.Name == "Narrowband 30°");
                 Assert.NotNull(imported.TelescopeId);
+                Assert.All(importedSets.Where(es => es.Filter != null), es => Assert.Equal(imported.TelescopeId, es.Filter!.TelescopeId));
             }
 
             int Count(LogbookDbContext db) => db.Telescopes.Count() + db.Cameras.Count() + db.ObservingSites.Count()
