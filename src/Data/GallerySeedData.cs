@@ -224,17 +224,17 @@ public static class GallerySeedData
 
         // The Baader narrowband filters have no Size or Shape. They differ from the Astronomik
         // "Ha" only in brand and bandwidth, for example 3.5 nm against 6 nm.
-        var filterHa35 = new Filter
+        var filterHaBaader = new Filter
         {
             Name = "Ha", Brand = "Baader", Type = "Narrowband",
             BandwidthNm = 3.5, CenterWavelengthNm = 656.3, ColorHex = "#CC3333"
         };
-        var filterOiii35 = new Filter
+        var filterOiiiBaader = new Filter
         {
             Name = "OIII", Brand = "Baader", Type = "Narrowband",
             BandwidthNm = 4.0, CenterWavelengthNm = 500.7, ColorHex = "#33AACC"
         };
-        var filterSii35 = new Filter
+        var filterSiiBaader = new Filter
         {
             Name = "SII", Brand = "Baader", Type = "Narrowband",
             BandwidthNm = 4.0, CenterWavelengthNm = 672.4, ColorHex = "#992233"
@@ -254,7 +254,7 @@ public static class GallerySeedData
         var defaultFilters = new List<Filter>
         {
             filterHa, filterOiii, filterSii, filterR, filterG, filterB, filterL,
-            filterHa35, filterOiii35, filterSii35,
+            filterHaBaader, filterOiiiBaader, filterSiiBaader,
             filterHaRect, filterOiiiRect, filterSiiRect, filterRRect, filterGRect, filterBRect, filterLRect,
         };
         
@@ -347,9 +347,9 @@ public static class GallerySeedData
             notes: "Baader Ultra-Highspeed F/2 3.5nm & 4nm filters, Skywatcher EQ6r-Pro mount",
             exposures:
             [
-                (filterHa35,   240, 159),
-                (filterSii35,  240, 144),
-                (filterOiii35, 240, 100),
+                (filterHaBaader,   240, 159),
+                (filterSiiBaader,  240, 144),
+                (filterOiiiBaader, 240, 100),
             ]);
 
         // ── Project 2: NGC 1499 California Nebula ────────────────────
@@ -934,9 +934,9 @@ public static class GallerySeedData
         SetSeedProjectCoordinates("IC 2177 Seagull Nebula", 7.073890, -10.708330, 0.0, db);
         SetSeedProjectCoordinates("Mandel-Wilson 7 – Integrated Flux Nebula of Cepheus", 21.05, 68.17, 0.0, db);
         SetSeedProjectCoordinates("Collinder 399 – Brocchi's Cluster", 19.416670, 20.186110, 0.0, db);
-        SetSeedProjectCoordinates("SH2 119 – The Clamshell Nebula", 21.55, 58.50, 0.0, db);
-        SetSeedProjectCoordinates("Barnard 343", 19.933330, 25.0, 0.0, db);
-        SetSeedProjectCoordinates("VdB 123 Reflection Nebula in Serpens", 18.006670, 1.666670, 0.0, db);
+        SetSeedProjectCoordinates("SH2 119 – The Clamshell Nebula", 21.31, 43.95, 0.0, db);
+        SetSeedProjectCoordinates("Barnard 343", 20.224, 40.27, 0.0, db);
+        SetSeedProjectCoordinates("VdB 123 Reflection Nebula in Serpens", 18.503, 1.20, 0.0, db);
         SetSeedProjectCoordinates("NGC 1499 California Nebula", 4.055, 36.421670, 0.0, db);
 
         // This save writes the RA, Dec and rotation values set by SetSeedProjectCoordinates.

@@ -101,6 +101,8 @@ namespace JALVOTRO.AstroPM.Views
                     RestoreGroupSortPreferences();
                     _loading = false;
 
+                    // A failed load earlier may have replaced the empty-state text.
+                    TxtEmpty.Text = "No cloud targets match the current filters.";
                     ApplyFilters();
 
                     TxtEmpty.Visibility   = Visibility.Collapsed;
@@ -368,6 +370,12 @@ namespace JALVOTRO.AstroPM.Views
             TargetList.ItemsSource  = view;
             TxtTargetCount.Text     = $"{sorted.Count} target{(sorted.Count != 1 ? "s" : "")}";
             TxtEmpty.Visibility     = sorted.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
+
+            // Targets the filters hide are unticked, so the count and the delete cover only what
+            // is shown.
+            foreach (var t in _allTargets.Except(sorted))
+                t.IsSelected = false;
+            UpdateDeleteSelectedButton();
         }
 
         // ── Refresh and empty state ───────────────────────────────────────────
@@ -416,19 +424,9 @@ namespace JALVOTRO.AstroPM.Views
         private void ChkSelectAll_Changed(object sender, RoutedEventArgs e)
         {
             if (_loading || _updatingSelectAll || _allTargets == null) return;
-            // Clicking a three-state box cycles into the null state; forcing it to true makes a
-            // click from the indeterminate state select everything instead of showing an
-            // indeterminate box.
-            if (ChkSelectAll.IsChecked == null)
-            {
-                _updatingSelectAll = true;
-                ChkSelectAll.IsChecked = true;
-                _updatingSelectAll = false;
-            }
             bool select = ChkSelectAll.IsChecked == true;
-            // Only the currently filtered targets are selected or cleared, but
-            // UpdateDeleteSelectedButton counts across all targets, so hidden selections still
-            // count and get deleted.
+            // Only the currently filtered targets are selected or cleared; ApplyFilters unticks
+            // the hidden ones, so the count and the delete cover only what is shown.
             foreach (var t in GetVisibleTargets())
                 t.IsSelected = select;
             UpdateDeleteSelectedButton();
@@ -530,7 +528,7 @@ namespace JALVOTRO.AstroPM.Views
             if (orphans == null || orphans.Count == 0) return;
 
             // Never act blindly: skip targets that have no site set and share a name with a
-            // local project — they can't be told apart safely from here.
+            // cloud target at a local site — they can't be told apart safely from here.
             var localNames = new HashSet<string>(
                 (_allTargets ?? new List<ProjectSyncService.CloudTarget>()).Select(t => t.ProjectName ?? ""),
                 StringComparer.OrdinalIgnoreCase);
@@ -635,23 +633,26 @@ namespace JALVOTRO.AstroPM.Views
 
                 AppLog.Log("CloudTargets", $"Auto-cleanup: removing {toDelete.Count} cloud target(s) not matching a local Active project");
 
-                // With more than one target, a bulk call is tried first; an exception from it
-                // falls through to one-by-one deletes below, but a bulk call that returns without
-                // throwing ends the method here even if it reported failure or deleted nothing.
+                // With more than one target, a bulk call is tried first; only a bulk call that
+                // succeeded ends the method here. A failure, reported or thrown, falls through to
+                // one-by-one deletes below.
                 if (toDelete.Count > 1)
                 {
                     try
                     {
                         var (ok, deleted, _) = await ProjectSyncService.DeleteProjectsBulkAsync(toDelete);
-                        if (ok && deleted > 0)
+                        if (ok)
                         {
-                            AppLog.Log("CloudTargets", $"Auto-cleaned {deleted} cloud target(s)");
-                            // Reloading refreshes the list after the deletes;
-                            // _cleanupRanThisSession is already set, so the reload does not start
-                            // another cleanup pass.
-                            Dispatcher.Invoke(() => LoadTargets());
+                            if (deleted > 0)
+                            {
+                                AppLog.Log("CloudTargets", $"Auto-cleaned {deleted} cloud target(s)");
+                                // Reloading refreshes the list after the deletes;
+                                // _cleanupRanThisSession is already set, so the reload does not
+                                // start another cleanup pass.
+                                Dispatcher.Invoke(() => LoadTargets());
+                            }
+                            return;
                         }
-                        return;
                     }
                     catch { }
                 }

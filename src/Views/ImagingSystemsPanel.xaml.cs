@@ -158,8 +158,8 @@ public partial class ImagingSystemsPanel : UserControl
         options.AddRange(plans);
 
         CmbDefaultPlan.ItemsSource  = options;
-        // A stored plan Id that is missing from the list, for example because the telescope
-        // changed, falls back to "(None)" in the combo. The stored value itself is left unchanged.
+        // A stored plan Id that is missing from the list falls back to "(None)" in the combo. A
+        // plan belongs to its telescope, so Save clears the stored plan when the telescope changes.
         CmbDefaultPlan.SelectedItem = options.FirstOrDefault(p => p.Id == (system.DefaultExposurePlanId ?? 0)) ?? options[0];
     }
 
@@ -337,7 +337,10 @@ public partial class ImagingSystemsPanel : UserControl
         ent.Name            = string.IsNullOrWhiteSpace(TxtName.Text) ? ent.Name : TxtName.Text.Trim();
         // A cleared combo stores null for that piece of equipment.
         ent.ObservingSiteId = (CmbSite.SelectedItem as ObservingSite)?.Id;
-        ent.TelescopeId     = (CmbTelescope.SelectedItem as Telescope)?.Id;
+        var telescopeId     = (CmbTelescope.SelectedItem as Telescope)?.Id;
+        // A plan belongs to its telescope, so a new telescope clears the default plan.
+        if (telescopeId != ent.TelescopeId) ent.DefaultExposurePlanId = null;
+        ent.TelescopeId     = telescopeId;
         ent.CameraId        = (CmbCamera.SelectedItem as Camera)?.Id;
         ent.Notes           = TxtNotes.Text.Trim();
 

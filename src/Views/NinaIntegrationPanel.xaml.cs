@@ -34,6 +34,7 @@ public partial class NinaIntegrationPanel : UserControl
         }
         else
         {
+            TxtSyncToken.Text = "";
             TxtSyncToken.Visibility = Visibility.Collapsed;
             BtnCopyToken.Visibility = Visibility.Collapsed;
             TxtSyncTokenLabel.Visibility = Visibility.Collapsed;

@@ -509,12 +509,9 @@ namespace JALVOTRO.AstroPM.Views
             NeedsSync = totalUnsynced > 0;
 
             // Remote fill: best-case total integration = accepted + estimated remote subs (converted to time)
-            int totalPlannedSubs = allExposureSetsForCheck.Sum(es => es.PlannedCount);
-            // The average is weighted by planned time over all sets. For example, 10×300s plus
-            // 20×60s is 4200s over 30 subs, which is 140s per sub. Then 5 unsynced subs are
-            // estimated at 700s.
-            double avgSubDuration = totalPlannedSubs > 0 ? totalPlanned / totalPlannedSubs : 0;
-            double remoteSubsTime = totalUnsynced * avgSubDuration;
+            // Each set's unsynced subs are valued at that set's own exposure length. For example,
+            // 5 unsynced 300s subs are 1500s and 5 unsynced 60s subs are 300s.
+            double remoteSubsTime = allExposureSetsForCheck.Sum(es => (double)es.UnsyncedCount * es.ExposureLengthSec);
             // Capped at 100 because the unsynced estimate can push accepted plus remote past the
             // planned total.
             double remotePct = totalPlanned > 0 ? Math.Min(100.0, (totalAccepted + remoteSubsTime) / totalPlanned * 100.0) : 0.0;
@@ -592,11 +589,9 @@ namespace JALVOTRO.AstroPM.Views
             NeedsSync = totalUnsynced > 0;
 
             // Remote fill: best-case total = accepted + estimated remote subs
-            int totalPlannedSubs = allSets.Sum(es => es.PlannedCount);
-            // This uses the same weighted average as the constructor, so a refresh gives the same
-            // estimate for the same data.
-            double avgSubDuration = totalPlannedSubs > 0 ? totalPlanned / totalPlannedSubs : 0;
-            double remoteSubsTime = totalUnsynced * avgSubDuration;
+            // Each set's unsynced subs are valued at its own exposure length, as in the
+            // constructor, so a refresh gives the same estimate for the same data.
+            double remoteSubsTime = allSets.Sum(es => (double)es.UnsyncedCount * es.ExposureLengthSec);
             double remotePct = totalPlanned > 0 ? Math.Min(100.0, (totalAccepted + remoteSubsTime) / totalPlanned * 100.0) : 0.0;
             RemotePercent = NeedsSync ? remotePct : 0;
 

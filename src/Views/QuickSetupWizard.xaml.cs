@@ -398,6 +398,8 @@ namespace JALVOTRO.AstroPM.Views
             CatalogProgressPanel.Visibility = Visibility.Visible;
             CatalogProgress.Value  = 0;
             TxtCatalogProgress.Text = "Starting…";
+            // A failed earlier try left the text red.
+            TxtCatalogProgress.ClearValue(System.Windows.Controls.TextBlock.ForegroundProperty);
             CatalogStatusDot.Fill  = Amber;
             TxtCatalogStatus.Text  = "Downloading...";
 
@@ -582,11 +584,11 @@ namespace JALVOTRO.AstroPM.Views
             if (string.IsNullOrWhiteSpace(_detectedStellariumPath)) return;
             SaveSetting(StellariumPathKey, _detectedStellariumPath);
             // The default port is written only when no port is stored yet. A port the user
-            // configured elsewhere is kept, even though the status text always says 8090.
+            // configured elsewhere is kept, and the status text shows the stored port.
             if (string.IsNullOrWhiteSpace(GetSetting(StellariumPortKey)))
                 SaveSetting(StellariumPortKey, "8090");
             StellariumStatusDot.Fill = Green;
-            TxtStellariumStatus.Text = "Saved (port set to 8090).";
+            TxtStellariumStatus.Text = $"Saved (port set to {GetSetting(StellariumPortKey)}).";
             BtnUseDetectedStellarium.Visibility = Visibility.Collapsed;
         }
 
@@ -610,7 +612,7 @@ namespace JALVOTRO.AstroPM.Views
                 if (string.IsNullOrWhiteSpace(GetSetting(StellariumPortKey)))
                     SaveSetting(StellariumPortKey, "8090");
                 StellariumStatusDot.Fill = Green;
-                TxtStellariumStatus.Text = "Saved (port set to 8090).";
+                TxtStellariumStatus.Text = $"Saved (port set to {GetSetting(StellariumPortKey)}).";
                 BtnUseDetectedStellarium.Visibility = Visibility.Collapsed;
             }
         }
