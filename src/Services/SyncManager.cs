@@ -126,7 +126,9 @@ public static class SyncManager
                     }
                 }
 
-                progress.Total = toCopy.Count;
+                // Unreachable remotes count among the items, as failed ones, so Done (copied plus
+                // errors) ends at Total.
+                progress.Total = toCopy.Count + progress.Errors;
                 // Nothing to copy refreshes the counts, since frames may have arrived another way,
                 // and ends the run; it is up to date only when every remote was reached.
                 if (toCopy.Count == 0)

@@ -1,3 +1,4 @@
+using JALVOTRO.AstroPM.Models;
 using JALVOTRO.AstroPM.Services;
 using Xunit;
 
@@ -61,12 +62,12 @@ public class NumbersTests
     [Fact]
     public void FilterNames_ReadHAlphaWrittenWithTheGreekLetter_SoCalibrationAppliesItsColourTerm()
     {
-        Assert.Equal(656, JALVOTRO.AstroPM.Models.ExposureCalculator.FilterCenterNmByName("Hα"));
+        Assert.Equal(656, ExposureCalculator.FilterCenterNmByName("Hα"));
         // Two V = 10 stars of the same flux, an A0 and an M, calibrate to different Hα zero points.
         var a0 = new CalStar { VMag = 10, TempK = 9500, NetFluxAdu = 1000 };
         var m = new CalStar { VMag = 10, TempK = 3500, NetFluxAdu = 1000 };
         foreach (var star in new[] { a0, m })
-            StarCalibration.Compute(star, JALVOTRO.AstroPM.Models.ExposureCalculator.FilterCenterNmByName("Hα"), 1, 1);
+            StarCalibration.Compute(star, ExposureCalculator.FilterCenterNmByName("Hα"), 1, 1);
         Assert.True(Math.Abs(m.ZeroPoint - a0.ZeroPoint) > 0.5);
     }
 }
